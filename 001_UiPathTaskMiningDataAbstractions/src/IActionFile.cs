@@ -1,0 +1,9 @@
+namespace UiPath.TaskMining.Data.Abstractions
+{
+    public interface IActionFile
+    {
+        string Path { get; }
+
+        IActionIdentifier Id { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace UiPath.ProcessDiscovery.Queue.Settings
+{
+    public class QueueStage
+    {
+        public string? Name { get; set; }
+
+        public QueueExecutor? Executor { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace UiPath.ProcessDiscovery.Queue.Storage
+{
+    public abstract class QueueStorageEntityRef<TModel>
+    {
+        protected QueueStorageEntityRef()
+        { }
+    }
+}

@@ -1,0 +1,9 @@
+namespace TaskMining.Portal.Client.License
+{
+    public interface ILicenseClient 
+    {
+        ILicenseApiResource Licences { get; }
+        
+        IAccountLicenseApiResource AccountLicences { get; }
+    }
+}

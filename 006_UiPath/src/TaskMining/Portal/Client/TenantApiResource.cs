@@ -1,0 +1,9 @@
+namespace TaskMining.Portal.Client
+{
+    public class TenantApiResource
+    {
+        public TenantApiResource()
+        {
+        }
+    }
+}

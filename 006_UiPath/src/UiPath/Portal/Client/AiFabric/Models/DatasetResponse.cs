@@ -1,0 +1,6 @@
+namespace UiPath.Portal.Client.AiFabric.Models
+{
+    public class DatasetResponse : AifResponse<Dataset>
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace UiPath.Portal.Client.AiFabric.Models
+{
+    public class ProjectsCollectionResponse : AifResponse<EntityCollection<Project>>
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace UiPath.Portal.Client
+{
+    public interface IPortalClient
+    {
+        ITenantApiResource Tenants { get; }
+        IUserOrganizationApiResource UserOrganization { get; }
+    }
+}

@@ -1,0 +1,10 @@
+using System.Threading.Tasks;
+using UiPath.Portal.Client.Models;
+
+namespace UiPath.Portal.Client
+{
+    public interface IUserOrganizationApiResource
+    {
+        Task<UserOrganizationResponse> GetAsync();
+    }
+}

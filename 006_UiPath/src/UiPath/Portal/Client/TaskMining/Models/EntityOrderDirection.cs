@@ -1,0 +1,8 @@
+namespace UiPath.Portal.Client.TaskMining.Models
+{
+    public enum EntityOrderDirection
+    {
+        Ascending,
+        Descending
+    }
+}

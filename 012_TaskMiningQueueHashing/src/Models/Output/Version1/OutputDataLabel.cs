@@ -1,0 +1,6 @@
+namespace TaskMining.Queue.Hashing.Models.Output.Version1
+{
+    public class OutputDataLabel : OutputDataPositionedItem
+    {
+    }
+}

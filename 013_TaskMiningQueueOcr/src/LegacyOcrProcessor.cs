@@ -1,0 +1,9 @@
+using UiPath.ProcessDiscovery.Queue.Interfaces.Attributes;
+
+namespace TaskMining.Queue.Ocr
+{
+    [ProcessorName("NuanceOcrProcessor")]
+    public class LegacyOcrProcessor : OcrProcessor
+    {
+    }
+}

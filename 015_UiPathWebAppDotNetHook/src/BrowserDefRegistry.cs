@@ -1,0 +1,10 @@
+namespace UiPath.WebAppDotNetHook
+{
+    internal class BrowserDefRegistry
+    {
+        public static IBrowserDefinition GetBrowserDefinition()
+        {
+            return new BrowserDefMultiple(new BrowserDefCefSharp(), new BrowserDefWebView2());
+        }
+    }
+}

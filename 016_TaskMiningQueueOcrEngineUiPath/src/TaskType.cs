@@ -1,0 +1,9 @@
+namespace TaskMining.Queue.Ocr.Engine.UiPath
+{
+    public enum TaskType
+    {
+        All,
+        Controls,
+        Ocr
+    }
+}
