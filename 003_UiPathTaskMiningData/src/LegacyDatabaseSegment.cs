@@ -40,6 +40,11 @@ namespace UiPath.TaskMining.Data
         };
 
         /// <summary>
+        /// Tells whether the path holds action files that <see cref="EnumerateFiles"/> reads
+        /// </summary>
+        public bool Test(string path) => Directory.Exists(path) && EnumerateFiles(path).Count > 0;
+
+        /// <summary>
         /// Enumerates the action files, loading only the ActionIdentifier while loading action files
         /// </summary>
         /// <param name="path">Search path</param>
