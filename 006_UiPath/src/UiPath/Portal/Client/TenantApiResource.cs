@@ -32,7 +32,7 @@ namespace UiPath.Portal.Client
         {
             IHttpRequestMessageBuilder request =
                 CreateRequest(HttpMethod.Get)
-                    .AddQueryParameter("organizationGuid", organizationId, useDefaultParameter: true);
+                    .AddQueryParameter("organizationGuid", organizationId, escape: true);
 
             var response = await Context
                 .ExecuteAsync<List<Tenant>>(request, CircuitBreakerPartitionLevel)
@@ -54,8 +54,8 @@ namespace UiPath.Portal.Client
         {
             IHttpRequestMessageBuilder request =
                 CreateRequest($"{ResourcePath}/tenantservices", HttpMethod.Get)
-                    .AddQueryParameter("accountName", organizationName, useDefaultParameter: true)
-                    .AddQueryParameter("organizationGuid", organizationId, useDefaultParameter: true);
+                    .AddQueryParameter("accountName", organizationName, escape: true)
+                    .AddQueryParameter("organizationGuid", organizationId, escape: true);
 
             var response = await Context
                 .ExecuteAsync<TenantServiceResponse>(request, CircuitBreakerPartitionLevel)

@@ -29,7 +29,7 @@ namespace TaskMining.Portal.Client.AutomationHub
             IHttpRequestMessageBuilder request =
                 CreateRequest(HttpMethod.Get)
                     .AddUriSegment("method", "questionnaireschema")
-                    .AddQueryParameter("sourceType", "TM", useDefaultParameter: true);
+                    .AddQueryParameter("sourceType", "TM", escape: true);
 
             var response = await Context
                 .ExecuteAsync<AhQuestionnaireSchemaResponse>(request, CircuitBreakerPartitionLevel)

@@ -3,8 +3,12 @@ namespace TaskMining.Portal.Client.Discovery
     using System;
     using System.Collections.Concurrent;
     using System.Net.Http;
+    using System.Threading.Tasks;
     using global::TaskMining.Portal.Client.CircuitBreaker;
+    using global::TaskMining.Portal.Client.Core.Http;
+    using global::TaskMining.Portal.Client.Discovery.Models;
     using UiPath.Portal.Client.Core;
+    using UiPath.Portal.Client.Extensions;
 
     /// <summary>
     /// Provides a client which implements methods to access the Service Discovery.
@@ -39,5 +43,21 @@ namespace TaskMining.Portal.Client.Discovery
         }
 
         public IDiscoveryApiResource Discovery { get; }
+    }
+
+    public interface IDiscoveryApiResource
+    {
+        Task<DiscoveryResult> GetServiceDiscoveryAsync();
+
+        Task<DiscoveryOrganization> GetOrganizationAsync();
+
+        Task<DiscoveryOrganizationInfo> GetOrganizationInfoAsync(string url);
+
+        Task<DiscoveryTenantInfo> GetTenantInfoAsync(string url);
+    }
+
+    public interface IDiscoveryClient
+    {
+        IDiscoveryApiResource Discovery { get; }
     }
 }

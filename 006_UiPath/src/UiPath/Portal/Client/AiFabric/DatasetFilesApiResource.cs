@@ -33,7 +33,7 @@ namespace UiPath.Portal.Client.AiFabric
             string directoryName = $"{dataset.ProjectId}/{dataset.Id}/{subPath}";
 
             var request = CreateRequest()
-                .AddQueryParameter("directoryName", directoryName, urlEncode: false)
+                .AddQueryParameter("directoryName", directoryName, escape: false)
                 .AddQueryParameter("projectId", dataset.ProjectId.ToString())
                 .AddQueryParameter("pageSize", pageSize.ToString());
 

@@ -32,6 +32,11 @@ namespace UiPath.Portal.Client.Core
             return new HttpRequestMessageBuilder(ResourcePath, method);
         }
 
+        protected virtual IHttpRequestMessageBuilder CreateRequest(string path)
+        {
+            return new HttpRequestMessageBuilder(path);
+        }
+
         protected virtual IHttpRequestMessageBuilder CreateRequest(string path, HttpMethod method)
         {
             return new HttpRequestMessageBuilder(path, method);

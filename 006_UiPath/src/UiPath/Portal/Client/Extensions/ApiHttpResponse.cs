@@ -20,4 +20,9 @@ namespace UiPath.Portal.Client.Extensions
 
         public Exception ErrorException { get; set; }
     }
+
+    public class ApiHttpResponse<T> : ApiHttpResponse, IApiHttpResponse<T>
+    {
+        public T Data { get; set; }
+    }
 }

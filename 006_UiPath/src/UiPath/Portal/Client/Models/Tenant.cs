@@ -20,6 +20,6 @@ namespace UiPath.Portal.Client.Models
         public TenantServiceStatus Status { get; set; }
 
         [JsonIgnore]
-        public bool IsActive => this.Status == TenantServiceStatus.Active || this.Status == TenantServiceStatus.Unknown;
+        public bool IsActive => this.Status == TenantServiceStatus.Enabled || this.Status == TenantServiceStatus.Unknown;
     }
 }

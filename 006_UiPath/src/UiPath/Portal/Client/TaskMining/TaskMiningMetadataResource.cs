@@ -6,7 +6,6 @@ using TaskMining.Portal.Client.CircuitBreaker;
 using TaskMining.Portal.Client.Core.Http;
 using TaskMining.Portal.Client.TaskMining.Models.Dataset;
 using UiPath.Portal.Client.Core;
-using UiPath.Portal.Client.Core.Http;
 using UiPath.Portal.Client.Extensions;
 
 namespace UiPath.Portal.Client.TaskMining

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 
 using UiPath.Portal.Client.Core;
 using UiPath.Portal.Client.TaskMining.Models;
-using UiPath.Portal.Client.Core.Http;
 using UiPath.Portal.Client.Extensions;
 using TaskMining.Portal.Client.CircuitBreaker;
 using TaskMining.Portal.Client.Core.Http;

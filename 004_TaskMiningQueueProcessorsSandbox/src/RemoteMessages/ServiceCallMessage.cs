@@ -1,0 +1,9 @@
+using System;
+
+namespace TaskMining.Queue.Processors.Sandboxing.Core.RemoteMessages
+{
+    [Serializable]
+    public class ServiceCallMessage
+    {
+    }
+}

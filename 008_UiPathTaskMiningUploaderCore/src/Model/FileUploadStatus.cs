@@ -1,0 +1,8 @@
+namespace UiPath.TaskMining.Uploader.Core.Model;
+
+public enum FileUploadStatus
+{
+    Uploading,
+    Uploaded,
+    FirstChanceFail
+}

@@ -1,0 +1,7 @@
+namespace UiPath.ProcessDiscovery.Queue.Interfaces.Enums
+{
+    public enum KnownMetadata
+    {
+        ScreenshotSize,
+    }
+}

@@ -1,0 +1,9 @@
+using System.IO;
+
+namespace UiPath.ProcessDiscovery.Queue.Interfaces
+{
+    public interface IFileStreamHandle
+    {
+        Stream GetStream();
+    }
+}

@@ -1,0 +1,9 @@
+using TaskMining.Common;
+
+namespace UiPath.ProcessDiscovery.Queue.Interfaces
+{
+    public interface IProcessorSandboxInitializer
+    {
+        Result Init(SandboxInitializationContext sandboxInitializationContext);
+    }
+}

@@ -1,0 +1,9 @@
+using Microsoft.Extensions.Logging;
+
+namespace UiPath.ProcessDiscovery.Queue.Interfaces
+{
+    public interface IQueueServices
+    {
+        ILogger Logger { get; }
+    }
+}
