@@ -143,7 +143,7 @@ namespace UiPath.ProcessDiscovery.Queue
                     throw new ArgumentOutOfRangeException();
             }
 
-            return transportingService;
+            return Maybe<ITransportingService>.FromValue(transportingService);
         }
 
         public Task<Result> Start()

@@ -20,6 +20,7 @@ using UiPath.Portal.Client.Core;
 using UiPath.Portal.Client.Core.Exceptions;
 using UiPath.Portal.Client.TaskMining;
 using UiPath.Portal.Client.TaskMining.Models;
+using Project = UiPath.Portal.Client.TaskMining.Models.Project;
 using UiPath.TaskMining.Data.Abstractions;
 using UiPath.TaskMining.Uploader.Core;
 using UiPath.TaskMining.Uploader.Core.Exceptions;
@@ -431,9 +432,9 @@ namespace UiPath.ProcessDiscovery.Queue.DataUpload
         {
             _logger.LogInformation($"Started transporting items batch '{batchIdx}'");
             int retriesNumber = 0;
+            Result transportItemsBatchResult;
             while (true)
             {
-                Result transportItemsBatchResult;
                 Result result;
                 using (CancellationTokenSource timeoutCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellation))
                 {
@@ -542,7 +543,7 @@ namespace UiPath.ProcessDiscovery.Queue.DataUpload
                 CurrentState = ITransportingService.State.Working;
                 _listener.OnTransportingAlertDismiss(QueueAlertCode.AiCenterStorageNotAccessible);
                 return Result.Success();
-            }, null, null);
+            }, (string)null, null);
         }
 
         private async Task<bool> CheckIsApiAvailable(CancellationToken cancellation)
@@ -707,7 +708,7 @@ namespace UiPath.ProcessDiscovery.Queue.DataUpload
             List<EntryForUpload> results = new List<EntryForUpload>(uploadEntries.Count);
             foreach (CapturedActionUploadEntry uploadEntry in uploadEntries)
             {
-                string blobPath = AiFabricFilePathHelper.GetAiFabricFilePathForQueueReadyFile(new ActionFile(item.File.FullName, uploadEntry.Identifier), uploadEntry.Kind == CapturedActionEntryKind.EventZip);
+                string blobPath = AiFabricFilePathHelper.GetAiFabricFilePathForQueueReadyFile(new ActionFile(item.File.FullName, uploadEntry.Identifier), uploadEntry.Kind == CapturedActionEntryKind.Screenshot);
                 if (blobPath == null)
                 {
                     _logger.LogError($"Failed to construct projected file for blob '{uploadEntry}', likely the zip is corrupted, will be skipped.");

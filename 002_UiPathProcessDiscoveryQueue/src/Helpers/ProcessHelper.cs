@@ -7,7 +7,7 @@ namespace UiPath.ProcessDiscovery.Queue.Helpers
     [ExcludeFromCodeCoverage]
     public static class ProcessHelper
     {
-        public static Maybe<Process> GetParentProcess(Process child)
+        public static Maybe<Process> GetParentProcess(this Process child)
         {
             try
             {

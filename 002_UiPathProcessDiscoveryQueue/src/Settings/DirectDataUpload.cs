@@ -3,6 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using UiPath.Portal.Client.AiFabric.Models;
 using UiPath.Portal.Client.Models;
 using UiPath.Portal.Client.TaskMining.Models;
+using Project = UiPath.Portal.Client.TaskMining.Models.Project;
 
 namespace UiPath.ProcessDiscovery.Queue.Settings
 {

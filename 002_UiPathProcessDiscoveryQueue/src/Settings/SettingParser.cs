@@ -11,6 +11,7 @@ using UiPath.ProcessDiscovery.Queue.Extensions;
 using UiPath.Portal.Client.AiFabric.Models;
 using UiPath.Portal.Client.Models;
 using UiPath.Portal.Client.TaskMining.Models;
+using Project = UiPath.Portal.Client.TaskMining.Models.Project;
 
 namespace UiPath.ProcessDiscovery.Queue.Settings;
 

@@ -87,7 +87,9 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
                 var ctx = new DatabaseContext(dbCxString);
 
                 _logger.LogInformation("Storage shrinking...");
-                ctx.Execute(database => { database.Rebuild(); });
+                // Rebuild throws under Mono and leaves the engine disposed
+                if (Type.GetType("Mono.Runtime") == null)
+                    ctx.Execute(database => { database.Rebuild(); });
                 _logger.LogInformation("Storage shrinking done");
 
                 _migrationRunner.ExecuteMigrations(ctx);

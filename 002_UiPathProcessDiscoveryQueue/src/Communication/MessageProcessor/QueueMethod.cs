@@ -1,0 +1,7 @@
+namespace UiPath.ProcessDiscovery.Queue.Communication.MessageProcessor
+{
+    public enum QueueMethod
+    {
+        RestartUpload
+    }
+}

@@ -1,0 +1,10 @@
+namespace UiPath.ProcessDiscovery.Queue.Exceptions
+{
+    public enum QueueAlertCode
+    {
+        Unknown,
+        AiCenterStorageNotAccessible,
+        ThrottlingDisabled,
+        WatchingParentRegistration
+    }
+}

@@ -1,0 +1,14 @@
+namespace UiPath.ProcessDiscovery.Queue.Exceptions
+{
+    public enum QueueErrorCode
+    {
+        Unknown,
+        ConfigurationFileNotFound,
+        FailedToParseConfigurationFile,
+        AnotherInstanceDetected,
+        ProcessingFailed,
+        FailedProcessorsInitialization,
+        TooManyFilesSkipped,
+        ArchivingFolderPathNotFound
+    }
+}

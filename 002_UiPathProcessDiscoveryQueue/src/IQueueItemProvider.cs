@@ -1,0 +1,11 @@
+using TaskMining.Common;
+
+namespace UiPath.ProcessDiscovery.Queue
+{
+    public interface IQueueItemProvider : IQueueService
+    {
+        Result Stop();
+
+        Result ScanScreenshotsFolder();
+    }
+}

@@ -1,0 +1,12 @@
+using System.Threading.Tasks;
+using TaskMining.Common;
+
+namespace UiPath.ProcessDiscovery.Queue
+{
+    public interface IQueueService
+    {
+        Result Initialize();
+
+        Task<Result> Start();
+    }
+}

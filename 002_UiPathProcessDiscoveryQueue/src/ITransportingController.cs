@@ -1,0 +1,9 @@
+namespace UiPath.ProcessDiscovery.Queue
+{
+    public interface ITransportingController
+    {
+        void Suspend();
+
+        void Resume();
+    }
+}

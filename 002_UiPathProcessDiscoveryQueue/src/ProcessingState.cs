@@ -1,0 +1,10 @@
+namespace UiPath.ProcessDiscovery.Queue
+{
+    public enum ProcessingState
+    {
+        AwaitingData,
+        ProcessingData,
+        Suspended,
+        Stopped
+    }
+}

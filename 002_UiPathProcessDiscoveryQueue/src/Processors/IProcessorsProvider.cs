@@ -1,0 +1,9 @@
+using UiPath.ProcessDiscovery.Queue.Interfaces;
+
+namespace UiPath.ProcessDiscovery.Queue.Processors
+{
+    public interface IProcessorsProvider : IQueueService
+    {
+        IProcessor GetProcessor(string key);
+    }
+}

@@ -1,0 +1,10 @@
+namespace TaskMining.FileSystemWatcher
+{
+    public enum ChangeType
+    {
+        Created,
+        Changed,
+        Deleted,
+        Renamed
+    }
+}

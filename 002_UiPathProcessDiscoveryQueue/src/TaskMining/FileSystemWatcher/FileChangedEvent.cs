@@ -1,0 +1,12 @@
+namespace TaskMining.FileSystemWatcher
+{
+    public class FileChangedEvent
+    {
+        public FileChangedEvent(ChangeType changeType)
+        {
+            ChangeType = changeType;
+        }
+
+        public ChangeType ChangeType { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace TaskMining.Queue.Core
+{
+    public interface IProcessingController
+    {
+        void Suspend();
+
+        void Resume();
+    }
+}
