@@ -18,7 +18,7 @@ using UiPath.ProcessDiscovery.Queue.Settings;
 
 namespace TaskMining.Queue.App
 {
-    internal class AppSettingsService: IAppSettingsService
+    public class AppSettingsService: IAppSettingsService
     {
         private readonly ReaderWriterLockSlim _fileReadingWritingLock = new ReaderWriterLockSlim();
         private readonly ConcurrentDictionary<Type, IReadOnlyCollection<PropertyInfo>> _sectionsPropertiesRegistry 
@@ -290,7 +290,7 @@ namespace TaskMining.Queue.App
             return Result.Success(sections);
         }
 
-        private class SectionProxy : DispatchProxy
+        public class SectionProxy : DispatchProxy
         {
             public AppSettingsService Owner;
             public Type SectionType;

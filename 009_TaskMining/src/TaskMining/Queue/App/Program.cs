@@ -30,6 +30,8 @@ namespace TaskMining.Queue.App
         private static void Main(string[] args)
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+            if (Environment.GetEnvironmentVariable("AppData") == null)
+                Environment.SetEnvironmentVariable("AppData", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
             FileSystem = new FileSystem();
 
             var fallbackWorkingDirectory = new DirectoryInfoWrapper(FileSystem, new DirectoryInfo(Environment.ExpandEnvironmentVariables(FallbackWorkingDirectory)));

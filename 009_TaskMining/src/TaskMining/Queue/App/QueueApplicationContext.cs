@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using DryIoc;
+using Container = DryIoc.Container;
 using NLog.Extensions.Logging;
 using TaskMining.Common;
 using TaskMining.Common.Extensions;
@@ -48,14 +49,14 @@ namespace TaskMining.Queue.App
             QueueStatusMap = new Dictionary<ProcessingState, string>
             {
                 [ProcessingState.AwaitingData] = Resources.TooltipStatusAwaitingData,
-                [ProcessingState.Processing] = Resources.TooltipStatusProcessingData
+                [ProcessingState.ProcessingData] = Resources.TooltipStatusProcessingData
             };
 
             using (var currentProcess = Process.GetCurrentProcess())
             {
                 var mainModule = currentProcess.MainModule;
-                ExeLocation = mainModule.FileName;
-                QueueVersion = mainModule.FileVersionInfo.FileVersion;
+                ExeLocation = Type.GetType("Mono.Runtime") == null ? mainModule.FileName : System.Reflection.Assembly.GetEntryAssembly().Location;
+                QueueVersion = FileVersionInfo.GetVersionInfo(ExeLocation).FileVersion;
             }
         }
 
@@ -67,6 +68,7 @@ namespace TaskMining.Queue.App
             Settings = settings;
             LoggerFactory = loggerFactory;
             Logger = loggerFactory.CreateLogger("Queue");
+            EnsureSingleInstance();
             InvokeOnUiThread = action => syncContext.Post(_ => action(), null);
 
             InvokeOnUiThread(OnApplicationContextStarted);

@@ -1,0 +1,9 @@
+using TaskMining.Queue.App.ResourcesManagement;
+
+namespace TaskMining.Queue.App
+{
+    public interface IAppSettings : ISettingsSection
+    {
+        ThrottlingControlMode ThrottlingControlMode { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+using TaskMining.Common;
+
+namespace TaskMining.Queue.App
+{
+    public interface ISettingsSection
+    {
+        void Reset();
+
+        void Restore();
+
+        Result Store();
+    }
+}
