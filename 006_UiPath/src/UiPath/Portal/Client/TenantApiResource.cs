@@ -32,6 +32,7 @@ namespace UiPath.Portal.Client
         {
             IHttpRequestMessageBuilder request =
                 CreateRequest(HttpMethod.Get)
+                    .AddUriSegment("organizationId", organizationId)
                     .AddQueryParameter("organizationGuid", organizationId, escape: true);
 
             var response = await Context
@@ -54,6 +55,7 @@ namespace UiPath.Portal.Client
         {
             IHttpRequestMessageBuilder request =
                 CreateRequest($"{ResourcePath}/tenantservices", HttpMethod.Get)
+                    .AddUriSegment("organizationId", organizationId)
                     .AddQueryParameter("accountName", organizationName, escape: true)
                     .AddQueryParameter("organizationGuid", organizationId, escape: true);
 

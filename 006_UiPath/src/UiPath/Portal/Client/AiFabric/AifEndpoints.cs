@@ -21,7 +21,7 @@ namespace UiPath.Portal.Client.AiFabric
 
         public AifEndpoints(string baseUri, string version)
         {
-            if (string.IsNullOrWhiteSpace(baseUri) || !Uri.IsWellFormedUriString(baseUri, UriKind.Absolute))
+            if (string.IsNullOrWhiteSpace(baseUri) || !Uri.IsWellFormedUriString(baseUri.Replace("{", "").Replace("}", ""), UriKind.Absolute))
             {
                 throw new ArgumentException(
                     $"Base uri '{baseUri}' is not supported, should be a valid absolute URI", nameof(baseUri));

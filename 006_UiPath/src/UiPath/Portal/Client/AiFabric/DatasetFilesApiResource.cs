@@ -14,6 +14,7 @@ namespace UiPath.Portal.Client.AiFabric
     {
         private const string FailMessageGet = "Failed to get dataset files from {0}.";
         private const string FailMessageDownload = "Failed to download file.";
+        private const string FailMessageUpload = "Failed to upload file.";
 
         public DatasetFilesApiResource(ApiClientContext<AifEndpoints> context, CircuitBreakerPartitionLevel circuitBreakerPartitionLevel)
             : base(context, "ai-trainer", "datasets/listDataset", circuitBreakerPartitionLevel)
@@ -66,7 +67,11 @@ namespace UiPath.Portal.Client.AiFabric
                 .AddHeader("x-ms-blob-type", "BlockBlob")
                 .UseContent(content);
 
-            await Context.ExecuteAsync(request, CircuitBreakerPartitionLevel);
+            var response = await Context.ExecuteAsync(request, CircuitBreakerPartitionLevel, client: ThirdPartyApiClient);
+            if (!response.IsSuccessful)
+            {
+                throw new ApiRequestException(response, FormatExceptionMessage(FailMessageUpload));
+            }
         }
 
         public async Task<byte[]> DownloadAsync(SignedUrl url)
@@ -76,7 +81,7 @@ namespace UiPath.Portal.Client.AiFabric
                 var request = CreateRequest(url.Url, HttpMethod.Get);
                 request.UseContent(new NullContent("application/octet-stream"));
 
-                var response = await Context.ExecuteAsync(request, CircuitBreakerPartitionLevel, true);
+                var response = await Context.ExecuteAsync(request, CircuitBreakerPartitionLevel, true, client: ThirdPartyApiClient);
                 if (!response.IsSuccessful)
                 {
                     throw new ApiRequestException(response, FormatExceptionMessage(FailMessageDownload));

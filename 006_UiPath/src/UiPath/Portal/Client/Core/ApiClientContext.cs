@@ -44,13 +44,13 @@ namespace UiPath.Portal.Client.Core
 
         public async Task<IApiHttpResponse> ExecuteAsync(IHttpRequestMessageBuilder request,
             CircuitBreakerPartitionLevel partitionLevel, bool byteArrayContent = false,
-            CancellationToken cancellation = default(CancellationToken), bool useBuiltinHttpClient = true)
+            CancellationToken cancellation = default(CancellationToken), bool useBuiltinHttpClient = true, HttpClient client = null)
         {
             HttpResponseMessage response = null;
 
             try
             {
-                var httpClient = useBuiltinHttpClient ? HttpClient : new HttpClient();
+                var httpClient = client ?? (useBuiltinHttpClient ? HttpClient : new HttpClient());
                 var message = request.Build();
 
                 var requestPolicy = await GetPolicyAsync(request, partitionLevel).ConfigureAwait(false);
