@@ -461,6 +461,10 @@ namespace TaskMining.Queue.Processors.Sandboxing.Core
 
         private static Task<Result> WaitForHandshakeEvent(EventWaitHandle evt, CancellationToken cancellation)
         {
+            // Mono shares no named event between processes: there the first IPC call waits for the child's pipe instead
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return Task.FromResult(Result.Success());
+
             return Task.Run(() =>
             {
                 try

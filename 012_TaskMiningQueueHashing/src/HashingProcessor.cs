@@ -120,19 +120,19 @@ namespace TaskMining.Queue.Hashing
 
         public class Configuration : ProcessorConfiguration
         {
-            [ConfigKey("SaltProperty")]
+            [ConfigKey("salt")]
             public string Salt { get; set; }
 
-            [ConfigKey("HashOcrProperty")]
+            [ConfigKey("hashOcr")]
             public bool HashOcr { get; set; }
 
-            [ConfigKey("HashSelectorProperty")]
+            [ConfigKey("hashSelector")]
             public bool HashSelector { get; set; }
 
-            [ConfigKey("AdditionalFieldsCsvHashingProperty")]
+            [ConfigKey("additionalFieldsCsvHashing")]
             public bool AdditionalFieldsCsvHashing { get; set; }
 
-            [ConfigKey("HashAlgorithmProperty")]
+            [ConfigKey("hashAlgorithm")]
             public string HashAlgorithm { get; set; } = HashFunction.DefaultHashAlgo;
 
             [ParseIgnore]

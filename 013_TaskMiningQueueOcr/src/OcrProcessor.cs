@@ -71,7 +71,7 @@ namespace TaskMining.Queue.Ocr
             }
 
             var handle = context.CreateTempFile();
-            await using (var stream = handle.GetStream())
+            using (var stream = handle.GetStream())
                 await stream.WriteAsync(output, 0, output.Length, cancellation);
 
             outputBuilder.AttachFile(Configs.OcrTextExtension, handle);
