@@ -49,6 +49,7 @@ namespace ServiceStandIn
             Console.WriteLine($"  Study service: {server.BaseUrl}{{organization}}/{{tenant}}/taskmining_");
             Console.WriteLine($"  Discovery:     {server.BaseUrl}discovery_/   Portal/organization: {server.BaseUrl}portal_/");
             Console.WriteLine($"  Identity:      {server.BaseUrl}identity_/   Licences: {server.BaseUrl}license_/   Idea hub: {server.BaseUrl}automationhub_/");
+            Console.WriteLine($"  Analyzer gateway: {server.BaseUrl}analyzer_/");
             Thread.Sleep(Timeout.Infinite);
             return 0;
         }

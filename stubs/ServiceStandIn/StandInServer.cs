@@ -139,6 +139,11 @@ namespace ServiceStandIn
             var bytes = reply.Bytes ?? (reply.Json != null ? Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(reply.Json)) : new byte[0]);
             var response = context.Response;
             response.StatusCode = reply.Status;
+            if (reply.Location != null)
+            {
+                response.RedirectLocation = reply.Location;
+            }
+
             response.ContentType = reply.Bytes != null ? "application/octet-stream" : "application/json";
             response.ContentLength64 = bytes.Length;
             await response.OutputStream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
@@ -173,6 +178,16 @@ namespace ServiceStandIn
             if (segments[at] == "storage_")
             {
                 return Storage(request, path, body);
+            }
+
+            if (IsSignIn(segments[at], path))
+            {
+                return SignIn(request.HttpMethod, path, request.QueryString, body);
+            }
+
+            if (segments[at] == "analyzer_")
+            {
+                return Analyzer(request.HttpMethod, path, request.QueryString);
             }
 
             var authorization = request.Headers["Authorization"];
@@ -605,6 +620,7 @@ namespace ServiceStandIn
             public int Status;
             public object Json;
             public byte[] Bytes;
+            public string Location;
         }
     }
 }

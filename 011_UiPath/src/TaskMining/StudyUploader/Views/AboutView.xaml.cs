@@ -1,4 +1,5 @@
 using System.Windows.Controls;
+using UiPath.TaskMining.Uploader.App.Core.Helpers;
 
 namespace TaskMining.StudyUploader.Views
 {
@@ -7,5 +8,10 @@ namespace TaskMining.StudyUploader.Views
     /// </summary>
     public partial class AboutView : Page
     {
+        public AboutView()
+        {
+            InitializeComponent();
+            VersionText.Text = "Version " + AppVersionHelper.GetAppVersion();
+        }
     }
 }

@@ -76,6 +76,7 @@ namespace UiPath.TaskMining.Uploader.App
             services.AddSingleton<AppStore>();
             services.AddTransient<SignInService>();
             services.AddSingleton<UploadHistoryService>();
+            services.AddTransient<IAnalyzerGatewayService, AnalyzerGatewayService>();
 
             // View Models registration
             services.AddScoped<LoginViewModel>();

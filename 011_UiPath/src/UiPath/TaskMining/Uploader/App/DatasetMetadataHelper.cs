@@ -8,6 +8,7 @@ using UiPath.Portal.Client.AiFabric;
 using UiPath.Portal.Client.AiFabric.Models;
 using UiPath.Portal.Client.Core;
 using UiPath.TaskMining.Uploader.App.Core.Helpers;
+using UiPath.TaskMining.Uploader.Core.Helpers;
 
 namespace UiPath.TaskMining.Uploader.App
 {

@@ -16,6 +16,7 @@ using UiPath.TaskMining.Uploader.App.Config;
 using UiPath.TaskMining.Uploader.App.Core.Helpers;
 using UiPath.TaskMining.Uploader.App.Core.Model;
 using UiPath.TaskMining.Uploader.App.Core.Services;
+using UiPath.TaskMining.Uploader.Core.Helpers;
 
 namespace UiPath.TaskMining.Uploader.App
 {

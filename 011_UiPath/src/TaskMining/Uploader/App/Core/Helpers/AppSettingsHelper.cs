@@ -28,6 +28,7 @@ namespace TaskMining.Uploader.App.Core.Helpers
             setting.Endpoints.PortalService = Combine(customUrl, EndpointsConstants.PortalServiceExtUrl);
             setting.Endpoints.AiCenterService = Combine(customUrl, EndpointsConstants.AiCenterExtUrl);
             setting.Endpoints.TaskMiningService = Combine(customUrl, EndpointsConstants.TaskMiningExtUrl);
+            setting.Endpoints.DiscoveryService = Combine(customUrl, EndpointsConstants.DiscoveryServiceExtUrl);
             
             var output = JsonConvert.SerializeObject(setting, Formatting.Indented);
             File.WriteAllText(settingFileUrl, output);

@@ -23,5 +23,6 @@ namespace TaskMining.Uploader.App.Core.Helpers
         public const string PortalServiceExtUrl = "{organization}/portal_/home";
         public const string AiCenterExtUrl = "{organization}/{tenant}/aifabric_";
         public const string TaskMiningExtUrl = "{organization}/{tenant}/taskmining_";
+        public const string DiscoveryServiceExtUrl = "discovery_/";
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using Newtonsoft.Json;
 using UiPath.TaskMining.Uploader.App.Config;
 
@@ -17,26 +18,35 @@ namespace TaskMining.Uploader.App.Core.Model
 
         [JsonProperty("AppData")] public AppDataConfig AppData { get; set; }
 
-        [JsonProperty("Limits")] public LimintsConfig Limits { get; set; }
+        [JsonProperty("Limits")] public LimitsConfig Limits { get; set; }
 
         [JsonProperty("Uploading")] public UploadingConfig Uploading { get; set; }
     }
+}
 
+namespace UiPath.TaskMining.Uploader.App.Config
+{
     public class AppDataConfig
     {
         public string BasePath { get; set; }
+
+        /// <summary>
+        /// BasePath with its environment variables expanded, as App.InitApplicationBasePath takes it for the logs.
+        /// </summary>
+        [JsonIgnore]
+        public string ResolvedPath => string.IsNullOrEmpty(BasePath) ? BasePath : Environment.ExpandEnvironmentVariables(BasePath);
     }
 
-    public class LimintsConfig
+    public class LimitsConfig
     {
-        public int MinAllowedActionsToUpload { get; set; }
-        public int EnoughActionsToUpload { get; set; }
+        public uint MinAllowedActionsToUpload { get; set; }
+        public uint EnoughActionsToUpload { get; set; }
     }
 
     public class UploadingConfig
     {
         public int MaxParallelUploads { get; set; }
-        public int MaxFileUploadAttempts { get; set; }
-        public int FailedFilesThreshold { get; set; }
+        public uint MaxFileUploadAttempts { get; set; }
+        public uint FailedFilesThreshold { get; set; }
     }
 }

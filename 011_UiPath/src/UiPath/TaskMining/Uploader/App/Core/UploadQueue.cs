@@ -14,6 +14,7 @@ using UiPath.TaskMining.Uploader.App.Config;
 using UiPath.TaskMining.Uploader.App.Core.Helpers;
 using UiPath.TaskMining.Uploader.App.Core.Model;
 using UiPath.TaskMining.Uploader.App.Core.Services;
+using UiPath.TaskMining.Uploader.Core.Exceptions;
 using UiPath.TaskMining.Uploader.Core.Helpers;
 using UiPath.TaskMining.Uploader.Core.Services;
 using Env = System.Environment;
@@ -298,7 +299,7 @@ namespace UiPath.TaskMining.Uploader.App.Core
 
                         if (context.FailedFiles > _failedFilesThreshold)
                         {
-                            var result = App.Current.Dispatcher.Invoke(() => AskForRetryUpload(context));
+                            var result = AskForRetryUploadOnUiThread(context);
                             if (result)
                             {
                                 context.ResetFailedFilesCounter();
@@ -400,6 +401,14 @@ namespace UiPath.TaskMining.Uploader.App.Core
                 }
                 _appExit = false;
             }
+        }
+
+        /// <summary>
+        /// Kept out of BackgroundUpload, so that the upload loop also loads where WPF cannot (the tests, under Mono).
+        /// </summary>
+        private bool AskForRetryUploadOnUiThread(UploadQueueContext context)
+        {
+            return App.Current.Dispatcher.Invoke(() => AskForRetryUpload(context));
         }
 
         private bool AskForRetryUpload(UploadQueueContext context)

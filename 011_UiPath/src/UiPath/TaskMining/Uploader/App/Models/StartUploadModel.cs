@@ -20,7 +20,6 @@ using UiPath.TaskMining.Uploader.App.Core.Exceptions;
 using UiPath.TaskMining.Uploader.App.Core.Helpers;
 using UiPath.TaskMining.Uploader.App.Core.Model;
 using UiPath.TaskMining.Uploader.App.Core.Services;
-using UiPath.TaskMining.Uploader.App.Core.Services.DatasetMetadata;
 using UiPath.TaskMining.Uploader.Core.Helpers;
 using TaskMining.Portal.Client.TaskMining.Models.Dataset;
 using Project = UiPath.Portal.Client.AiFabric.Models.Project;
@@ -618,6 +617,7 @@ namespace UiPath.TaskMining.Uploader.App.Models
                 Store.TaskMiningProject = ActiveTmProject;
                 Store.AifProject = project;
                 Store.Dataset = dataset;
+                Store.StudyName = dataset.Name;
                 Store.Directory = DirectorySource.Path;
                 Store.UploadContext = startUploadInfo;
                 Store.UploadSource = DirectorySource;

@@ -9,7 +9,6 @@ using UiPath.TaskMining.Uploader.App.Core.Mvvm;
 using UiPath.TaskMining.Uploader.App.Core.Mvvm.Commands;
 using UiPath.TaskMining.Uploader.App.Core.Services;
 using UiPath.TaskMining.Uploader.App.Models;
-using UiPath.TaskMining.Uploader.App.Properties;
 using UiPath.TaskMining.Uploader.App.Views;
 
 using AppSettings = TaskMining.Uploader.App.Core.Model.AppSettings;
@@ -277,7 +276,7 @@ namespace UiPath.TaskMining.Uploader.App.ViewModels
             {
                 return true;
             }
-            var matchingGroup = ip.Split(".");
+            var matchingGroup = ip.Split('.');
             return matchingGroup.Length == 4;
         }
     }

@@ -212,6 +212,7 @@ namespace UiPath.TaskMining.Uploader.App.ViewModels
                     {
                         Id = tenantInfoResult.Id,
                         Name = tenantInfoResult.Name,
+                        LogicalName = tenantInfoResult.LogicalName,
                         TaskMiningEnabled = tenantInfoResult.TenantServiceInstances.Any(x =>
                             StringComparer.OrdinalIgnoreCase.Equals(x.ServiceType, "taskmining")),
                         AiFabricEnabled = tenantInfoResult.TenantServiceInstances.Any(x =>
@@ -301,7 +302,7 @@ namespace UiPath.TaskMining.Uploader.App.ViewModels
             var selectedTenant = new TenantInfo
             {
                 Id = SelectedTenant.Id,
-                LogicalName = SelectedTenant.Name
+                LogicalName = SelectedTenant.LogicalName
             };
 
             _logger.LogInformation($"Tenant \"{selectedTenant.LogicalName}\" ({selectedTenant.Id}) has been selected");

@@ -35,6 +35,8 @@ namespace UiPath.TaskMining.Uploader.App.ViewModels
 		private string _studyNane;
 		private readonly UploadQueue _uploadQueue;
 		private readonly ILogger _logger;
+		private readonly UploadHistoryService _uploadHistory;
+		private readonly IAnalyzerGatewayService _analyzerGateway;
 		private bool _isFetching;
 		private double _uploadingSpeed;
 
@@ -43,10 +45,14 @@ namespace UiPath.TaskMining.Uploader.App.ViewModels
 			IAppNavigation navigation,
 			IOptionsSnapshot<UploadingConfig> uploading,
 			IOptionsSnapshot<EnvironmentConfig> endpoints,
-			ILoggerFactory loggerFactory
+			ILoggerFactory loggerFactory,
+			UploadHistoryService uploadHistory,
+			IAnalyzerGatewayService analyzerGateway
 		)
 			: base(store, endpoints.Value, navigation)
 		{
+			_uploadHistory = uploadHistory;
+			_analyzerGateway = analyzerGateway;
 			_logger = loggerFactory.CreateLogger<UploadViewModel>();
 			_uploadQueue = new UploadQueue(
 				uploading.Value, loggerFactory,
@@ -182,7 +188,7 @@ namespace UiPath.TaskMining.Uploader.App.ViewModels
 			var uploadContext = Store.UploadQueueContext;
 			_uploadQueue.Upload(uploadContext);
 
-			return Task.CompletedTask;
+			return _uploadHistory.TryAddFromStore(Store);
 		}
 
 		private async void HandleUploadQueueCallback(UploadProgress uploadProgress)
@@ -251,6 +257,11 @@ namespace UiPath.TaskMining.Uploader.App.ViewModels
 				SizeOfUploadedFiles = 0
 			};
 			await TaskMiningClient.Studies.ReportUploadStatusAsync(prepareStudyContext);
+
+			if (!await Task.Run(() => _analyzerGateway.TryNotifyUpload(StudyName, uploadProgress.Uploaded)))
+			{
+				ErrorMessage = UploadCompleteButNotificationFailedMessage;
+			}
 		}
 
 		private void CancelCommandExecute(object obj)

@@ -105,7 +105,7 @@ namespace UiPath.TaskMining.Uploader.App.Core.Services
             {
                 entered = Monitor.TryEnter(SyncRoot);
                 string json = JsonConvert.SerializeObject(model);
-                await File.WriteAllTextAsync(path, json).ConfigureAwait(true);
+                File.WriteAllText(path, json);
                 return true;
             }
             catch (Exception ex)
@@ -138,7 +138,7 @@ namespace UiPath.TaskMining.Uploader.App.Core.Services
                     return default;
                 }
 
-                return JsonConvert.DeserializeObject<T>(await File.ReadAllTextAsync(path).ConfigureAwait(true));
+                return JsonConvert.DeserializeObject<T>(File.ReadAllText(path));
             }
             catch (Exception ex)
             {

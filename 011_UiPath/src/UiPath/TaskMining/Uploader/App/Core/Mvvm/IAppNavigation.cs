@@ -1,0 +1,24 @@
+using System.Windows.Controls;
+
+namespace UiPath.TaskMining.Uploader.App.Core.Mvvm
+{
+    /// <summary>
+    /// Moves the main window's frame between the views.
+    /// </summary>
+    public interface IAppNavigation
+    {
+        bool CanGoBack { get; }
+
+        void GoBack();
+
+        /// <summary>
+        /// Forgets the pages behind the current one.
+        /// </summary>
+        void ResetHistory();
+
+        /// <summary>
+        /// Shows the view of that type; the state reaches it as its navigation handle's Context.
+        /// </summary>
+        bool Navigate<TView>(object navigationState = null) where TView : Page;
+    }
+}

@@ -1,0 +1,7 @@
+namespace UiPath.TaskMining.Uploader.App.Core.Services
+{
+    public interface IConnectionService
+    {
+        bool IsConnectionAvailable();
+    }
+}
