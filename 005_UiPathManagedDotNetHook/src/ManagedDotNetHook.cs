@@ -43,6 +43,38 @@ namespace UiPath.ManagedDotNetHook
         public static extern bool FreeLibrary(IntPtr hModule);
     }
 
+    /// <summary>
+    /// LoadLibrary, GetProcAddress and FreeLibrary where kernel32 does not exist (Mono on Linux).
+    /// </summary>
+    internal static class LibDl
+    {
+        public static readonly bool IsWindows = Environment.OSVersion.Platform != PlatformID.Unix;
+
+        [DllImport("libdl.so.2")]
+        private static extern IntPtr dlopen(string fileName, int flags);
+
+        [DllImport("libdl.so.2")]
+        private static extern IntPtr dlsym(IntPtr handle, string symbol);
+
+        [DllImport("libdl.so.2")]
+        private static extern int dlclose(IntPtr handle);
+
+        public static IntPtr LoadLibrary(string dllToLoad)
+        {
+            return dlopen(dllToLoad.Replace('\\', '/'), 2 /* RTLD_NOW */);
+        }
+
+        public static IntPtr GetProcAddress(IntPtr hModule, string procName)
+        {
+            return dlsym(hModule, procName);
+        }
+
+        public static bool FreeLibrary(IntPtr hModule)
+        {
+            return dlclose(hModule) == 0;
+        }
+    }
+
     class Hook
     {
         public static int Initialize(string str)
@@ -179,7 +211,7 @@ namespace UiPath.ManagedDotNetHook
                 assemblyPath = Marshal.PtrToStringBSTR(assemblyPtr);
                 typeName = Marshal.PtrToStringBSTR(typeNamePtr);
                 methodName = Marshal.PtrToStringBSTR(methodNamePtr);
-                inArgs = Marshal.GetObjectForNativeVariant(argsPtr) as object[];
+                inArgs = VariantArray.Read(argsPtr);
                 // We don't need outArgsPtr from managed code.
 
                 ValidateManagedParam("assembly", assemblyPath);
@@ -203,7 +235,7 @@ namespace UiPath.ManagedDotNetHook
                 }
                 object resultValue = DotNetExecutor.Execute(assemblyPath, typeName, methodName, ref outArgs);
 
-                Marshal.GetNativeVariantForObject(outArgs, outArgsPtr);
+                VariantArray.Write(outArgs, outArgsPtr);
                 Marshal.GetNativeVariantForObject(resultValue, resultValuePtr);
                 Logger.DTInfo("End execute assembly '" + assemblyPath + "', type '" + typeName + "', methodName '" + methodName + "'.");
             }
@@ -261,7 +293,7 @@ namespace UiPath.ManagedDotNetHook
                 nativeDllPath += @"\NativeDotNetHook.dll";
             }
 
-            nativeDllHandle = NativeMethods.LoadLibrary(nativeDllPath);
+            nativeDllHandle = LibDl.IsWindows ? NativeMethods.LoadLibrary(nativeDllPath) : LibDl.LoadLibrary(nativeDllPath);
             if (nativeDllHandle == IntPtr.Zero)
             {
                 return false;
@@ -282,7 +314,7 @@ namespace UiPath.ManagedDotNetHook
         {
             if (nativeDllHandle != IntPtr.Zero)
             {
-                bool success = NativeMethods.FreeLibrary(nativeDllHandle);
+                bool success = LibDl.IsWindows ? NativeMethods.FreeLibrary(nativeDllHandle) : LibDl.FreeLibrary(nativeDllHandle);
                 nativeDllHandle = IntPtr.Zero;
 
                 nativeSetExecutionDelegate = null;
@@ -296,7 +328,7 @@ namespace UiPath.ManagedDotNetHook
 
         private static Delegate GetDelegate(IntPtr nativeDllHandle, String methodName, Type methodType)
         {
-            IntPtr symbol = NativeMethods.GetProcAddress(nativeDllHandle, methodName);
+            IntPtr symbol = LibDl.IsWindows ? NativeMethods.GetProcAddress(nativeDllHandle, methodName) : LibDl.GetProcAddress(nativeDllHandle, methodName);
             if (symbol == IntPtr.Zero)
             {
                 return null;
@@ -373,6 +405,57 @@ namespace UiPath.ManagedDotNetHook
             }
 
             return methInfo.Invoke(methodName, args);
+        }
+    }
+
+    /// <summary>
+    /// The arguments travel as a VARIANT holding a one-dimension SAFEARRAY of VARIANTs. Mono marshals no
+    /// SAFEARRAY, so there the array is read and written by hand (allocated with AllocHGlobal, i.e. malloc).
+    /// </summary>
+    static class VariantArray
+    {
+        const short VT_ARRAY_VARIANT = 0x2000 | 12;
+        static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
+        static readonly int VariantSize = IntPtr.Size == 8 ? 24 : 16;
+        static readonly int DataOffset = IntPtr.Size == 8 ? 16 : 12;   // SAFEARRAY.pvData
+        static readonly int CountOffset = DataOffset + IntPtr.Size;     // SAFEARRAY.rgsabound[0].cElements
+
+        public static object[] Read(IntPtr variant)
+        {
+            if (!IsMono)
+                return Marshal.GetObjectForNativeVariant(variant) as object[];
+
+            if (Marshal.ReadInt16(variant) != VT_ARRAY_VARIANT)
+                return null;
+            IntPtr array = Marshal.ReadIntPtr(variant, 8);
+            IntPtr data = Marshal.ReadIntPtr(array, DataOffset);
+            var values = new object[Marshal.ReadInt32(array, CountOffset)];
+            for (int i = 0; i < values.Length; ++i)
+                values[i] = Marshal.GetObjectForNativeVariant(data + i * VariantSize);
+            return values;
+        }
+
+        public static void Write(object[] values, IntPtr variant)
+        {
+            if (!IsMono)
+            {
+                Marshal.GetNativeVariantForObject(values, variant);
+                return;
+            }
+
+            IntPtr data = Marshal.AllocHGlobal(Math.Max(1, values.Length) * VariantSize);
+            for (int i = 0; i < values.Length; ++i)
+                Marshal.GetNativeVariantForObject(values[i], data + i * VariantSize);
+
+            IntPtr array = Marshal.AllocHGlobal(CountOffset + 8);
+            Marshal.WriteInt32(array, 0, 0x0800 << 16 | 1);          // cDims 1, fFeatures FADF_VARIANT
+            Marshal.WriteInt32(array, 4, VariantSize);                // cbElements
+            Marshal.WriteInt32(array, 8, 0);                          // cLocks
+            Marshal.WriteIntPtr(array, DataOffset, data);
+            Marshal.WriteInt32(array, CountOffset, values.Length);    // cElements
+            Marshal.WriteInt32(array, CountOffset + 4, 0);            // lLbound
+            Marshal.WriteInt64(variant, 0, VT_ARRAY_VARIANT);         // vt, reserved words
+            Marshal.WriteIntPtr(variant, 8, array);
         }
     }
 

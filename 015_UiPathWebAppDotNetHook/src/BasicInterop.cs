@@ -268,3 +268,48 @@ namespace UiPath.WebAppDotNetHook
         public bool NeedsPositionData => _needsPositionData;
     }
 }
+
+namespace UiPath.WebAppDotNetHook
+{
+    /// <summary>
+    /// Entry the native hook reaches through DotNetExecutor, called on the target's UI thread: public static,
+    /// not overloaded, VARIANT-friendly arguments; ref arguments carry values back.
+    /// </summary>
+    public static class BasicInterop
+    {
+        /// <summary>
+        /// Starts WebApp (and its pipe) and returns the pipe name.
+        /// </summary>
+        public static string StartWebApp(ref bool isAppCompatible)
+        {
+            var webApp = WebApp.CreateInstance();
+            isAppCompatible = webApp.IsAppCompatible;
+            return webApp.GetMessagingEndpointName();
+        }
+
+        /// <summary>
+        /// Returns a FindBrowserResultCode; on Success the browser's id and window.
+        /// </summary>
+        public static int FindBrowserFromPoint(int hWnd, int x, int y, ref string browserId, ref int browserWnd)
+        {
+            var code = WebApp.CreateInstance().FindBrowserFromPoint(new IntPtr(hWnd), new System.Windows.Point(x, y), out IBrowser browser);
+            return ToResult(code, browser, ref browserId, ref browserWnd);
+        }
+
+        public static int FindBrowserFromFocus(int hWnd, ref string browserId, ref int browserWnd)
+        {
+            var code = WebApp.CreateInstance().FindBrowserFromFocus(new IntPtr(hWnd), out IBrowser browser);
+            return ToResult(code, browser, ref browserId, ref browserWnd);
+        }
+
+        private static int ToResult(FindBrowserResultCode code, IBrowser browser, ref string browserId, ref int browserWnd)
+        {
+            if (browser != null)
+            {
+                browserId = browser.Id;
+                browserWnd = browser.BrowserWindow.ToInt32();
+            }
+            return (int)code;
+        }
+    }
+}

@@ -8,7 +8,7 @@ namespace UiPath.WebAppDotNetHook
     {
         private IBrowserDefinition[] SubDefs { get; set; }
 
-        public BrowserDefMultiple(IBrowserDefinition[] defs)
+        public BrowserDefMultiple(params IBrowserDefinition[] defs)
         {
             SubDefs = defs;
         }

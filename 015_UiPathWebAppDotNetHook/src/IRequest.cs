@@ -1,0 +1,10 @@
+namespace UiPath.WebAppDotNetHook
+{
+    /// <summary>
+    /// An entry of the request table in RequestHandler: a ScriptRequest, a CallbackRequest or a
+    /// CallbackRequestWithBrowser.
+    /// </summary>
+    internal interface IRequest
+    {
+    }
+}

@@ -1,0 +1,69 @@
+// Stand-in for CefSharp.WinForms.ChromiumWebBrowser: a WinForms control whose page is rendered by a headless Chromium
+// of the same viewport size (DevToolsPage).
+using System;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+namespace CefSharp.WinForms
+{
+    public class ChromiumWebBrowser : Control, IWebBrowser
+    {
+        private string _address;
+
+        public ChromiumWebBrowser(string address)
+        {
+            _address = address;
+        }
+
+        public string Address => _address;
+        public string Title { get; private set; } = "";
+        public bool IsLoading { get; private set; } = true;
+
+        internal DevToolsPage Page { get; private set; }
+
+        /// <summary>
+        /// Raised on the control's thread when a page has loaded.
+        /// </summary>
+        public event EventHandler LoadingStateChanged;
+
+        public void Load(string address)
+        {
+            _address = address;
+            if (IsHandleCreated)
+                LoadAsync();
+        }
+
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            LoadAsync();
+        }
+
+        private async void LoadAsync()
+        {
+            IsLoading = true;
+            try
+            {
+                if (Page == null)
+                    Page = DevToolsPage.Start();
+
+                var page = await Page.NavigateAsync(_address, ClientSize.Width, ClientSize.Height);
+                Title = page.Title;
+                _address = page.Url;
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine("ChromiumWebBrowser: loading " + _address + " failed: " + e.Message);
+            }
+            IsLoading = false;
+            LoadingStateChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                Page?.Dispose();
+            base.Dispose(disposing);
+        }
+    }
+}
