@@ -409,7 +409,7 @@ namespace TaskMining.Queue.Processors.Sandboxing.Core
             // ReSharper restore MethodHasAsyncOverload
         }
 
-        private static NLog.Config.LoggingConfiguration ConfigureLogger(string logFile)
+        internal static NLog.Config.LoggingConfiguration ConfigureLogger(string logFile)
         {
             var loggerConfig = new NLog.Config.LoggingConfiguration(new NLog.LogFactory());
             var loggerTarget = new FileTarget("logfile")

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using NLog.Extensions.Logging;
-using NLog.Targets;
 using TaskMining.Queue.Processors.Sandboxing.Core.Ipc;
 using UiPath.CoreIpc;
 using UiPath.CoreIpc.NamedPipe;
@@ -25,7 +24,7 @@ namespace TaskMining.Queue.Processors.Sandbox
         private static int Main(string[] args)
         {
             var options = ParseArguments(args);
-            using var loggerFactory = LoggerFactory.Create(builder => builder.AddNLog(ConfigureLogger(options["logFile"])));
+            using var loggerFactory = LoggerFactory.Create(builder => builder.AddNLog(TaskMining.Queue.Processors.Sandboxing.Core.SandboxProcess.ConfigureLogger(options["logFile"])));
             var logger = loggerFactory.CreateLogger($"ProcessorSandbox Process({Process.GetCurrentProcess().Id})");
             try
             {
@@ -97,20 +96,6 @@ namespace TaskMining.Queue.Processors.Sandbox
             }
 
             return options;
-        }
-
-        private static NLog.Config.LoggingConfiguration ConfigureLogger(string logFile)
-        {
-            var loggerConfig = new NLog.Config.LoggingConfiguration(new NLog.LogFactory());
-            var loggerTarget = new FileTarget("logfile")
-            {
-                FileName = logFile,
-                Layout = "${longdate} | ${level:uppercase=true} | ${logger} | ${message} ${exception:format=tostring}",
-                ConcurrentWrites = true
-            };
-            loggerConfig.AddRule(NLog.LogLevel.Debug, NLog.LogLevel.Fatal, loggerTarget, "*");
-
-            return loggerConfig;
         }
     }
 }
