@@ -40,6 +40,13 @@ namespace UiPath.ProcessDiscovery.Queue
             _watcher.IncludeSubdirectories = true;
             _watcher.NotifyFilter          = NotifyFilters.FileName;
             _watcher.Created += OnScreenshotFileCreated;
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                // Mono watches a new sub directory only once it is reported, so a screenshot written into it at once is missed:
+                // there, new sub directories are reported too and looked into
+                _watcher.Filter = "*";
+                _watcher.NotifyFilter |= NotifyFilters.DirectoryName;
+            }
 
             return Result.Success();
         }
@@ -93,6 +100,18 @@ namespace UiPath.ProcessDiscovery.Queue
             if (e.Name.StartsWith(".skipped"))
             {
                 return; //we don't care about files that were skipped by previous extractors 
+            }
+
+            if (_settings.FileSystem.Directory.Exists(e.FullPath))
+            {
+                foreach (var file in _settings.FileSystem.Directory.EnumerateFiles(e.FullPath, "*.jpg"))
+                    OnScreenshotFileCreated(sender, new FileSystemEventArgs(WatcherChangeTypes.Created, e.FullPath, Path.GetFileName(file)));
+                return;
+            }
+
+            if (!e.FullPath.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase))
+            {
+                return;
             }
 
             var screenshotFile = _settings.FileSystem.FileInfo.FromFileName(e.FullPath);

@@ -111,7 +111,7 @@ namespace UiPath.ProcessDiscovery.Queue
                                                                      _transportingService = transportingService;
                                                                      _maxConsecutiveItemsTransportingFails = Settings.MaxNumberOfConsecutiveFailedSteps;
                                                                      _shouldBatchResults = Settings.DataUpload.ResultsBatching;
-                                                                     if (_shouldBatchResults)
+                                                                     if (!_shouldBatchResults)
                                                                      {
                                                                          return Result.Failure("Results batching feature is disabled");
                                                                      }

@@ -25,6 +25,9 @@ namespace UiPath.ProcessDiscovery.Queue.Communication
     [ExcludeFromCodeCoverage]
     public class PipeCommunicationBase<T> where T : class
     {
+        // Mono on Unix has byte-mode pipes only and no WaitForPipeDrain
+        private static readonly bool ByteModeOnly = Environment.OSVersion.Platform == PlatformID.Unix;
+
         private readonly ILogger<PipeCommunicationBase<T>> _logger;
         private NamedPipeServerStream _pipe = null!;
 
@@ -154,7 +157,8 @@ namespace UiPath.ProcessDiscovery.Queue.Communication
                 await _pipe.FlushAsync();
 
                 //Block execution until all data is written
-                _pipe.WaitForPipeDrain();
+                if (!ByteModeOnly)
+                    _pipe.WaitForPipeDrain();
             });
         }
 
@@ -162,11 +166,22 @@ namespace UiPath.ProcessDiscovery.Queue.Communication
         {
             var buffer = new byte[Math.Max(4, _pipe.InBufferSize)];
 
-            var bytesRead = await _pipe.ReadAsync(buffer, 0, buffer.Length);
+            var bytesRead = await _pipe.ReadAsync(buffer, 0, ByteModeOnly ? 4 : buffer.Length);
 
             if (bytesRead == 0)
             {
+                // a byte-mode pipe stays "connected" after the client left: drop it
+                if (ByteModeOnly)
+                    throw new EndOfStreamException();
                 return Maybe<string>.Nothing;
+            }
+
+            while (ByteModeOnly && bytesRead < 4)
+            {
+                var headerRead = await _pipe.ReadAsync(buffer, bytesRead, 4 - bytesRead);
+                if (headerRead == 0)
+                    throw new EndOfStreamException();
+                bytesRead += headerRead;
             }
 
             if (bytesRead < 4)
@@ -211,7 +226,7 @@ namespace UiPath.ProcessDiscovery.Queue.Communication
                 bytesToReadLeft -= bytesRead;
 
                 await messageStream.WriteAsync(buffer, 0, bytesRead);
-            } while (!_pipe.IsMessageComplete);
+            } while (ByteModeOnly || !_pipe.IsMessageComplete);
 
             return Encoding.UTF8.GetString(messageStream.GetBuffer(), 0, (int)messageStream.Length);
         }
@@ -239,7 +254,7 @@ namespace UiPath.ProcessDiscovery.Queue.Communication
                         _pipe = new NamedPipeServerStream("uipath-task-mining-status-pipe",
                             PipeDirection.InOut,
                             NamedPipeServerStream.MaxAllowedServerInstances,
-                            PipeTransmissionMode.Message,
+                            ByteModeOnly ? PipeTransmissionMode.Byte : PipeTransmissionMode.Message,
                             PipeOptions.Asynchronous);
 
                         await _pipe.WaitForConnectionAsync();
@@ -274,7 +289,8 @@ namespace UiPath.ProcessDiscovery.Queue.Communication
 
                 try
                 {
-                    pipe.WaitForPipeDrain();
+                    if (!ByteModeOnly)
+                        pipe.WaitForPipeDrain();
                     pipe.Disconnect();
                     pipe.Dispose();
                 }

@@ -288,6 +288,7 @@ namespace UiPath.ProcessDiscovery.Queue.DataUpload
         {
             string apiToken = _apiTokenProvider.GetApiToken(false);
             _aifClient.UpdateApiToken(apiToken);
+            _taskMiningClient.Context.HttpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", apiToken);
         }
 
         private Result InitAifClient()

@@ -152,7 +152,7 @@ namespace UiPath.ProcessDiscovery.Queue.DataUpload
 
             var currentWaitDelayIdx = 0;
             CurrentState = ITransportingService.State.Suspended;
-            _listener.OnTransportingAlert(QueueAlert.FromMessage("Archiving folder not accessible"));
+            _listener.OnTransportingAlert(QueueAlert.FromMessage(QueueAlertCode.AiCenterStorageNotAccessible, "Archiving folder not accessible"));
             while (true)
             {
                 CurrentState = ITransportingService.State.Reconnecting;
@@ -176,7 +176,7 @@ namespace UiPath.ProcessDiscovery.Queue.DataUpload
                 }
             }
             CurrentState = ITransportingService.State.Working;
-            _listener.OnTransportingAlertDismiss(QueueAlertCode.Unknown);
+            _listener.OnTransportingAlertDismiss(QueueAlertCode.AiCenterStorageNotAccessible);
             return Result.Success();
         }
     }

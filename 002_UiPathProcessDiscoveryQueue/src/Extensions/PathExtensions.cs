@@ -31,7 +31,7 @@ namespace UiPath.ProcessDiscovery.Queue.Extensions
             if (System.IO.Path.IsPathRooted(relativePath))
                 throw new ArgumentException("File path should be relative", nameof(relativePath));
             var absolutePath = System.IO.Path.Combine(directory.ToString(), relativePath);
-            return directory.FileSystem.FileInfo.FromFileName(absolutePath);
+            return directory.FileSystem.FileInfo.FromFileName(MatchExistingCase(directory.FileSystem, absolutePath));
         }
 
         public static IDirectoryInfo GetSubDirectory(this IDirectoryInfo directory, string relativePath)
@@ -39,7 +39,18 @@ namespace UiPath.ProcessDiscovery.Queue.Extensions
             if (System.IO.Path.IsPathRooted(relativePath))
                 throw new ArgumentException("Sub directory path should be relative", nameof(relativePath));
             var absolutePath = System.IO.Path.Combine(directory.ToString(), relativePath);
-            return directory.FileSystem.DirectoryInfo.FromDirectoryName(absolutePath);
+            return directory.FileSystem.DirectoryInfo.FromDirectoryName(MatchExistingCase(directory.FileSystem, absolutePath));
+        }
+
+        // ids are lower-cased for the database; on a case-sensitive file system take the entry that differs only in case
+        private static string MatchExistingCase(IFileSystem fs, string path)
+        {
+            var parent = System.IO.Path.GetDirectoryName(path);
+            if (fs.File.Exists(path) || fs.Directory.Exists(path) || parent == null || !fs.Directory.Exists(parent))
+                return path;
+            var name = System.IO.Path.GetFileName(path);
+            return fs.Directory.EnumerateFileSystemEntries(parent)
+                .FirstOrDefault(x => string.Equals(System.IO.Path.GetFileName(x), name, StringComparison.OrdinalIgnoreCase)) ?? path;
         }
     }
 }

@@ -1,5 +1,7 @@
+using System;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
+using System.IO;
 using TaskMining.Common;
 
 namespace UiPath.ProcessDiscovery.Queue.Helpers
@@ -11,6 +13,8 @@ namespace UiPath.ProcessDiscovery.Queue.Helpers
         {
             try
             {
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                    return Process.GetProcessById(GetUnixParentProcessId(child.Id));
                 var instanceName = FindIndexedProcessName(child);
                 if (instanceName == null)
                     return Maybe<Process>.Nothing;
@@ -21,6 +25,13 @@ namespace UiPath.ProcessDiscovery.Queue.Helpers
             {
                 return Maybe<Process>.Nothing;
             }
+        }
+
+        // Linux has no performance counters: the parent id is the field after the state in /proc/<pid>/stat
+        public static int GetUnixParentProcessId(int processId)
+        {
+            var stat = File.ReadAllText($"/proc/{processId}/stat");
+            return int.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1]);
         }
 
         private static string FindIndexedProcessName(Process process)

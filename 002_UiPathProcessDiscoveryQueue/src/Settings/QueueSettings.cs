@@ -23,6 +23,7 @@ public class QueueSettings : IQueueSettings
         FileSystem = fileSystem ?? throw new ArgumentNullException(nameof(fileSystem));
     }
 
+    [Newtonsoft.Json.JsonIgnore]
     public IFileSystem FileSystem { get; }
 
     public string? ProjectId { get; set; }
@@ -33,12 +34,16 @@ public class QueueSettings : IQueueSettings
 
     public Dictionary<string, string> CommonParameters { get; set; } = null!;
 
+    [Newtonsoft.Json.JsonIgnore]
     public IDirectoryInfo? WorkingDirectory { get; set; }
 
+    [Newtonsoft.Json.JsonIgnore]
     public IDirectoryInfo? BaseDirectory { get; set; }
 
+    [Newtonsoft.Json.JsonIgnore]
     public IDirectoryInfo? LogsDirectory { get; set; }
 
+    [Newtonsoft.Json.JsonIgnore]
     public IFileInfo? RecorderSettings { get; set; }
 
     public bool ScanScreenshotsFolder { get; set; }

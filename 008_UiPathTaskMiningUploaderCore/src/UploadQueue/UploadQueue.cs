@@ -13,6 +13,7 @@ using TaskMining.Portal.Client.TaskMining.Models.Dataset;
 using UiPath.Portal.Client.AiFabric;
 using UiPath.Portal.Client.AiFabric.Models;
 using UiPath.Portal.Client.Core;
+using UiPath.Portal.Client.TaskMining;
 using UiPath.Portal.Client.TaskMining.Models;
 using UiPath.TaskMining.Uploader.Core.Helpers;
 using UiPath.TaskMining.Uploader.Core.Model;
@@ -144,6 +145,15 @@ public class UploadQueue
         {
             ReportUploadStatusChanged(false);
             var filesSource = _context.FilesSource;
+            if (_context is Context context && context.Aes == null)
+            {
+                await context.EnsureHasVersionAsync(_logger);
+                var encryption = (await context.EnsureHasMetadataAsync(_logger)).Encryption;
+                context.UseKey(encryption, await context.TaskMiningClient.Studies.GetPublicKeyAsync(context.Metadata.StudyId, new StudyPublicKeyRequest
+                {
+                    EncryptedKey = encryption.KeyEncrypted, SaltLength = encryption.KeySaltLength, Version = encryption.KeyVersion
+                }));
+            }
 
             var failedFiles = new ConcurrentQueue<string>();
             var scheduler = new LimitedConcurrencyLevelTaskScheduler(_configuration.MaxParallelUploads > 0 ? _configuration.MaxParallelUploads : Environment.ProcessorCount);
@@ -288,6 +298,7 @@ public class UploadQueue
         private UploadMetadata _metadata;
         private OrganizationPublicKey _publicKey;
         private IAifClient _aifClient;
+        private ITaskMiningClient _taskMiningClient;
 
         public static Builder Create()
         {
@@ -346,11 +357,17 @@ public class UploadQueue
             return this;
         }
 
+        public Builder UseTaskMiningClient(ITaskMiningClient taskMiningClient)
+        {
+            _taskMiningClient = taskMiningClient;
+            return this;
+        }
+
         public UploadQueue Build()
         {
             return new UploadQueue
             (
-                new Context(_source, _aifClient, default, _metadata, _publicKey),
+                new Context(_source, _aifClient, _taskMiningClient, _metadata, _publicKey),
                 _configuration,
                 _eventsListener,
                 _userInteractionCallbacks,

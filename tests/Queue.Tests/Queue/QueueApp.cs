@@ -12,6 +12,12 @@ namespace Program.Tests.Queue
         public string Folder { get; } = Path.Combine(Path.GetTempPath(), "queue-" + Guid.NewGuid().ToString("N"));
         public Process Process { get; private set; }
 
+        /// <summary>Extra environment of the app's process, e.g. its own TMPDIR (where Mono keeps the status pipe's socket) or DISPLAY.</summary>
+        public System.Collections.Generic.Dictionary<string, string> Env { get; } = new System.Collections.Generic.Dictionary<string, string>();
+
+        /// <summary>When set, a shell starts the app and stays its parent; Process is then the shell.</summary>
+        public bool UnderShell { get; set; }
+
         public QueueApp(string uploadJson = "{\"UploadType\":\"none\"}", string stagesJson = "[]", string extraSettings = "")
         {
             Directory.CreateDirectory(Path.Combine(Folder, "Captured"));
@@ -27,12 +33,14 @@ namespace Program.Tests.Queue
         public QueueApp Start(string config = "config.json")
         {
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TaskMining.Queue.App.exe");
-            var info = new ProcessStartInfo("mono", $"\"{exe}\" -d \"{Folder}\" -r \"{Path.Combine(Folder, "Settings")}\" -c \"{config}\"")
+            var arguments = $"\"{exe}\" -d \"{Folder}\" -r \"{Path.Combine(Folder, "Settings")}\" -c \"{config}\"";
+            var info = new ProcessStartInfo(UnderShell ? "sh" : "mono", UnderShell ? $"-c \"mono {arguments.Replace('"', '\'')} & wait\"" : arguments)
             {
                 UseShellExecute = false,
                 WorkingDirectory = Folder,
             };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            foreach (var variable in Env) info.EnvironmentVariables[variable.Key] = variable.Value;
             Process = System.Diagnostics.Process.Start(info);
             return this;
         }
@@ -53,6 +61,25 @@ namespace Program.Tests.Queue
                 Thread.Sleep(250);
             }
             return content;
+        }
+
+        /// <summary>What a recorder leaves for one action in Captured/id/: its csv (user id and date on line 2) and its screenshot.</summary>
+        public void Capture(string id, DateTime? capturedAt = null)
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(Folder, "Captured", id)).FullName;
+            File.WriteAllText(Path.Combine(folder, id + ".csv"), "sep=,\nuser-7,notepad,Untitled,Click,2024 05 06 10:11:12.345\n");
+            File.WriteAllBytes(Path.Combine(folder, id + ".jpg"), new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 0xFF, 0xD9 });
+            if (capturedAt != null)
+            {
+                File.SetLastWriteTimeUtc(Path.Combine(folder, id + ".jpg"), capturedAt.Value);
+            }
+        }
+
+        /// <summary>Stops the app the hard way, as a crash or a killed process would.</summary>
+        public void Kill()
+        {
+            Process.Kill();
+            Process.WaitForExit(5000);
         }
 
         public void Dispose()

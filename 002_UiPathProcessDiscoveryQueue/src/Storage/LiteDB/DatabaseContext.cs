@@ -19,11 +19,23 @@ namespace UiPath.ProcessDiscovery.Queue.Storage.LiteDB
         }
 
         private ILiteDatabase LoadDatabase()
-            => new LiteDatabase(_connectionString, BsonMapper.Global)
+            => Type.GetType("Mono.Runtime") != null ? LoadUnbufferedDatabase() : new LiteDatabase(_connectionString, BsonMapper.Global)
             {
                 UtcDate = true,
                 CheckpointSize = 100
             };
+
+        // Mono's FileStream holds a write of exactly its buffer size (one LiteDB page) until the next write, so the last
+        // committed transaction is lost when the process ends without closing the database: there, open the files unbuffered
+        private ILiteDatabase LoadUnbufferedDatabase()
+        {
+            var file = _connectionString.Filename;
+            var logFile = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(file) ?? "",
+                System.IO.Path.GetFileNameWithoutExtension(file) + "-log" + System.IO.Path.GetExtension(file));
+            System.IO.Stream Open(string path) => new System.IO.FileStream(path, System.IO.FileMode.OpenOrCreate,
+                System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite | System.IO.FileShare.Delete, 1);
+            return new LiteDatabase(Open(file), BsonMapper.Global, Open(logFile)) { UtcDate = true, CheckpointSize = 100 };
+        }
 
         public Result Execute(Action<ILiteDatabase> action)
         {

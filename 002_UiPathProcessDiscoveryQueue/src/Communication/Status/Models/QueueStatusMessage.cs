@@ -7,6 +7,7 @@ namespace UiPath.ProcessDiscovery.Queue.Communication.Status.Models
     {
         public string? Id { get; set; }
         [Newtonsoft.Json.JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
+        [Newtonsoft.Json.JsonProperty(Required = Newtonsoft.Json.Required.Always)] // a QueueMessage has none
         public QueueStatusCode EventName { get; set; }
         public object? Data { get; set; }
         public string? Timestamp { get; set; }

@@ -116,9 +116,10 @@ namespace TaskMining.Queue.Core
             {
                 case ProcessingState.ProcessingData:
                 case ProcessingState.AwaitingData:
-                    _itemProcessingCancellation?.Cancel();
-
+                    // reset first: the cancelled loop must find the suspend set, or it waits for an item again
                     _processingSuspend.Reset();
+
+                    _itemProcessingCancellation?.Cancel();
                     break;
                 default:
                     return;

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -17,12 +19,32 @@ namespace TaskMining.Queue.App
         private static readonly string[] QueueStorageFileNames = { "DataToRestoreQueue.db", "DataToRestoreQueue-log.db" };
 
         private Mutex _singleInstanceMutex;
+        private FileStream _singleInstanceLock;
         private int _queueStopRequested;
 
         private void EnsureSingleInstance()
         {
             if (Settings.AllowMultiInstances)
             {
+                return;
+            }
+
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                // Mono shares no named Mutex between processes: hold a lock on a file in the working folder instead
+                var lockFile = new FileStream(Settings.GetWorkingDirectory().GetFile(".queue.lock").FullName,
+                    FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+                try
+                {
+                    lockFile.Lock(0, 1);
+                }
+                catch (IOException)
+                {
+                    lockFile.Dispose();
+                    throw new MultiInstanceException("Another queue instance is already running.");
+                }
+
+                _singleInstanceLock = lockFile;
                 return;
             }
 

@@ -554,7 +554,14 @@ namespace TaskMining.Queue.App
         private void WatchForParentExit(Process parentProcess)
         {
             parentProcess.Refresh();
-            parentProcess.WaitForExit();
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                // Mono's WaitForExit returns at once for a process that is not our child: wait until we are re-parented
+                while (ProcessHelper.GetUnixParentProcessId(Process.GetCurrentProcess().Id) == parentProcess.Id)
+                    Thread.Sleep(1000);
+            }
+            else
+                parentProcess.WaitForExit();
             Logger.LogInformation("Parent process stop detected, queue is stopping...");
             OnQueueExitRequested();
         }
@@ -906,12 +913,12 @@ namespace TaskMining.Queue.App
 
         public void OnQueueStopped()
         {
-            DoApplicationExit();
+            InvokeOnUiThread(DoApplicationExit); // the tray icon is the UI thread's: hiding it elsewhere hangs Mono's X11 layer
         }
 
         public void OnQueueResetted()
         {
-            DoApplicationExit();
+            InvokeOnUiThread(DoApplicationExit); // the tray icon is the UI thread's: hiding it elsewhere hangs Mono's X11 layer
         }
 
         public void OnQueueProcessedScreenshot(QueueItem queueItem)
@@ -952,6 +959,7 @@ namespace TaskMining.Queue.App
 
         public void OnTransportingRequested()
         {
+            TransportingManager.ResumeUploading();
         }
 
         private Result InitProcessorResolver() => InitQueueService<IProcessorResolver, ProcessorResolver>()

@@ -1,0 +1,43 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using UiPath.TaskMining.Data;
+using UiPath.TaskMining.Uploader.Core.Helpers;
+using Xunit;
+
+namespace Program.Tests.Queue
+{
+    /// <summary>Job 1: captured actions, found by the scan at start or by the file watcher, are packed into Ready zips.</summary>
+    public class IntakeTests
+    {
+        const string Scanned = "000000001";
+        const string Watched = "2024_05_06_483F1DA9-9FCB-4A28-9429-87EEA7EABE4A_000000002";
+
+        [Fact]
+        public async Task Scanned_and_watched_actions_end_as_ready_zips_that_the_readers_accept()
+        {
+            using var app = new QueueApp(extraSettings: "\"TimeBeforeStartProcessing\":3,");
+            app.Capture(Scanned, DateTime.UtcNow.AddHours(-1));
+            app.Start();
+            Assert.Contains("\"ProcessedScreenshotsCount\":1", app.WaitFor("info.json", "\"ProcessedScreenshotsCount\":1"));
+
+            var captured = DateTime.UtcNow;
+            app.Capture(Watched);
+            var status = app.WaitFor("info.json", "\"ProcessedScreenshotsCount\":2");
+
+            Assert.Contains("\"CapturedScreenshotsCount\":2", status);
+            var ready = Path.Combine(app.Folder, "Ready");
+            var watchedZip = Path.Combine(ready, Watched.ToLowerInvariant() + ".zip");
+            Assert.True(File.GetLastWriteTimeUtc(watchedZip) >= captured.AddSeconds(3), "packed before TimeBeforeStartProcessing");
+            Assert.False(Directory.Exists(Path.Combine(app.Folder, "Captured", Watched)));
+            Assert.True(File.Exists(Path.Combine(app.Folder, "DataToRestoreQueue.db")));
+
+            var actions = new LegacyDatabaseSegment().EnumerateFiles(ready);
+            Assert.Equal(2, actions.Count);
+            Assert.All(actions.Values, x => Assert.Equal(("user-7", 2024), (x.Id.UserId, x.Id.Date.Year)));
+            var entries = await new CapturedActionZipFile(watchedZip, false).LoadUploadEntriesAsync();
+            Assert.Equal(new[] { ".jpg", ".zip" }, entries.Select(x => Path.GetExtension(x.Filename)).OrderBy(x => x));
+        }
+    }
+}

@@ -1,0 +1,62 @@
+using System.IO;
+using Xunit;
+
+namespace Program.Tests.Queue
+{
+    /// <summary>Jobs 9 and 10: reset wipes the queue and exits; stop (pipe or parent's exit) stops every service and exits.</summary>
+    public class ResetAndStopTests
+    {
+        static readonly string Log = Path.Combine("Logs", "Logs.log");
+
+        [Theory]
+        [InlineData("file")]
+        [InlineData("pipe")]
+        public void ResetWipesTheQueueAndExits(string by)
+        {
+            using var tray = new Tray(); // with a system tray, hiding the icon off the UI thread used to hang the exit
+            using var app = StatusPipe.Isolate(new QueueApp());
+            app.Env["DISPLAY"] = tray.Display;
+            app.Start();
+            using var pipe = new StatusPipe(app);
+            app.WaitFor(Log, "Queue started.");
+            Assert.True(File.Exists(Path.Combine(app.Folder, "DataToRestoreQueue.db")));
+
+            if (by == "file")
+                File.WriteAllText(Path.Combine(app.Folder, "reset.queue"), "");
+            else
+                pipe.Write(StatusPipe.Frame("{\"EventName\":\"ResetQueue\"}"));
+
+            Assert.True(app.Process.WaitForExit(20000));
+            Assert.Equal(0, app.Process.ExitCode);
+            Assert.Contains("Queue reset.", app.Read(Log));
+            Assert.False(File.Exists(Path.Combine(app.Folder, "DataToRestoreQueue.db")));
+            Assert.False(File.Exists(Path.Combine(app.Folder, "reset.queue")));
+        }
+
+        [Theory]
+        [InlineData("pipe")]
+        [InlineData("parent")]
+        public void StopStopsEveryServiceAndExits(string by)
+        {
+            using var app = StatusPipe.Isolate(new QueueApp());
+            app.UnderShell = by == "parent";
+            app.Start();
+            using var pipe = new StatusPipe(app);
+            app.WaitFor(Log, "Queue started.");
+
+            if (by == "pipe")
+                pipe.Write(StatusPipe.Frame("{\"EventName\":\"StopQueue\"}"));
+            else
+                app.Process.Kill(); // the shell that started the app: the app is orphaned
+
+            var log = app.WaitFor(Log, "Application Exit", 20);
+            Assert.Contains(by == "pipe" ? "Received StopQueue message" : "Parent process stop detected", log);
+            Assert.Contains("Done stopping processing queue", log);
+            Assert.Contains("Done stopping transporting queue", log);
+            Assert.Contains("Queue stopped.", log);
+            Assert.Contains("Application Exit", log);
+            Assert.True(pipe.ClosedWithin(10)); // the app ended (under a shell, Process is the shell)
+            if (by == "pipe") Assert.Equal(0, app.Process.ExitCode);
+        }
+    }
+}
