@@ -26,13 +26,6 @@ namespace CefSharp.WinForms
         /// </summary>
         public event EventHandler LoadingStateChanged;
 
-        public void Load(string address)
-        {
-            _address = address;
-            if (IsHandleCreated)
-                LoadAsync();
-        }
-
         protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);

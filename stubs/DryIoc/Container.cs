@@ -104,11 +104,6 @@ namespace DryIoc
             }
 
             var implementationType = registration.ImplementationType;
-            if (implementationType.IsGenericTypeDefinition)
-            {
-                implementationType = implementationType.MakeGenericType(serviceType.GetGenericArguments());
-            }
-
             var constructor = implementationType.GetConstructors()
                 .OrderByDescending(x => x.GetParameters().Length)
                 .FirstOrDefault()

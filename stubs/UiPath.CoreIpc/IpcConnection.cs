@@ -1,4 +1,4 @@
-// Stand-in for the maker's IPC library (UiPath.CoreIpc): one connection that carries calls both ways,
+// Stand-in for the maker's IPC library that 004 calls: one connection that carries calls both ways,
 // requests to the other side and requests from it to the local service (callbacks), with cancellation.
 using System;
 using System.Collections.Concurrent;

@@ -1,4 +1,4 @@
-// Stand-in for the maker's IPC library (UiPath.CoreIpc): the object a client holds, implementing the contract by forwarding each call.
+// Stand-in for the maker's IPC library that 004 calls: the object a client holds, implementing the contract by forwarding each call.
 using System;
 using System.Reflection;
 using System.Threading;
@@ -27,12 +27,6 @@ namespace UiPath.CoreIpc
 
         protected override object Invoke(MethodInfo targetMethod, object[] args)
         {
-            if (targetMethod.DeclaringType == typeof(IDisposable))
-            {
-                Dispose();
-                return null;
-            }
-
             var cancellation = CancellationToken.None;
             var sent = new object[args.Length];
             for (var i = 0; i < args.Length; i++)

@@ -1,4 +1,4 @@
-// Stand-in for the maker's IPC library (UiPath.CoreIpc): turns call arguments and results into bytes and frames them on the pipe.
+// Stand-in for the maker's IPC library that 004 calls: turns call arguments and results into bytes and frames them on the pipe.
 // BinaryFormatter keeps the CLR type of every value (a ulong in an object stays a ulong) and honours ISerializable.
 using System;
 using System.IO;

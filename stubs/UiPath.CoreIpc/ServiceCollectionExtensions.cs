@@ -1,4 +1,4 @@
-// Stand-in for the maker's IPC library (UiPath.CoreIpc): the service registration its users call.
+// Stand-in for the maker's IPC library that 004 calls: the service registration its users call.
 using Microsoft.Extensions.DependencyInjection;
 
 namespace UiPath.CoreIpc

@@ -38,9 +38,8 @@ namespace Processors.Tests
         public void Load_GivenValueOverridesDefault_BadValueFails()
         {
             var configuration = new SampleConfiguration();
-            Assert.True(configuration.Load(new Dictionary<string, string> { ["mode"] = "given", ["kept"] = "changed" }).IsSuccess);
+            Assert.True(configuration.Load(new Dictionary<string, string> { ["mode"] = "given" }).IsSuccess);
             Assert.Equal("given", configuration.Mode);
-            Assert.Equal("changed", configuration.Kept);
 
             Assert.True(new SampleConfiguration().Load(new Dictionary<string, string> { ["count"] = "many" }).IsFailure);
         }

@@ -1,4 +1,4 @@
-// Stand-in for the maker's IPC library (UiPath.CoreIpc.NamedPipe): the client side, which connects to a named pipe
+// Stand-in for the maker's IPC library that 004 calls, named-pipe part: the client side, which connects to a named pipe
 // on its first call and serves the callback instance to the server over the same pipe.
 using System;
 using System.IO.Pipes;

@@ -1,4 +1,4 @@
-// Stand-in for the maker's IPC library (UiPath.CoreIpc.NamedPipe): the server side, which serves one client on a named pipe
+// Stand-in for the maker's IPC library that 004 calls, named-pipe part: the server side, which serves one client on a named pipe
 // and hands the service a proxy for calling the client's callbacks over the same pipe.
 using System;
 using System.IO.Pipes;

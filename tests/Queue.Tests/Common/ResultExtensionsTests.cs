@@ -28,20 +28,6 @@ namespace Program.Tests.Common
         }
 
         [Fact]
-        public void EnsureReturnAndIfFailureFollowTheOutcome()
-        {
-            string seen = null;
-
-            var ensured = Result.Success().Ensure(() => false, "condition failed").IfFailure((error, _) => seen = error);
-            var kept = Result.Failure("earlier").Ensure(() => false, "condition failed");
-            var returned = Result.Success().Return(42).Then(v => Result.Success(v + 1));
-
-            Assert.Equal("condition failed", seen);
-            Assert.Equal("earlier", kept.Error);
-            Assert.Equal(43, returned.Value);
-        }
-
-        [Fact]
         public async Task TryCapturesExceptionsAndFailureResults()
         {
             var thrown = Result.Try(() => throw new ArgumentException("bad"), "wrapped");

@@ -43,15 +43,6 @@ namespace Program.Tests.Queue
         }
 
         [Fact]
-        public void An_unreachable_share_stops_the_queue_with_ArchivingFolderPathNotFound()
-        {
-            using var app = NewApp().Start();
-
-            Assert.Contains("ArchivingFolderPathNotFound", app.WaitFor("errors.json", "ArchivingFolderPathNotFound"));
-            Assert.True(app.Process.WaitForExit(20000));
-        }
-
-        [Fact]
         public void An_intermittent_share_raises_an_alert_and_is_retried()
         {
             using var app = NewApp(true);

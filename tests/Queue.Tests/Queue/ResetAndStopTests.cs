@@ -13,7 +13,7 @@ namespace Program.Tests.Queue
         [InlineData("pipe")]
         public void ResetWipesTheQueueAndExits(string by)
         {
-            using var tray = new Tray(); // with a system tray, hiding the icon off the UI thread used to hang the exit
+            using var tray = new Tray(); // the icon docks in a system tray, so the exit hides a shown icon
             using var app = StatusPipe.Isolate(new QueueApp());
             app.Env["DISPLAY"] = tray.Display;
             app.Start();
