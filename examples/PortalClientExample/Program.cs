@@ -104,11 +104,11 @@ namespace PortalClientExample
             await Run("Study for dataset", () => studies.Studies.GetForAifDatasetAsync(dataset.Id.ToString()));
             var aes = Aes.Create();
             var salt = Guid.NewGuid().ToByteArray();
-            var encryption = new DatasetEncryptionSettings
+            var encryption = await Run("Study key wrap", () => Task.FromResult(new DatasetEncryptionSettings
             {
                 Iv = Convert.ToBase64String(aes.IV), KeySaltLength = salt.Length, KeyVersion = start.PublicKeyBundle.Version,
                 KeyEncrypted = Wrap(start.PublicKeyBundle.PubKeyXml, salt.Concat(aes.Key).ToArray())
-            };
+            }));
             await Run("Study key unwrap (matches)", async () => (await studies.Studies.GetPublicKeyAsync(start.StudyId, new StudyPublicKeyRequest
             {
                 EncryptedKey = encryption.KeyEncrypted, SaltLength = encryption.KeySaltLength, Version = encryption.KeyVersion

@@ -9,14 +9,15 @@ namespace CefSharp.WinForms
     public class ChromiumWebBrowser : Control, IWebBrowser
     {
         private string _address;
+        private string _title = "";
 
         public ChromiumWebBrowser(string address)
         {
             _address = address;
         }
 
-        public string Address => _address;
-        public string Title { get; private set; } = "";
+        public string Address => Current("location.href", _address);
+        public string Title => Current("document.title", _title);
         public bool IsLoading { get; private set; } = true;
 
         internal DevToolsPage Page { get; private set; }
@@ -41,7 +42,7 @@ namespace CefSharp.WinForms
                     Page = DevToolsPage.Start();
 
                 var page = await Page.NavigateAsync(_address, ClientSize.Width, ClientSize.Height);
-                Title = page.Title;
+                _title = page.Title;
                 _address = page.Url;
             }
             catch (Exception e)
@@ -50,6 +51,17 @@ namespace CefSharp.WinForms
             }
             IsLoading = false;
             LoadingStateChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// What the page holds now (it may have changed its own title or address since it loaded), or the loaded value.
+        /// </summary>
+        private string Current(string expression, string loaded)
+        {
+            if (IsLoading || Page == null)
+                return loaded;
+            var answer = Task.Run(() => Page.EvaluateAsync(expression, TimeSpan.FromSeconds(5))).GetAwaiter().GetResult();
+            return answer.Success ? (string)answer.Result : loaded;
         }
 
         protected override void Dispose(bool disposing)

@@ -33,6 +33,8 @@ namespace Hooks.Tests
             var found = Answer("41 {\"index\": 1, \"attrMap\": {\"title\": \"Order*\"}}");
             Assert.Equal((1, "0", 1), ((int)found["retCode"], (string)found["browserId"], (int)found["isBrowserReady"]));
             Assert.Equal(0, (int)Answer("41 {\"index\": 1, \"attrMap\": {\"title\": \"Invoice*\"}}")["retCode"]);
+            // after Send the page has changed its own title
+            Assert.Equal(1, (int)Answer("41 {\"index\": 1, \"attrMap\": {\"title\": \"Order sent\"}}")["retCode"]);
             var all = (JArray)Answer("42 {\"maxElems\": 5, \"attrMap\": {}}")["results"];
             Assert.Equal("0", (string)all.Single()["m_customId"]);
             Assert.Equal(new[] { 30, 30, 1010, 730 }, all[0]["m_position"].ToObject<int[]>());

@@ -391,7 +391,7 @@ namespace UiPath.ProcessDiscovery.Queue.DataUpload
             }
             finally
             {
-                while (_transportingQueue.TryDequeue(out var itemToTransport))
+                while (!cancellation.IsCancellationRequested && _transportingQueue.TryDequeue(out var itemToTransport))
                 {
                     _listener.OnItemTransportingFinished(itemToTransport, Result.Failure("Transporting cancelled"));
                 }
@@ -537,7 +537,7 @@ namespace UiPath.ProcessDiscovery.Queue.DataUpload
                     {
                         await _reconnectingWaiter.WaitAsync(reconnectingCts.Token);
                     }
-                    catch (TaskCanceledException)
+                    catch (TaskCanceledException) when (!cancellation.IsCancellationRequested)
                     {
                     }
                 }

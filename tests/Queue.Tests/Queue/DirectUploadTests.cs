@@ -64,6 +64,28 @@ namespace Program.Tests.Queue
         }
 
         [Fact]
+        public async Task An_item_waiting_for_a_request_at_a_clean_stop_is_uploaded_after_the_next_start()
+        {
+            var target = await StudyTarget.CreateAsync(_standIn);
+            using var app = StatusPipe.Isolate(NewApp(target, "ondemand"));
+            app.Capture("000000001", DateTime.UtcNow.AddMinutes(-10));
+            app.Start();
+            using (var pipe = new StatusPipe(app))
+            {
+                Assert.Contains("No new requests", app.WaitFor(Log, "No new requests", 60));
+                pipe.Write(StatusPipe.Frame("{\"EventName\":\"StopQueue\"}"));
+                Assert.True(app.Process.WaitForExit(30000));
+            }
+            Assert.True(File.Exists(Path.Combine(app.Folder, "Ready", "000000001.zip")));
+
+            await _standIn.AdminSendAsync(HttpMethod.Post,
+                $"acme/DefaultTenant/taskmining_/console/v2/api/admin/p/{target.ProjectId}/uploading/requests", "{\"userId\":\"user-7\"}");
+            app.Start();
+            Assert.Contains(UploadedOne, app.WaitFor("info.json", UploadedOne, 90));
+            Assert.Equal(2, target.BlobsOf("000000001").Length);
+        }
+
+        [Fact]
         public async Task A_new_token_in_the_recorder_settings_is_used_by_the_later_calls()
         {
             var target = await StudyTarget.CreateAsync(_standIn);
@@ -128,6 +150,31 @@ namespace Program.Tests.Queue
 
             Assert.Contains("AQU0001 dismissed", app.WaitFor(DirectUploadTests.Log, "AQU0001 dismissed", 10));
             Assert.Contains(DirectUploadTests.UploadedOne, app.WaitFor("info.json", DirectUploadTests.UploadedOne, 20));
+        }
+
+        [Fact]
+        public async Task Stopping_while_the_service_is_down_ends_the_app()
+        {
+            var target = await StudyTarget.CreateAsync(_standIn);
+            using var app = StatusPipe.Isolate(DirectUploadTests.NewApp(target, "continuous"));
+            app.Capture("000000001");
+            app.Start();
+            using var pipe = new StatusPipe(app);
+            Assert.Contains("added to transporting batch", app.WaitFor(DirectUploadTests.Log, "added to transporting batch"));
+
+            var listener = (HttpListener)typeof(StandInServer).GetField("_listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_standIn.Server);
+            listener.Stop();
+            try
+            {
+                Assert.Contains("(AiCenterStorageNotAccessible)", app.WaitFor(DirectUploadTests.Log, "(AiCenterStorageNotAccessible)", 60));
+                pipe.Write(StatusPipe.Frame("{\"EventName\":\"StopQueue\"}"));
+                Assert.True(app.Process.WaitForExit(30000), "still running while the service is down");
+                Assert.Contains("Queue stopped.", app.Read(DirectUploadTests.Log));
+            }
+            finally
+            {
+                _standIn.Server.Start();
+            }
         }
     }
 }

@@ -39,5 +39,21 @@ namespace Program.Tests.Queue
             var entries = await new CapturedActionZipFile(watchedZip, false).LoadUploadEntriesAsync();
             Assert.Equal(new[] { ".jpg", ".zip" }, entries.Select(x => Path.GetExtension(x.Filename)).OrderBy(x => x));
         }
+
+        [Fact]
+        public void Actions_found_at_start_wait_the_rest_of_TimeBeforeStartProcessing_in_capture_order()
+        {
+            using var app = new QueueApp(extraSettings: "\"TimeBeforeStartProcessing\":20,");
+            app.Capture("000000001", DateTime.UtcNow.AddSeconds(-15));
+            var captured = DateTime.UtcNow;
+            app.Capture("000000002", captured);
+            app.Start();
+            Assert.Contains("\"ProcessedScreenshotsCount\":2", app.WaitFor("info.json", "\"ProcessedScreenshotsCount\":2", 60));
+
+            var older = File.GetLastWriteTimeUtc(Path.Combine(app.Folder, "Ready", "000000001.zip"));
+            var newer = File.GetLastWriteTimeUtc(Path.Combine(app.Folder, "Ready", "000000002.zip"));
+            Assert.True(older < newer, $"packed newest first: {older:T} {newer:T}");
+            Assert.True(newer >= captured.AddSeconds(20), "packed before TimeBeforeStartProcessing");
+        }
     }
 }

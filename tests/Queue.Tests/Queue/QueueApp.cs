@@ -6,9 +6,16 @@ using Newtonsoft.Json.Linq;
 
 namespace Program.Tests.Queue
 {
-    /// <summary>The Queue App started as README starts it (mono, under the test run's X display) on a temp working folder.</summary>
+    /// <summary>The Queue App started as README starts it (mono, from its own folder, under the test run's X display) on a temp working folder.</summary>
     public sealed class QueueApp : IDisposable
     {
+        /// <summary>The repository's root, above tests/Queue.Tests/bin/(configuration)/net48.</summary>
+        public static string RepositoryFolder { get; } = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
+
+        /// <summary>The Queue App's own folder (part 009's build output), where its processors and sandbox are laid out.</summary>
+        static readonly string AppFolder = Path.Combine(RepositoryFolder, "009_TaskMining", "bin",
+            Path.GetFileName(Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".."))), "net48");
+
         public string Folder { get; } = Path.Combine(Path.GetTempPath(), "queue-" + Guid.NewGuid().ToString("N"));
         public Process Process { get; private set; }
 
@@ -32,12 +39,12 @@ namespace Program.Tests.Queue
 
         public QueueApp Start(string config = "config.json")
         {
-            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TaskMining.Queue.App.exe");
+            var exe = Path.Combine(AppFolder, "TaskMining.Queue.App.exe");
             var arguments = $"\"{exe}\" -d \"{Folder}\" -r \"{Path.Combine(Folder, "Settings")}\" -c \"{config}\"";
             var info = new ProcessStartInfo(UnderShell ? "sh" : "mono", UnderShell ? $"-c \"mono {arguments.Replace('"', '\'')} & wait\"" : arguments)
             {
                 UseShellExecute = false,
-                WorkingDirectory = Folder,
+                WorkingDirectory = AppFolder,
             };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             foreach (var variable in Env) info.EnvironmentVariables[variable.Key] = variable.Value;

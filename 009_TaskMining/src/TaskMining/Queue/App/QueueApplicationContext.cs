@@ -899,10 +899,10 @@ namespace TaskMining.Queue.App
         {
             Task.Run(() => Result.Try(async () =>
             {
-                var delay = DateTime.UtcNow - captured;
-                if (delay <= Settings.TimeBeforeStartProcessing)
+                var age = DateTime.UtcNow - captured;
+                if (age <= Settings.TimeBeforeStartProcessing)
                 {
-                    await Task.Delay(delay);
+                    await Task.Delay(Settings.TimeBeforeStartProcessing - age);
                 }
 
                 await ProcessingManager.AddNewItem(screenshotId, captured);
