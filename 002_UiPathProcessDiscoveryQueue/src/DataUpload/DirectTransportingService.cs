@@ -491,6 +491,10 @@ namespace UiPath.ProcessDiscovery.Queue.DataUpload
                 result = await EnsureTransportingPossible(cancellation);
                 if (result.IsFailure)
                 {
+                    if (cancellation.IsCancellationRequested)
+                    {
+                        throw new TaskCanceledException(result.Error, result.Exception);
+                    }
                     _logger.LogResultError("Stopping transporting channel due denied or no way to restore connection", result);
                     _listener.OnTransportingError(QueueError.FromMessage(QueueErrorCode.ArchivingFolderPathNotFound, "Failed to restore connection with AI Center"));
                     throw new Exception("Failed to restore connection with AI Center");

@@ -170,6 +170,7 @@ namespace Program.Tests.Queue
                 pipe.Write(StatusPipe.Frame("{\"EventName\":\"StopQueue\"}"));
                 Assert.True(app.Process.WaitForExit(30000), "still running while the service is down");
                 Assert.Contains("Queue stopped.", app.Read(DirectUploadTests.Log));
+                Assert.Null(app.Read("errors.json")); // a stop, not a lost connection
             }
             finally
             {
