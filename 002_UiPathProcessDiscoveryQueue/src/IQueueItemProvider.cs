@@ -5,7 +5,5 @@ namespace UiPath.ProcessDiscovery.Queue
     public interface IQueueItemProvider : IQueueService
     {
         Result Stop();
-
-        Result ScanScreenshotsFolder();
     }
 }

@@ -8,10 +8,6 @@ namespace UiPath.ProcessDiscovery.Queue
 {
     public interface IQueueItemsProvider : IQueueService
     {
-        uint ProcessingQueueItemsCount { get; }
-
-        uint TransportingQueueItemsCount { get; }
-
         Task<QueueItem> GetItemToProcessing(CancellationToken cancellation);
 
         Task<QueueItem> GetItemForTransport(CancellationToken cancellation);
@@ -25,7 +21,5 @@ namespace UiPath.ProcessDiscovery.Queue
         Result AddNewItem(Screenshot screenshot);
 
         Result Reset();
-
-        Result RestoreQueueDataFromStorage();
     }
 }

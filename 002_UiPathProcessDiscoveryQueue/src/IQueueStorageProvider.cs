@@ -7,8 +7,6 @@ namespace UiPath.ProcessDiscovery.Queue
 {
     public interface IQueueStorageProvider : IQueueService
     {
-        Result<Stage> AddStage(string stageKey);
-
         Result<AddScreenshotResult> TryAddScreenshot(string screenshotId, DateTime capturedAt);
 
         Result SetStageToDone(Screenshot screenshot, string stageKey);
@@ -20,10 +18,6 @@ namespace UiPath.ProcessDiscovery.Queue
         Result SetScreenshotSkippedProcessing(Screenshot screenshot);
 
         Result SetScreenshotSkippedTransport(Screenshot screenshot);
-
-        IReadOnlyCollection<Stage> GetStages();
-
-        IReadOnlyCollection<string> GetDoneStages(Screenshot screenshot);
 
         IReadOnlyCollection<(Screenshot Screenshot, IReadOnlyCollection<string> DoneStageKeys)> GetScreenshotsToProcess();
 

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Drawing;
 using UiPath.ProcessDiscovery.Queue.Interfaces.Enums;
 
@@ -10,16 +9,8 @@ namespace UiPath.ProcessDiscovery.Queue.Interfaces
 
         string InputImageId { get; }
 
-        IFileStreamHandle InputImageFileHandle { get; }
-
         IFileStreamHandle CreateTempFile();
 
         IFileStreamHandle GetInputFile(KnownFiles key);
-
-        IReadOnlyCollection<(string name, IFileStreamHandle handle)> InputFiles { get; }
-
-        IReadOnlyDictionary<KnownMetadata, object> Metadata { get; }
-
-        object GetMetadata(KnownMetadata key);
     }
 }

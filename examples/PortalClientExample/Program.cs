@@ -204,7 +204,5 @@ namespace PortalClientExample
 
             return default(T);
         }
-
-        private static Task<string> Run(string job, Func<Task> call) => Run(job, async () => { await call(); return "done"; });
     }
 }

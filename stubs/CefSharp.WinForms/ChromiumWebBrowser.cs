@@ -8,8 +8,7 @@ namespace CefSharp.WinForms
 {
     public class ChromiumWebBrowser : Control, IWebBrowser
     {
-        private string _address;
-        private string _title = "";
+        private readonly string _address;
 
         public ChromiumWebBrowser(string address)
         {
@@ -17,7 +16,7 @@ namespace CefSharp.WinForms
         }
 
         public string Address => Current("location.href", _address);
-        public string Title => Current("document.title", _title);
+        public string Title => Current("document.title", "");
         public bool IsLoading { get; private set; } = true;
 
         internal DevToolsPage Page { get; private set; }
@@ -41,9 +40,7 @@ namespace CefSharp.WinForms
                 if (Page == null)
                     Page = DevToolsPage.Start();
 
-                var page = await Page.NavigateAsync(_address, ClientSize.Width, ClientSize.Height);
-                _title = page.Title;
-                _address = page.Url;
+                await Page.NavigateAsync(_address, ClientSize.Width, ClientSize.Height);
             }
             catch (Exception e)
             {
@@ -54,14 +51,15 @@ namespace CefSharp.WinForms
         }
 
         /// <summary>
-        /// What the page holds now (it may have changed its own title or address since it loaded), or the loaded value.
+        /// What the page holds now (it may have changed its own title or address since it loaded); while it loads, the
+        /// value it started from.
         /// </summary>
-        private string Current(string expression, string loaded)
+        private string Current(string expression, string initial)
         {
             if (IsLoading || Page == null)
-                return loaded;
+                return initial;
             var answer = Task.Run(() => Page.EvaluateAsync(expression, TimeSpan.FromSeconds(5))).GetAwaiter().GetResult();
-            return answer.Success ? (string)answer.Result : loaded;
+            return answer.Success ? (string)answer.Result : initial;
         }
 
         protected override void Dispose(bool disposing)

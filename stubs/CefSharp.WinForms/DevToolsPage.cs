@@ -77,16 +77,13 @@ namespace CefSharp.WinForms
             await SendAsync("Page.enable", new JObject());
         }
 
-        public async Task<(string Title, string Url)> NavigateAsync(string url, int width, int height)
+        public async Task NavigateAsync(string url, int width, int height)
         {
             await _connected;
             await SendAsync("Emulation.setDeviceMetricsOverride", new JObject { ["width"] = width, ["height"] = height, ["deviceScaleFactor"] = 1, ["mobile"] = false });
             _loaded = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             await SendAsync("Page.navigate", new JObject { ["url"] = url });
             await _loaded.Task;
-            var title = await EvaluateAsync("document.title", null);
-            var href = await EvaluateAsync("location.href", null);
-            return ((string)title.Result, (string)href.Result);
         }
 
         public async Task<JavascriptResponse> EvaluateAsync(string script, TimeSpan? timeout)

@@ -1,5 +1,5 @@
-// Stand-in for the Windows API Code Pack's CommonOpenFileDialog: picks a folder (WinForms FolderBrowserDialog) or a
-// file (WinForms OpenFileDialog).
+// Stand-in for the Windows API Code Pack's CommonOpenFileDialog as a folder picker (WinForms FolderBrowserDialog), the
+// one way its caller uses it.
 using System;
 using System.Windows.Forms;
 
@@ -38,41 +38,21 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
         public bool ShowPlacesList { get; set; }
 
         /// <summary>
-        /// The folder or file chosen.
+        /// The folder chosen.
         /// </summary>
         public string FileName { get; private set; }
 
         public CommonFileDialogResult ShowDialog()
         {
             _dialog?.Dispose();
-            if (IsFolderPicker)
-            {
-                var folderDialog = new FolderBrowserDialog { ShowNewFolderButton = false };
-                _dialog = folderDialog;
-                if (folderDialog.ShowDialog() != DialogResult.OK)
-                {
-                    return CommonFileDialogResult.Cancel;
-                }
-
-                FileName = folderDialog.SelectedPath;
-                return CommonFileDialogResult.Ok;
-            }
-
-            var fileDialog = new OpenFileDialog
-            {
-                Multiselect = Multiselect,
-                CheckFileExists = EnsureFileExists,
-                CheckPathExists = EnsurePathExists,
-                ReadOnlyChecked = EnsureReadOnly,
-                ValidateNames = EnsureValidNames
-            };
-            _dialog = fileDialog;
-            if (fileDialog.ShowDialog() != DialogResult.OK)
+            var folderDialog = new FolderBrowserDialog { ShowNewFolderButton = false };
+            _dialog = folderDialog;
+            if (folderDialog.ShowDialog() != DialogResult.OK)
             {
                 return CommonFileDialogResult.Cancel;
             }
 
-            FileName = fileDialog.FileName;
+            FileName = folderDialog.SelectedPath;
             return CommonFileDialogResult.Ok;
         }
 

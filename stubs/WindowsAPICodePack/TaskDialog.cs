@@ -39,11 +39,8 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
     {
         public TaskDialogButton(string name, string text)
         {
-            Name = name;
             Text = text;
         }
-
-        public string Name { get; }
 
         public string Text { get; }
 

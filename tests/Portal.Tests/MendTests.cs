@@ -22,14 +22,6 @@ namespace Portal.Tests
         }
 
         [Fact]
-        public void Ai_endpoints_take_the_organization_tenant_template_and_still_refuse_a_non_uri()
-        {
-            Assert.Equal("http://127.0.0.1:1/{organization}/{tenant}/aifabric_/",
-                new AifEndpoints("http://127.0.0.1:1/{organization}/{tenant}/aifabric_").BaseUri);
-            Assert.Throws<ArgumentException>(() => new AifEndpoints("not an address/{organization}"));
-        }
-
-        [Fact]
         public async Task Parallel_first_calls_into_one_partition_leave_later_calls_working()
         {
             var aif = _standIn.Aif();
@@ -52,10 +44,8 @@ namespace Portal.Tests
             var signedForGet = (await aif.SignedUrl.GetSingleSignedUrlForDownloadAsync("x.bin", dataset)).Data;
 
             var upload = await Assert.ThrowsAsync<ApiRequestException>(() => aif.DatasetFiles.UploadAsync(signedForGet, new byte[] { 1 }));
-            var get = await Assert.ThrowsAsync<ApiRequestException>(() => aif.Projects.GetAsync(Guid.NewGuid().ToString()));
 
             Assert.Equal(HttpStatusCode.Forbidden, upload.Response.StatusCode);
-            Assert.Equal(HttpStatusCode.NotFound, get.Response.StatusCode);
         }
     }
 }

@@ -14,8 +14,6 @@ namespace UiPath.ProcessDiscovery.Queue.DataUpload
 
         Task<Result> ScheduleItemTransport(TransportingData item, CancellationToken schedulingCancellation = default);
 
-        State CurrentState { get; }
-
         void ReconnectRequest();
 
         public interface IEventsListener

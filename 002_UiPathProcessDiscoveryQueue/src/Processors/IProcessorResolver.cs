@@ -4,8 +4,6 @@ namespace UiPath.ProcessDiscovery.Queue.Processors
 {
     public interface IProcessorResolver : IQueueService
     {
-        void RegisterProcessorAssembly(string path);
-
         IProcessor Resolve(string path, string processorName);
     }
 }

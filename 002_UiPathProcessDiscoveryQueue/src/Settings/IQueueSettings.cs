@@ -8,8 +8,6 @@ namespace UiPath.ProcessDiscovery.Queue.Settings
 {
     public interface IQueueSettings
     {
-        int MaxRetryAttemptsOnStep { get; set; }
-
         int MaxNumberOfConsecutiveFailedSteps { get; set; }
 
         bool DeleteProcessedData { get; set; }
@@ -62,13 +60,7 @@ namespace UiPath.ProcessDiscovery.Queue.Settings
 
         IDirectoryInfo GetCapturedDirectory();
 
-        IDirectoryInfo GetProcessingDirectory();
-
         IDirectoryInfo GetReadyDirectory();
-
-        IDirectoryInfo GetSkippedDirectory();
-
-        IDirectoryInfo GetTempDirectory();
 
         IDirectoryInfo GetTelemetryDirectory();
     }

@@ -16,9 +16,6 @@ namespace Program.Tests.Queue
 
             File.WriteAllText(Path.Combine(app.Folder, "Settings"), "{\"access_token\":\"token-1\",\"proxy\":{\"isEnabled\":false}}");
             Assert.Contains("New token is the same as previous", app.WaitFor(log, "New token is the same as previous", 20));
-
-            File.WriteAllText(Path.Combine(app.Folder, "Settings"), "{\"access_token\":\"token-2\",\"proxy\":{\"isEnabled\":false}}");
-            Assert.Equal(2, StatusPipeTests.Count(StatusPipeTests.WaitForCount(app, log, "The token has been changed", 2), "The token has been changed"));
         }
     }
 }

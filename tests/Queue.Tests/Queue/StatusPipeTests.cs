@@ -141,8 +141,7 @@ namespace Program.Tests.Queue
         public void AnErrorGoesOutBeforeTheQueueStops()
         {
             var missing = Path.Combine(Path.GetTempPath(), "missing-" + Guid.NewGuid().ToString("N"));
-            using var app = StatusPipe.Isolate(new QueueApp("{\"UploadType\":\"nsf\",\"Configuration\":{\"SharedFolderPath\":" +
-                JsonConvert.ToString(missing) + "}}")).Start();
+            using var app = StatusPipe.Isolate(new QueueApp(NsfUploadTests.Upload(missing))).Start();
             using var pipe = new StatusPipe(app);
 
             Assert.Contains("ArchivingFolderPathNotFound", pipe.WaitFor("\"EventName\":\"Error\""));

@@ -2,9 +2,6 @@ namespace TaskMining.FileSystemWatcher
 {
     public enum ChangeType
     {
-        Created,
-        Changed,
-        Deleted,
-        Renamed
+        Created
     }
 }

@@ -11,9 +11,6 @@ namespace TaskMining.FileSystemWatcher
             var watcher = fileSystem.FileSystemWatcher.CreateNew(path);
 
             watcher.Created += (_, e) => onChanged(new FileChangedEvent(ChangeType.Created));
-            watcher.Changed += (_, e) => onChanged(new FileChangedEvent(ChangeType.Changed));
-            watcher.Deleted += (_, e) => onChanged(new FileChangedEvent(ChangeType.Deleted));
-            watcher.Renamed += (_, e) => onChanged(new FileChangedEvent(ChangeType.Renamed));
             watcher.Error += (_, e) => onError(e);
 
             return watcher;

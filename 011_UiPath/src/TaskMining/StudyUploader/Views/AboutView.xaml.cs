@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using UiPath.TaskMining.Uploader.App.Core.Helpers;
 
 namespace TaskMining.StudyUploader.Views
 {
@@ -8,10 +7,5 @@ namespace TaskMining.StudyUploader.Views
     /// </summary>
     public partial class AboutView : Page
     {
-        public AboutView()
-        {
-            InitializeComponent();
-            VersionText.Text = "Version " + AppVersionHelper.GetAppVersion();
-        }
     }
 }

@@ -2,9 +2,6 @@ using System;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
-using Microsoft.Extensions.DependencyInjection;
-using TaskMining.StudyUploader.Views;
-using UiPath.TaskMining.Uploader.App.Core.Mvvm;
 
 namespace UiPath.TaskMining.Uploader.App
 {
@@ -18,11 +15,6 @@ namespace UiPath.TaskMining.Uploader.App
         }
 
         public Frame GetNavigationFrame() => NavigationFrame;
-
-        private void HandleOpenAbout(object sender, RoutedEventArgs e)
-        {
-            App.Current.Services.GetRequiredService<IAppNavigation>().Navigate<AboutView>();
-        }
 
         private void HandleOpenLogsDirectory(object sender, RoutedEventArgs e)
         {

@@ -7,15 +7,6 @@ namespace UiPath.TaskMining.Uploader.App.Core.Mvvm
     /// </summary>
     public interface IAppNavigation
     {
-        bool CanGoBack { get; }
-
-        void GoBack();
-
-        /// <summary>
-        /// Forgets the pages behind the current one.
-        /// </summary>
-        void ResetHistory();
-
         /// <summary>
         /// Shows the view of that type; the state reaches it as its navigation handle's Context.
         /// </summary>

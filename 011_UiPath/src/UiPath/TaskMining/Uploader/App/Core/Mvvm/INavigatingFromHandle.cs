@@ -1,10 +1,9 @@
 namespace UiPath.TaskMining.Uploader.App.Core.Mvvm
 {
     /// <summary>
-    /// Handed to the view left, which may keep the frame where it is.
+    /// Handed to the view left.
     /// </summary>
     public interface INavigatingFromHandle
     {
-        void Cancel();
     }
 }

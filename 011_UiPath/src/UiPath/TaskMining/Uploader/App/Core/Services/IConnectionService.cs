@@ -2,6 +2,5 @@ namespace UiPath.TaskMining.Uploader.App.Core.Services
 {
     public interface IConnectionService
     {
-        bool IsConnectionAvailable();
     }
 }

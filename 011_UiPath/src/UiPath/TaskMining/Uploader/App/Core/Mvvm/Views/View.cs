@@ -9,16 +9,11 @@ namespace UiPath.TaskMining.Uploader.App.Core.Mvvm.Views
     {
         public void NavigatingFrom(INavigatingFromHandle handle)
         {
-            OnNavigatingFrom(handle);
         }
 
         public void NavigatedTo(INavigationHandle handle)
         {
             OnNavigatedTo(handle);
-        }
-
-        protected virtual void OnNavigatingFrom(INavigatingFromHandle handle)
-        {
         }
 
         protected virtual void OnNavigatedTo(INavigationHandle handle)
