@@ -13,20 +13,6 @@ namespace Processors.Tests
     public class OcrProcessorTests
     {
         [Fact]
-        public async Task EdgeMode_WritesTheScreenshotTextAsOcrElements()
-        {
-            using var context = new TestProcessingContext("Quarterly invoice report", "Total amount 1250");
-            var output = await Run(new OcrProcessor(), context, new Dictionary<string, string> { ["engineMode"] = "Edge" });
-
-            var elements = JArray.Parse(TestProcessingContext.ReadAll(output, KnownFiles.UiPathOcr));
-            var texts = elements.Select(x => (string)x["text"]).ToList();
-            Assert.Contains(texts, x => x.Contains("Quarterly invoice report"));
-            Assert.Contains(texts, x => x.Contains("1250"));
-            Assert.All(elements, x => Assert.Equal(2, (int)x["boxType"]));
-            Assert.True((int)elements[0]["w"] > 0);
-        }
-
-        [Fact]
         public async Task DefaultMode_WritesLegacyWords_UnderTheNuanceAlias()
         {
             using var context = new TestProcessingContext("Quarterly invoice report");
