@@ -49,7 +49,7 @@ namespace Program.Tests.Queue
         public async Task On_demand_upload_sends_only_items_captured_before_the_newest_request()
         {
             var target = await StudyTarget.CreateAsync(_standIn);
-            using var app = NewApp(target, "ondemand");
+            using var app = new QueueApp(target.UploadJson("ondemand"), extraSettings: "\"TimeBeforeStartProcessing\":5,");
             app.Capture("000000001", DateTime.UtcNow.AddMinutes(-10));
             await _standIn.AdminSendAsync(HttpMethod.Post,
                 $"acme/DefaultTenant/taskmining_/console/v2/api/admin/p/{target.ProjectId}/uploading/requests", "{\"userId\":\"user-7\"}");
