@@ -39,7 +39,7 @@ namespace UiPath.WebAppDotNetHook
                 JsonTools.ExtractInteger(resultDict, "retCode", out var retCode) != RequestResultCode.Success || retCode <= 0 || 
                 !resultDict.ContainsKey("results") || !(resultDict["results"] is JArray))
             {
-                return Error(offsetsResult.Status, "could not parse result json.");
+                return Error(collectionResult.Status, "could not parse result json.");
             }
 
             // merge offsets

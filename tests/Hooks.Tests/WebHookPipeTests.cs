@@ -111,6 +111,8 @@ namespace Hooks.Tests
             Assert.Equal(4, (int)_run.Answer("{\"browserWnd\": \"$browserWnd\", \"browserId\": \"$browserId\", \"messageId\": \"10\"}")["resultCode"]);
             Assert.Equal(5, (int)_run.Answer("0 {}")["resultCode"]);
             Assert.Equal(6, (int)_run.Answer("{\"browserWnd\": \"$browserWnd\", \"browserId\": \"99\", \"messageId\": \"10\", \"inputJson\": \"{}\"}")["resultCode"]);
+            // the document's offsets are found, the search itself cannot make its script: its own code, not Success
+            Assert.Equal(15, (int)_run.Answer("9 not json")["resultCode"]);
         }
     }
 }
