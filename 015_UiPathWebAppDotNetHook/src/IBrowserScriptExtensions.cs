@@ -91,6 +91,11 @@ namespace UiPath.WebAppDotNetHook
 
 
             var topmostWindowRect = frameworkTools.GetTopmostWindowPosition(browser.VisualElement);
+            if (topmostWindowRect == null)
+            {
+                Logger.DTError("GetBrowserPositionData failed - could not get topmost window position.");
+                return null;
+            }
             var topmostWindowPos = topmostWindowRect.Value;
 
 
