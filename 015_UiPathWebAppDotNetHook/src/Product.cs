@@ -6,6 +6,8 @@ namespace UiPath.WebAppDotNetHook
     class Product
     {
         static string _version;
+        // the version resource holds the plain dotted version, or the version header's define ("21, 10, 30, 58966")
+        static readonly Regex VersionPattern = new Regex("#define VAL_PRODUCT_VERSION \"(?<version>.*)\"|^(?<version>[0-9.]+)$", RegexOptions.Compiled);
         public static string Version { get
             {
                 if (_version == null)
@@ -19,9 +21,8 @@ namespace UiPath.WebAppDotNetHook
         {
             var count = 0;
             var versionSrc = Resources.VersionInfo.Version;
-            var r = new System.Text.RegularExpressions.Regex("#define VAL_PRODUCT_VERSION \"(.*)\"", RegexOptions.Compiled);
-            Match m = r.Match(versionSrc);
-            foreach (Match mt in r.Matches(versionSrc))
+            Match m = VersionPattern.Match(versionSrc);
+            foreach (Match mt in VersionPattern.Matches(versionSrc))
             {
                 count += 1;
             }
@@ -36,7 +37,7 @@ namespace UiPath.WebAppDotNetHook
             }
 
             var string_value = m.Groups[1].Value;
-            return string_value.Replace(", ", "_");
+            return string_value.Replace(", ", "_").Replace(".", "_");
         }
     }
 }

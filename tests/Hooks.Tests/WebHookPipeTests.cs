@@ -70,6 +70,8 @@ namespace Hooks.Tests
             Assert.Equal("Sent for Ada", (string)Answer("5 {\"customId\": \"8\", \"getFullText\": 0}")["value"]);
             Assert.Equal("input", (string)Answer("19 {}")["tag"]);
             Assert.Equal("Grace!", (string)Answer("23 {\"customId\": \"1\", \"jsCode\": \"function(e, input) { return e.value + input; }\", \"input\": \"!\"}")["output"]);
+            // the scripts' page-wide context is named after the product version (21.10.30.58966 in the version resource)
+            Assert.Equal("true", (string)Answer("23 {\"customId\": \"1\", \"jsCode\": \"function(e) { return 'g_uipath_cefSharp_21_10_30_58966' in window; }\"}")["output"]);
         }
 
         [Fact]
