@@ -35,11 +35,20 @@ namespace UiPath.WebAppDotNetHook
 
             foreach (Assembly entry in assemblies)
             {
-                var types = entry.GetTypes();
+                Type[] types;
+                try
+                {
+                    types = entry.GetTypes();
+                }
+                catch (ReflectionTypeLoadException ex)
+                {
+                    // the types that did load; the others are null
+                    types = ex.Types;
+                }
                 foreach(Type t in types)
                 {
                     //early termination
-                    if (t.FullName == typeName)
+                    if (t != null && t.FullName == typeName)
                     {
                         return t;
                     }
