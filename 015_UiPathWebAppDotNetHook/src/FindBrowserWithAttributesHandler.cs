@@ -93,7 +93,7 @@ namespace UiPath.WebAppDotNetHook
                 !GetHtmlAttributeTools.ExtractGetHtmlAttributeResult(result.Data as string, out var jsVal, out var retCode) || retCode <= 0)
             {
                 // don't reject in this case, if our call fails we'll just not set ready=false
-                return true;
+                return false;
             }
 
             return jsVal == "0";
