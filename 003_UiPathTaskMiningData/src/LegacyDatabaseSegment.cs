@@ -119,8 +119,10 @@ namespace UiPath.TaskMining.Data
                       .ToList();            // CSV     - read just the first five tokens
 
             var dummyModelKey = Path.GetFileNameWithoutExtension(path);     // file name as dummy ModelKey
+            if (headerLine.Count < 5 ||
+                !DateTime.TryParseExact(headerLine[4], DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var creationDate))
+                return null;
             var userId = headerLine[0];
-            var creationDate = DateTime.ParseExact(headerLine[4], DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal);
 
             return new ActionIdentifier(creationDate, userId, dummyModelKey);
         }

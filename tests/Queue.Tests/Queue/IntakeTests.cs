@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
 using UiPath.TaskMining.Data;
@@ -54,6 +55,22 @@ namespace Program.Tests.Queue
             var newer = File.GetLastWriteTimeUtc(Path.Combine(app.Folder, "Ready", "000000002.zip"));
             Assert.True(older < newer, $"packed newest first: {older:T} {newer:T}");
             Assert.True(newer >= captured.AddSeconds(20), "packed before TimeBeforeStartProcessing");
+        }
+
+        [Fact]
+        public void The_reader_skips_a_zip_whose_csv_header_is_short_or_undated()
+        {
+            var ready = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ready-" + Guid.NewGuid().ToString("N"))).FullName;
+            foreach (var (id, header) in new[] { ("000000001", "user-7,notepad,Untitled,Click,2024 05 06 10:11:12.345"), ("000000002", "user-7,notepad"), ("000000003", "user-7,notepad,Untitled,Click,today") })
+            {
+                using var archive = new ZipArchive(File.Create(Path.Combine(ready, id + ".zip")), ZipArchiveMode.Create);
+                using var writer = new StreamWriter(archive.CreateEntry(id + ".csv").Open());
+                writer.Write("sep=,\n" + header + "\n");
+            }
+
+            var actions = new LegacyDatabaseSegment().EnumerateFiles(ready);
+            Directory.Delete(ready, true);
+            Assert.Equal(new[] { "000000001" }, actions.Keys.Select(Path.GetFileNameWithoutExtension));
         }
     }
 }
