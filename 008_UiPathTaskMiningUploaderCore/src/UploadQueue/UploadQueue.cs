@@ -119,7 +119,7 @@ public class UploadQueue
         }
 
         _cancel = new CancellationTokenSource();
-        _uploadThread = new Thread(DoUpload) {IsBackground = true};
+        _uploadThread = new Thread(parameter => DoUpload(parameter).Wait()) {IsBackground = true};
         _uploadThread.Start(_cancel.Token);
     }
 
@@ -134,7 +134,7 @@ public class UploadQueue
         ReportUploadStatusChanged(false);
     }
 
-    private async void DoUpload(object parameter)
+    private async Task DoUpload(object parameter)
     {
         var cancellation = (CancellationToken) parameter;
 
@@ -220,6 +220,10 @@ public class UploadQueue
 
             await Task.WhenAll(tasks);
             _logger.LogInformation("Finished uploading files");
+        }
+        catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
+        {
+            _logger.LogInformation("Finished uploading files due to stop.");
         }
         catch (Exception ex)
         {

@@ -56,6 +56,24 @@ namespace Program.Tests.UploaderCore
             Assert.Equal((0u, 1u), run.Progress);
         }
 
+        [Fact]
+        public async Task Stop_during_an_upload_waits_for_it_and_ends_without_an_error()
+        {
+            var target = await StudyTarget.CreateAsync(_standIn);
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "upload-queue-" + Guid.NewGuid().ToString("N"))).FullName;
+            var run = new Run(Enumerable.Range(3, 3).Select(i => StudyTarget.WriteCapturedZip(Path.Combine(folder, $"00000000{i}.zip"))).ToArray(), UserUploadRetryChoice.Retry) { SlowFirstUpload = true };
+            var queue = Build(target, run, 1);
+
+            queue.StartUpload();
+            await Task.WhenAny(Task.WhenAll(run.Handed.Task, run.Started.Task), Task.Delay(TimeSpan.FromSeconds(60)));
+            queue.StopUpload();
+            Directory.Delete(folder, true);
+
+            Assert.False(queue.IsRunning);
+            Assert.Equal(3, run.Events.Count(e => e == "uploading False"));
+            Assert.Null(await run.Finished.Task);
+        }
+
         /// <summary>
         /// A broken zip, a captured zip and one the callbacks skip; failures count from the first one on.
         /// </summary>
@@ -72,8 +90,8 @@ namespace Program.Tests.UploaderCore
             return run;
         }
 
-        private UploadQueue Build(StudyTarget target, Run run) => UploadQueue.Builder.Create()
-            .Configure(c => c.FailedFilesThreshold = 0)
+        private UploadQueue Build(StudyTarget target, Run run, int maxParallelUploads = -1) => UploadQueue.Builder.Create()
+            .Configure(c => { c.FailedFilesThreshold = 0; c.MaxParallelUploads = maxParallelUploads; })
             .UseAifClient(_standIn.Aif())
             .UseTaskMiningClient(_standIn.Studies())
             .SetMetadata(new UploadMetadata
@@ -88,7 +106,7 @@ namespace Program.Tests.UploaderCore
             .SetUserInteraction(run)
             .Build();
 
-        /// <summary>The host's side: hands the files in one at a time, once the previous one is done, and records what it is told.</summary>
+        /// <summary>The host's side: hands the files in one at a time, once the previous one is done (all at once when the first upload is slow), and records what it is told.</summary>
         private sealed class Run : IFilesSource, IEventsListener, IFilesProcessingCallbacks, IUserInteractionCallbacks
         {
             private readonly string[] _files;
@@ -103,6 +121,9 @@ namespace Program.Tests.UploaderCore
 
             public ConcurrentQueue<string> Events { get; } = new();
             public TaskCompletionSource<Exception> Finished { get; } = new();
+            public bool SlowFirstUpload { get; set; }
+            public TaskCompletionSource<bool> Handed { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+            public TaskCompletionSource<bool> Started { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
             public int Asked { get; private set; }
             public (uint, uint) Progress { get; private set; }
 
@@ -111,8 +132,11 @@ namespace Program.Tests.UploaderCore
                 foreach (var file in _files)
                 {
                     yield return file;
-                    await Task.WhenAny(Done(file).Task, Finished.Task);
+                    if (!SlowFirstUpload)
+                        await Task.WhenAny(Done(file).Task, Finished.Task);
                 }
+
+                Handed.TrySetResult(true);
             }
 
             public Task<bool> CheckFileShouldBeUploaded(string filePath)
@@ -146,6 +170,11 @@ namespace Program.Tests.UploaderCore
             public void OnFileUploadStatusChanged(string file, FileUploadStatus status, TransportFileResult result)
             {
                 Events.Enqueue($"{Path.GetFileName(file)} {status} {result.Outcome}");
+                if (SlowFirstUpload && status == FileUploadStatus.Uploading && Started.TrySetResult(true))
+                {
+                    Thread.Sleep(1000);
+                }
+
                 if (status != FileUploadStatus.Uploading)
                 {
                     Done(file).TrySetResult(true);
