@@ -27,7 +27,7 @@ namespace UiPath.TaskMining.Uploader.Core.Helpers
             string fileId = Path.GetFileNameWithoutExtension(file.Path);
 
             if (fileId?.Length != 9 &&
-                "ready".Equals(Path.GetDirectoryName(file.Path)?.ToLower()))
+                !"ready".Equals(Path.GetFileName(Path.GetDirectoryName(file.Path))?.ToLower()))
             {
                 throw new UploadQueueException("File " + fileId  + " is not in Ready folder");
             }
