@@ -37,10 +37,10 @@ namespace Program.Tests.Queue
 
         static string JValue(string s) => new JValue(s).ToString(Newtonsoft.Json.Formatting.None);
 
-        public QueueApp Start(string config = "config.json")
+        public QueueApp Start(string config = "config.json", bool withRecorderSettings = true)
         {
             var exe = Path.Combine(AppFolder, "TaskMining.Queue.App.exe");
-            var arguments = $"\"{exe}\" -d \"{Folder}\" -r \"{Path.Combine(Folder, "Settings")}\" -c \"{config}\"";
+            var arguments = $"\"{exe}\" -d \"{Folder}\"" + (withRecorderSettings ? $" -r \"{Path.Combine(Folder, "Settings")}\"" : "") + $" -c \"{config}\"";
             var info = new ProcessStartInfo(UnderShell ? "sh" : "mono", UnderShell ? $"-c \"mono {arguments.Replace('"', '\'')} & wait\"" : arguments)
             {
                 UseShellExecute = false,

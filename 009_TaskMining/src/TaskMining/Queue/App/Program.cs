@@ -83,7 +83,7 @@ namespace TaskMining.Queue.App
             {
                 var configFileFullName = workingDirectory.MakeAbsolutePath(options.ConfigFile.ToString());
                 var configFile = FileSystem.FileInfo.FromFileName(configFileFullName);
-                var recorderSettingsFile = new FileInfoWrapper(FileSystem, options.RecorderSettingsFile);
+                var recorderSettingsFile = new FileInfoWrapper(FileSystem, options.RecorderSettingsFile ?? new FileInfo(workingDirectory.MakeAbsolutePath("Settings")));
 
                 var queueSettings = LoadQueueSettings(configFile, workingDirectory, logsDirectory, recorderSettingsFile);
 
