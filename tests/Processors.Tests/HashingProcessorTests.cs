@@ -47,6 +47,17 @@ namespace Processors.Tests
             Assert.Equal(Hash("mario"), (string)cv["Items"][0]["Value"]["Text"]);
         }
 
+        [Fact]
+        public async Task AnEmptyFirstCsvField_KeepsTheNextFieldInItsColumn()
+        {
+            using var context = new TestProcessingContext();
+            context.AddInputFile(KnownFiles.Csv, "ClipboardContent,keyStroke,ElementName\n,\"abc\",\"Submit\"\n");
+
+            var output = await OcrProcessorTests.Run(new HashingProcessor(), context, new Dictionary<string, string> { ["salt"] = Salt, ["hashAlgorithm"] = "SHA512" });
+
+            Assert.Equal($"\"\",\"{Hash("abc")}\",\"Submit\"", TestProcessingContext.ReadAll(output, KnownFiles.Csv).Split('\n')[1].TrimEnd('\r'));
+        }
+
         private static string Hash(string word)
             => string.Concat(SHA512.Create().ComputeHash(Encoding.UTF8.GetBytes(word + Salt)).Select(x => x.ToString("X2")));
     }

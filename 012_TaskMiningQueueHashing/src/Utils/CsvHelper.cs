@@ -9,7 +9,7 @@ namespace TaskMining.Queue.Hashing.Utils
 {
     public class CsvHelper
     {
-        private static readonly Regex CsvSplit = new Regex("(?:^|,)(\"(?:[^\"]+|\"\")*\"|[^,]*)", RegexOptions.Compiled);
+        private static readonly Regex CsvSplit = new Regex("(?<=^|,)(\"(?:[^\"]+|\"\")*\"|[^,]*)", RegexOptions.Compiled);
         private static readonly string _delimiter = ",";
 
         public CsvConfigModel ReadCsv(Stream stream)
@@ -69,10 +69,6 @@ namespace TaskMining.Queue.Hashing.Utils
             foreach (Match match in CsvSplit.Matches(input))
             {
                 var value = match.Value;
-                if (value.Length == 0)
-                {
-                    result.Add(string.Empty);
-                }
                 result.Add(value.TrimStart(','));
             }
 
