@@ -58,6 +58,24 @@ namespace Processors.Tests
             Assert.Equal($"\"\",\"{Hash("abc")}\",\"Submit\"", TestProcessingContext.ReadAll(output, KnownFiles.Csv).Split('\n')[1].TrimEnd('\r'));
         }
 
+        [Fact]
+        public async Task JapaneseFullWidthWordsAreHashed_AndCvCoordinatesAreKept()
+        {
+            using var context = new TestProcessingContext();
+            context.AddInputFile(KnownFiles.Csv, "ClipboardContent\n\"x\"\n");
+            context.AddInputFile(KnownFiles.Ocr, @"{""Words"":[{""Text"":""電話０３１２３４５６７８"",""Language"":""ja""}]}");
+            context.AddInputFile(KnownFiles.ComputerVision, @"{""Items"":[{""Value"":{""Text"":""Mario"",""Coordinates"":""10,20,100,30""}}]}");
+
+            var output = await OcrProcessorTests.Run(new HashingProcessor(), context, new Dictionary<string, string>
+            {
+                ["salt"] = Salt, ["hashOcr"] = "true", ["hashAlgorithm"] = "SHA512", ["additionalLanguage"] = "jpn",
+            });
+
+            // 電話 is an allowed Japanese word; the full-width digits are not
+            Assert.Equal($"電話 {Hash("０３１２３４５６７８")}", (string)JObject.Parse(TestProcessingContext.ReadAll(output, KnownFiles.Ocr))["Words"][0]["Text"]);
+            Assert.Equal("10,20,100,30", (string)JObject.Parse(TestProcessingContext.ReadAll(output, KnownFiles.ComputerVision))["Items"][0]["Value"]["Coordinates"]);
+        }
+
         private static string Hash(string word)
             => string.Concat(SHA512.Create().ComputeHash(Encoding.UTF8.GetBytes(word + Salt)).Select(x => x.ToString("X2")));
     }

@@ -13,7 +13,7 @@ namespace TaskMining.Queue.Hashing.HashingEngine
     public class WordHashingEngine
     {
         private readonly HashFunction _hashFunction;
-        private readonly System.Text.RegularExpressions.Regex _wordRegex = new System.Text.RegularExpressions.Regex("([一-龠]+|[ぁ-ゔ]+|[ァ-ヴー]+|[a-zA-Z0-9]+|[ａ-ｚＡ-Ｚ０-９]+[々〆〤]+)+");
+        private readonly System.Text.RegularExpressions.Regex _wordRegex = new System.Text.RegularExpressions.Regex("([一-龠]+|[ぁ-ゔ]+|[ァ-ヴー]+|[a-zA-Z0-9]+|[ａ-ｚＡ-Ｚ０-９]+|[々〆〤]+)+");
         private readonly Dictionary<string, HashSet<string>> _libraryWords;
         public HashingConfig HashingConfig;
         private Tokenizer _japaneseTokenizer;

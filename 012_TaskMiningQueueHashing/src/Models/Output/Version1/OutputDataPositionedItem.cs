@@ -15,7 +15,7 @@ namespace TaskMining.Queue.Hashing.Models.Output.Version1
         [JsonProperty(DefaultValueHandling = DefaultValueHandling.Ignore)]
         public string Coordinates
         {
-            get => Rectangle.ToLtrbFormattedString();
+            get => $"{Rectangle.X},{Rectangle.Y},{Rectangle.Width},{Rectangle.Height}";
             set
             {
                 DrawingExtensions.TryParseRectangle(value, out var rect);
