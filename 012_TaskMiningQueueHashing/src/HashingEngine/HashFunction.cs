@@ -23,7 +23,11 @@ namespace TaskMining.Queue.Hashing.HashingEngine
 
         public string ComputeHash(string inputString)
         {
-            var digestBytes = _algorithm.ComputeHash(Encoding.UTF8.GetBytes(inputString + _salt));
+            byte[] digestBytes;
+            lock (_algorithm)
+            {
+                digestBytes = _algorithm.ComputeHash(Encoding.UTF8.GetBytes(inputString + _salt));
+            }
 
             var builder = new StringBuilder();
             foreach (var digestByte in digestBytes)
