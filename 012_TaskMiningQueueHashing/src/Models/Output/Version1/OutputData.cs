@@ -26,6 +26,7 @@ namespace TaskMining.Queue.Hashing.Models.Output.Version1
         {
             var newContexts = Items
                 .Select(x => x.Context)
+                .Where(x => x != null)
                 .Distinct()
                 .ToList();
 
