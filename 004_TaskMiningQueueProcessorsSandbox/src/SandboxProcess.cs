@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
@@ -266,6 +267,7 @@ namespace TaskMining.Queue.Processors.Sandboxing.Core
                 ProcessorSandbox.Starter sandboxProcessStarter = null;
                 Process sandboxProcess = null;
                 IProcessorSandboxEndpoints ipcProxy = null;
+                ExceptionDispatchInfo cancelled = null;
 
                 async Task<Result> RunStartAttempt()
                 {
@@ -359,9 +361,10 @@ namespace TaskMining.Queue.Processors.Sandboxing.Core
 
                     sandboxInitResult = attemptResult;
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException ex)
                 {
-                    throw;
+                    // rethrown once the started process and its channel are dropped
+                    cancelled = ExceptionDispatchInfo.Capture(ex);
                 }
                 catch (Exception ex)
                 {
@@ -391,6 +394,7 @@ namespace TaskMining.Queue.Processors.Sandboxing.Core
                     Logger.LogError(ex1, "Failed to drop ipc channel");
                 }
 
+                cancelled?.Throw();
                 Logger.LogResultError($"Failed to start sandbox process, attempt {startAttempt + 1} of {attempts}", sandboxInitResult);
                 await Task.Delay(3000, cancellation);
                 cancellation.ThrowIfCancellationRequested();
