@@ -212,6 +212,13 @@ namespace TaskMining.Queue.Processors.Sandboxing.Core
         [ExcludeFromCodeCoverage]
         private void OnProcessExited(object sender, EventArgs e)
         {
+            // a process that a restart or assignment already replaced needs nothing more
+            using var assignLock = _assignLock.Lock();
+            if (sender != _process)
+            {
+                return;
+            }
+
             Logger.LogInformation("Sandbox process down. Restarting...");
 
             _isActive = false;
