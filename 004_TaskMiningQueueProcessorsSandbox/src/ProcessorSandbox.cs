@@ -268,7 +268,8 @@ namespace TaskMining.Queue.Processors.Sandboxing.Core
                 {
                     IsSandboxAvailable = false;
                     // fire-and-forget 
-                    Task.Run(Restart, CancellationToken.None);
+                    Task.Run(Restart, CancellationToken.None)
+                        .ContinueWith(t => Logger.LogError(t.Exception.GetBaseException(), "Processor sandbox stays unavailable"), TaskContinuationOptions.OnlyOnFaulted);
                 }
             }
         }
