@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
@@ -211,6 +212,13 @@ namespace TaskMining.Queue.Processors.Sandboxing.Core
         [ExcludeFromCodeCoverage]
         private void OnProcessExited(object sender, EventArgs e)
         {
+            // a process that a restart or assignment already replaced needs nothing more
+            using var assignLock = _assignLock.Lock();
+            if (sender != _process)
+            {
+                return;
+            }
+
             Logger.LogInformation("Sandbox process down. Restarting...");
 
             _isActive = false;
@@ -266,6 +274,7 @@ namespace TaskMining.Queue.Processors.Sandboxing.Core
                 ProcessorSandbox.Starter sandboxProcessStarter = null;
                 Process sandboxProcess = null;
                 IProcessorSandboxEndpoints ipcProxy = null;
+                ExceptionDispatchInfo cancelled = null;
 
                 async Task<Result> RunStartAttempt()
                 {
@@ -359,9 +368,10 @@ namespace TaskMining.Queue.Processors.Sandboxing.Core
 
                     sandboxInitResult = attemptResult;
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException ex)
                 {
-                    throw;
+                    // rethrown once the started process and its channel are dropped
+                    cancelled = ExceptionDispatchInfo.Capture(ex);
                 }
                 catch (Exception ex)
                 {
@@ -391,6 +401,7 @@ namespace TaskMining.Queue.Processors.Sandboxing.Core
                     Logger.LogError(ex1, "Failed to drop ipc channel");
                 }
 
+                cancelled?.Throw();
                 Logger.LogResultError($"Failed to start sandbox process, attempt {startAttempt + 1} of {attempts}", sandboxInitResult);
                 await Task.Delay(3000, cancellation);
                 cancellation.ThrowIfCancellationRequested();
