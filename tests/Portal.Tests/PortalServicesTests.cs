@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading;
 using System.Threading.Tasks;
 using TaskMining.Portal.Client;
 using TaskMining.Portal.Client.AutomationHub;
@@ -45,6 +47,8 @@ namespace Portal.Tests
             Assert.Equal(("Second", "Enabled"), (tenant.Name, tenant.Status));
             Assert.Equal(new[] { "taskmining", "aifabric" }, tenant.TenantServiceInstances.Select(s => s.ServiceType));
             Assert.Equal("acme", (await discovery.GetOrganizationAsync()).LogicalName);
+            var signedIn = new DiscoveryClient(new PortalAuthority(new BearerHandler()), endpoints).Discovery;
+            Assert.Equal("acme", (await signedIn.GetOrganizationAsync()).LogicalName);
         }
 
         [Fact]
@@ -131,6 +135,16 @@ namespace Portal.Tests
         private AutomationHubClient NewHub()
         {
             return new AutomationHubClient(_standIn.Authority, new AutomationHubEndpoints(_standIn.Url("{organization}/{tenant}/automationhub_")));
+        }
+
+        /// <summary>Sends the token as the uploader app's sign-in handler does.</summary>
+        private sealed class BearerHandler : DelegatingHandler
+        {
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", "signed-in-token");
+                return base.SendAsync(request, cancellationToken);
+            }
         }
     }
 }

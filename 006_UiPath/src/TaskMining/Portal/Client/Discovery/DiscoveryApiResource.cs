@@ -2,7 +2,6 @@ namespace TaskMining.Portal.Client.Discovery
 {
     using System;
     using System.Net.Http;
-    using System.Net.Http.Headers;
     using System.Threading.Tasks;
     using Newtonsoft.Json;
     using global::TaskMining.Portal.Client.CircuitBreaker;
@@ -85,41 +84,38 @@ namespace TaskMining.Portal.Client.Discovery
         {
             var discovery = await this.GetServiceDiscoveryAsync();
 
-            using (var client = new HttpClient())
+            var client = this.Context.HttpClient;
+
+            HttpResponseMessage response = null;
+            string responseString = string.Empty;
+            DiscoveryOrganization organization;
+
+            try
             {
-                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", this.Context.Authority.AuthToken);
-
-                HttpResponseMessage response = null;
-                string responseString = string.Empty;
-                DiscoveryOrganization organization;
-
-                try
-                {
-                    response = await client.GetAsync(discovery.OrganizationUrl).ConfigureAwait(false);
-                    response.EnsureSuccessStatusCode();
-                    responseString = await response.Content.ReadAsStringAsync();
-                    organization = JsonConvert.DeserializeObject<DiscoveryOrganization>(responseString);
-                }
-                catch (Exception ex)
-                {
-                    var apiResponse = new ApiHttpResponse<DiscoveryOrganization>()
-                    {
-                        ContentString = responseString,
-                        RequestMessage = new HttpRequestMessage
-                        {
-                            RequestUri = new Uri(discovery.OrganizationUrl),
-                            Method = HttpMethod.Get
-                        },
-                        ResponseMessage = response,
-                        ErrorException = ex,
-                    };
-
-                    throw new ApiRequestException(apiResponse, this.FormatExceptionMessage(FailMessageGetOrganization));
-                }
-
-                organization.Tenants = discovery.Tenants;
-                return organization;
+                response = await client.GetAsync(discovery.OrganizationUrl).ConfigureAwait(false);
+                response.EnsureSuccessStatusCode();
+                responseString = await response.Content.ReadAsStringAsync();
+                organization = JsonConvert.DeserializeObject<DiscoveryOrganization>(responseString);
             }
+            catch (Exception ex)
+            {
+                var apiResponse = new ApiHttpResponse<DiscoveryOrganization>()
+                {
+                    ContentString = responseString,
+                    RequestMessage = new HttpRequestMessage
+                    {
+                        RequestUri = new Uri(discovery.OrganizationUrl),
+                        Method = HttpMethod.Get
+                    },
+                    ResponseMessage = response,
+                    ErrorException = ex,
+                };
+
+                throw new ApiRequestException(apiResponse, this.FormatExceptionMessage(FailMessageGetOrganization));
+            }
+
+            organization.Tenants = discovery.Tenants;
+            return organization;
         }
     }
 }
