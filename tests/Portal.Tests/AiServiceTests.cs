@@ -70,6 +70,19 @@ namespace Portal.Tests
         }
 
         [Fact]
+        public async Task A_blob_name_with_query_characters_is_signed_whole()
+        {
+            var aif = _standIn.Aif();
+            var dataset = await _standIn.NewDatasetAsync(aif);
+
+            var one = (await aif.SignedUrl.GetSingleSignedUrlForUploadAsync("u/R&D a+b=c#1.zip", dataset)).Data;
+            await aif.DatasetFiles.UploadAsync(one, new byte[] { 5 });
+
+            var listed = (await aif.DatasetFiles.ListFilesAsync(dataset, "u/")).Data;
+            Assert.Equal($"{dataset.ProjectId}/{dataset.Id}/u/R&D a+b=c#1.zip", listed.Items.Single().BlobName);
+        }
+
+        [Fact]
         public async Task Dataset_files_are_listed_page_by_page()
         {
             var aif = _standIn.Aif();

@@ -92,7 +92,7 @@ namespace UiPath.Portal.Client.Core
 
         public IHttpRequestMessageBuilder AddQueryParameter(string name, string value, bool escape = true)
         {
-            var v = escape ? Uri.EscapeUriString(value) : value;
+            var v = escape ? Uri.EscapeDataString(value) : value;
 
             return AddParameter(name, v, HttpRequestMessageValueKind.Query);
         }
