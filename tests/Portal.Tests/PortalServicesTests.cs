@@ -113,6 +113,8 @@ namespace Portal.Tests
             Assert.Equal(idea.ProcessUuid, (await hub.GetIdea(idea.Id.ToString())).ProcessUuid);
             Assert.Contains((await hub.GetHierarchy()).Categories, c => c.Name == "Insurance");
             await Assert.ThrowsAsync<ApiRequestException>(() => hub.SubmitIdea("{\"process_description\":\"no name\"}"));
+            var list = await Assert.ThrowsAsync<ApiRequestException>(() => hub.SubmitIdea("[{\"process_name\":\"Claims intake\"}]"));
+            Assert.Equal(HttpStatusCode.BadRequest, list.Response.StatusCode);
         }
 
         [Fact]

@@ -168,9 +168,9 @@ namespace UiPath.Portal.Client.Core
 
                 if (_content is StringContent)
                 {
-                    var contentJson = JObject.Parse(await _content.ReadAsStringAsync().ConfigureAwait(false));
+                    var contentJson = ParseJsonObject(await _content.ReadAsStringAsync().ConfigureAwait(false));
 
-                    if (contentJson.ContainsKey(paramName))
+                    if (contentJson != null && contentJson.ContainsKey(paramName))
                     {
                         return contentJson.GetValue(paramName).ToString();
                     }
@@ -178,6 +178,18 @@ namespace UiPath.Portal.Client.Core
             }
 
             return _resolvedUri;
+        }
+
+        private static JObject ParseJsonObject(string content)
+        {
+            try
+            {
+                return JToken.Parse(content) as JObject;
+            }
+            catch (JsonReaderException)
+            {
+                return null;
+            }
         }
 
         private static void SetHeaders(HttpRequestMessage httpRequestMessage,
