@@ -214,8 +214,7 @@ namespace UiPath.Portal.Client.Core
                         () => { });
 
                 var cbp = new CircuitBreakerPartition { Level = partitionLevel, Value = partitionValue };
-                CircuitBreakerPolicies.TryAdd(cbp, policy);
-                val = policy;
+                val = CircuitBreakerPolicies.GetOrAdd(cbp, policy);
             }
 
             return element.Value ?? val;
