@@ -241,7 +241,7 @@ namespace UiPath.TaskMining.Uploader.App.ViewModels
 			_logger.LogInformation("Upload completed, notifying the analyzer gateway");
 
 			// Calculate skipped count, more info -> check logs
-			var skippedCount = Total - (Uploaded + Existing);
+			var skippedCount = Total - Uploaded;
 			var existingMessage = Existing > 0 ? $"\n{Existing} were uploaded previously" : string.Empty;
 			var skippedMessage = skippedCount > 0 ? $"\n{skippedCount} files were skipped, more information in logs" : string.Empty;
 
@@ -256,7 +256,16 @@ namespace UiPath.TaskMining.Uploader.App.ViewModels
 				UploadedFiles = uploadProgress.Uploaded,
 				SizeOfUploadedFiles = 0
 			};
-			await TaskMiningClient.Studies.ReportUploadStatusAsync(prepareStudyContext);
+			try
+			{
+				await TaskMiningClient.Studies.ReportUploadStatusAsync(prepareStudyContext);
+			}
+			catch (Exception exception)
+			{
+				_logger.LogError(exception, "Failed to report the upload status");
+				ErrorMessage = UploadCompleteButNotificationFailedMessage;
+				return;
+			}
 
 			if (!await Task.Run(() => _analyzerGateway.TryNotifyUpload(StudyName, uploadProgress.Uploaded)))
 			{
