@@ -185,15 +185,15 @@ namespace ServiceStandIn
                 return SignIn(request.HttpMethod, path, request.QueryString, body);
             }
 
-            if (segments[at] == "analyzer_")
-            {
-                return Analyzer(request.HttpMethod, path, request.QueryString);
-            }
-
             var authorization = request.Headers["Authorization"];
             if (authorization == null || !authorization.StartsWith("Bearer ") || authorization.Trim().Length <= "Bearer".Length)
             {
                 return Error(401, "A bearer token is required");
+            }
+
+            if (segments[at] == "analyzer_")
+            {
+                return Analyzer(request.HttpMethod, path, request.QueryString);
             }
 
             var method = request.HttpMethod;

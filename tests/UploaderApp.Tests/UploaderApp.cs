@@ -52,6 +52,7 @@ namespace UploaderApp.Tests
                 .AddInMemoryCollection(new Dictionary<string, string>
                 {
                     ["AppData:BasePath"] = Path.Combine(Folder, "app-data"),
+                    ["Endpoints:AnalyzerGateway"] = Server.BaseUrl + "analyzer_/",
                     ["Limits:MinAllowedActionsToUpload"] = "2",
                     ["Limits:EnoughActionsToUpload"] = "3",
                     ["Uploading:MaxParallelUploads"] = "2",

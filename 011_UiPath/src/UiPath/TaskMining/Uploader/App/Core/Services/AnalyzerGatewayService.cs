@@ -64,7 +64,16 @@ namespace UiPath.TaskMining.Uploader.App.Core.Services
                 throw new Exception(FailedToRetrieveEndpointMessage);
             }
 
-            return new RestClient(_endpoints.Value.AnalyzerGateway);
+            string accessToken = _store.HttpHandler?.AccessToken;
+            if (string.IsNullOrEmpty(accessToken))
+            {
+                _logger.LogError(FailedToRetrieveAccessTokenMessage);
+                throw new Exception(FailedToRetrieveAccessTokenMessage);
+            }
+
+            RestClient client = new RestClient(_endpoints.Value.AnalyzerGateway);
+            client.AddDefaultHeader(AuthorizationHeader, "Bearer " + accessToken);
+            return client;
         }
     }
 }
