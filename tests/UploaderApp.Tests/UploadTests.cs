@@ -89,9 +89,27 @@ namespace UploaderApp.Tests
             Assert.StartsWith("Data was uploaded successfully, but failed", view.ErrorMessage);
         }
 
-        private StartUploadModel Model(AppStore store) =>
+        /// <summary>
+        /// The start view's folder scan: a file removed in the seconds after it is passed over when the model reads the
+        /// files' attributes to tell cloud storage (two seconds after the scan's start), and the model tells what it found.
+        /// </summary>
+        [Fact]
+        public async Task A_file_removed_after_the_folder_scan_is_passed_over()
+        {
+            var store = await _app.SignInToTenantAsync();
+            store.Directory = CapturedZips(Path.Combine(_app.Folder, "removed"), 1, 3);
+            store.StudyName = "Removed files";
+            var listener = new ScanListener();
+            var model = Model(store, listener);
+            await model.InitializeAsync();
+            File.Delete(model.DirectorySource.FetchedFiles[0]);
+            await Task.Delay(TimeSpan.FromSeconds(3));
+            Assert.Equal(3, listener.AttributesChanged); // slow and cloud storage reset at the scan's start, then cloud storage found
+        }
+
+        private StartUploadModel Model(AppStore store, ScanListener listener = null) =>
             new StartUploadModel(store, _app.Environment, _app.Configuration.GetSection("Limits").Get<LimitsConfig>(),
-                new FileSystemService(), new ScanListener(), NullLogger<StartUploadModel>.Instance);
+                new FileSystemService(), listener ?? new ScanListener(), NullLogger<StartUploadModel>.Instance);
 
         /// <summary>
         /// The upload view as the app opens it after the start view; done once the analyzer gateway was called (true when
@@ -155,9 +173,9 @@ namespace UploaderApp.Tests
 
             public void OnDirectoryScanningError(Exception exception) => throw new InvalidOperationException("The scan failed", exception);
 
-            public void OnDirectoryScanningSourceAttributesChanged()
-            {
-            }
+            public int AttributesChanged { get; private set; }
+
+            public void OnDirectoryScanningSourceAttributesChanged() => AttributesChanged++;
 
             public void OnDirectoryScanningStatsUpdated()
             {

@@ -453,18 +453,28 @@ namespace UiPath.TaskMining.Uploader.App.Models
         {
             await Task.Delay(TimeSpan.FromSeconds(2));
 
-            var attributes = _directorySource.FetchedFiles.Take(1000).ToArray().Select(File.GetAttributes);
-            var placeholderAttributes = new[] { FileAttributeRecallOnOpen, /* FILE_ATTRIBUTE_OFFLINE */ 0x00001000 };
-            foreach (var attr in attributes)
+            try
             {
-                if (!placeholderAttributes.All(x => ((int)attr & x) == 0))
+                // the scan goes on adding files: taken by index, not enumerated
+                var files = _directorySource.FetchedFiles;
+                var attributes = Enumerable.Range(0, Math.Min(files.Count, 1000)).Select(i => files[i]).ToArray()
+                                           .Where(File.Exists).Select(File.GetAttributes);
+                var placeholderAttributes = new[] { FileAttributeRecallOnOpen, /* FILE_ATTRIBUTE_OFFLINE */ 0x00001000 };
+                foreach (var attr in attributes)
                 {
-                    IsCloudStorage = true;
-                    return;
+                    if (!placeholderAttributes.All(x => ((int)attr & x) == 0))
+                    {
+                        IsCloudStorage = true;
+                        return;
+                    }
                 }
-            }
 
-            IsCloudStorage = false;
+                IsCloudStorage = false;
+            }
+            catch (Exception e)
+            {
+                Logger.LogWarning(e, "Failed to detect cloud storage");
+            }
         }
 
         private async Task PerformDirectoryScanningAsync()
