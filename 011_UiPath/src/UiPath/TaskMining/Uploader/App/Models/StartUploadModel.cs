@@ -511,7 +511,7 @@ namespace UiPath.TaskMining.Uploader.App.Models
 
             if (tmProject == null)
             {
-                validationState.Error(nameof(ActiveAifProject), "Please select Task Mining project");
+                validationState.Error(nameof(ActiveTmProject), "Please select Task Mining project");
             }
 
             if (aifProject == null)
@@ -532,7 +532,7 @@ namespace UiPath.TaskMining.Uploader.App.Models
                 var errorMessage = "Please select valid dataset name" +
                                    " - should be at least five characters long," +
                                    " should start with a letter, can contain letters, digits, space, dash and underscore";
-                validationState.Error(nameof(ActiveAifProject), errorMessage);
+                validationState.Error(nameof(NewDatasetName), errorMessage);
             }
 
             var isDirectoryUnselected = DirectorySource == null || DirectorySource.FetchedFiles.Count == 0;
