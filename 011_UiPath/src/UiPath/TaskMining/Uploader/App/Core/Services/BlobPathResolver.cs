@@ -46,17 +46,17 @@ namespace UiPath.TaskMining.Uploader.App.Core.Services
         {
             // Images & batch name structure: 2021_10_29_5e3e0839-c55e-49e7-9496-38501e2b446e_11
             string dateStr = fileName.Substring(0, DateSegmentLength);
-            // To parse to pattern to have [userId_batchId] combination
+            // To parse to pattern to have [userId_batchId] combination, or [userId_index_batchId] for an image within a batch
             string userIdAndBatchId = Path.GetFileNameWithoutExtension(fileName).Substring(DateSegmentLength + 1);
 
             bool validFormat = DateTime.TryParseExact(
                 dateStr,DateSegmentFormat,
                 CultureInfo.InvariantCulture,
-                DateTimeStyles.AssumeUniversal,
+                DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal,
                 out DateTime dateTime);
 
             string[] parts = userIdAndBatchId.Split('_');
-            if (parts.Length != 2)
+            if (parts.Length != 2 && parts.Length != 3)
             {
                 throw new UploadQueueException("Not enough data in file name for batching architecture");
             }
@@ -68,7 +68,7 @@ namespace UiPath.TaskMining.Uploader.App.Core.Services
                     ? dateTime.ToString("yyyy.MM.dd") 
                     : dateStr,
                 UserId = parts[0],
-                Id = parts[1]
+                Id = parts[parts.Length - 1]
             };
         }
 
