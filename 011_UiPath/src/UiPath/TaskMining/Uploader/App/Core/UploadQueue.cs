@@ -497,12 +497,13 @@ namespace UiPath.TaskMining.Uploader.App.Core
             if (!TMZipFileHelper.CheckIsValidFile(file, fileStream))
             {
                 _logger.LogError($"Failed to upload file '{fileName}', given file contents corrupted or file is not valid Task Mining processing results container.");
+                fileStream.Dispose();
 
                 return false;
             }
 
             fileStream.Seek(0, SeekOrigin.Begin);
-            var urls = TMZipFileHelper.LookupSplittableContent(file, fileStream)
+            var blobPaths = TMZipFileHelper.LookupSplittableContent(file, fileStream)
                 .Select(x => (Blob: x.Blob, BlobPath: ResolveBlobPath(file, x.Blob, x.SkipEncryption, context)))
                 .Where(x => {
                     var isNull = x.BlobPath == null;
@@ -512,7 +513,8 @@ namespace UiPath.TaskMining.Uploader.App.Core
                     }
                     return !isNull;
                 })
-                .ToDictionary(x => x.Blob, x => RequestSignedUrlAsync(signedUrlProvider, x.BlobPath));
+                .ToDictionary(x => x.Blob, x => x.BlobPath);
+            var urls = blobPaths.ToDictionary(x => x.Key, x => RequestSignedUrlAsync(signedUrlProvider, x.Value));
 
             fileStream.Seek(0, SeekOrigin.Begin);
 
@@ -527,6 +529,7 @@ namespace UiPath.TaskMining.Uploader.App.Core
                 _logger.LogInformation(exc,
                     $"Error, while preparing the file '{file}' for upload: " +
                     $"zip file is likely corrupted, or does not match the expectation, message: {exc.Message}");
+                fileStream.Dispose();
 
                 return false;
             }
@@ -545,6 +548,12 @@ namespace UiPath.TaskMining.Uploader.App.Core
                     foreach (var (blobName, contentStream) in tmFileContents)
                     {
                         byte[] content = await EncryptionHelper.EncryptAsync(contentStream, context.Aes, cancellation);
+                        if (urls[blobName].IsFaulted)
+                        {
+                            // a failed request is asked again, not awaited again
+                            urls[blobName] = RequestSignedUrlAsync(signedUrlProvider, blobPaths[blobName]);
+                        }
+
                         SignedUrl signedUrl = await urls[blobName];
                         await context.AifClient.DatasetFiles.UploadAsync(signedUrl, content);
                     }
