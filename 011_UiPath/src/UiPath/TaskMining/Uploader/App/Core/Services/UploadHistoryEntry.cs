@@ -69,6 +69,8 @@ namespace UiPath.TaskMining.Uploader.App.Core.Services
             }
 
             UploadHistory history = await TryReadFile<UploadHistory>(UploadHistoryFile);
+            // a history that is there but cannot be read is kept, not overwritten with this entry alone
+            bool historyUnreadable = history == null && File.Exists(GetFilePath(UploadHistoryFile));
 
             if (history == null)
             {
@@ -87,7 +89,7 @@ namespace UiPath.TaskMining.Uploader.App.Core.Services
 
             await TryWriteFile(LastEntryFile, _entry);
 
-            return await TryWriteFile(UploadHistoryFile, history);
+            return !historyUnreadable && await TryWriteFile(UploadHistoryFile, history);
         }
 
         private async Task<bool> TryWriteFile<T>(string file, T model)
@@ -103,7 +105,7 @@ namespace UiPath.TaskMining.Uploader.App.Core.Services
 
             try
             {
-                entered = Monitor.TryEnter(SyncRoot);
+                Monitor.Enter(SyncRoot, ref entered);
                 string json = JsonConvert.SerializeObject(model);
                 File.WriteAllText(path, json);
                 return true;
@@ -142,7 +144,7 @@ namespace UiPath.TaskMining.Uploader.App.Core.Services
             }
             catch (Exception ex)
             {
-                _logger.LogError($"Failed to read file '{filename}'", ex);
+                _logger.LogError(ex, $"Failed to read file '{filename}'");
                 return default;
             }
         }
