@@ -244,13 +244,13 @@ namespace UiPath.TaskMining.Uploader.App
             }
         }
 
-        protected override async void OnExit(ExitEventArgs e)
+        protected override void OnExit(ExitEventArgs e)
         {
             _logger?.LogInformation("Exiting the app");
-            // Waits at most two seconds for hosted services to stop, then disposes the host.
+            // Waits at most two seconds for hosted services to stop, then disposes the host (none after a failed start).
             using (_host)
             {
-                await _host.StopAsync(TimeSpan.FromSeconds(2));
+                _host?.StopAsync(TimeSpan.FromSeconds(2)).GetAwaiter().GetResult();
             }
 
             base.OnExit(e);
@@ -258,7 +258,7 @@ namespace UiPath.TaskMining.Uploader.App
 
         private void HandleUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
-            DefaultWindow mainWindow = _host.Services.GetRequiredService<DefaultWindow>();
+            DefaultWindow mainWindow = _host?.Services.GetRequiredService<DefaultWindow>() ?? _mainWindow;
             // Marking the exception handled keeps the dispatcher running. The user sees the
             // message and stack trace instead of the app closing.
             e.Handled = true;
