@@ -142,6 +142,8 @@ namespace UiPath.TaskMining.Uploader.App.ViewModels
                 return;
             }
 
+            CustomUrlError = null;
+
 
             AppSettings updatedAppSettings = null;
 
@@ -272,12 +274,10 @@ namespace UiPath.TaskMining.Uploader.App.ViewModels
 
         private bool IsIPV4AddressValid(string ip)
         {
-            if (ip.Contains("localhost"))
-            {
-                return true;
-            }
-            var matchingGroup = ip.Split('.');
-            return matchingGroup.Length == 4;
+            // an address of this machine or of the network by IPv4 may be plain http
+            return Uri.TryCreate(ip, UriKind.Absolute, out Uri uriResult)
+                && (uriResult.Scheme == Uri.UriSchemeHttp || uriResult.Scheme == Uri.UriSchemeHttps)
+                && (uriResult.IsLoopback || uriResult.HostNameType == UriHostNameType.IPv4);
         }
     }
 }
