@@ -337,7 +337,7 @@ namespace UiPath.TaskMining.Uploader.App.ViewModels
 
 		public bool IsMinLimitReached
 		{
-			get => FilesCount > MinAllowedLimit;
+			get => FilesCount >= MinAllowedLimit;
 		}
 
 		#region Commands

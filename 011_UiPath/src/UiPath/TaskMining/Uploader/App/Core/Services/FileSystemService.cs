@@ -29,7 +29,8 @@ namespace UiPath.TaskMining.Uploader.App.Core.Services
         {
             return Path.HasExtension(file.Name) &&
                    string.Equals(Path.GetExtension(file.Name), ".zip", StringComparison.InvariantCultureIgnoreCase) &&
-                   file.Length > 0;
+                   file.Length > 0 &&
+                   file.LastWriteTimeUtc <= snapshotTime;
         }
     }
 }
