@@ -453,18 +453,28 @@ namespace UiPath.TaskMining.Uploader.App.Models
         {
             await Task.Delay(TimeSpan.FromSeconds(2));
 
-            var attributes = _directorySource.FetchedFiles.Take(1000).ToArray().Select(File.GetAttributes);
-            var placeholderAttributes = new[] { FileAttributeRecallOnOpen, /* FILE_ATTRIBUTE_OFFLINE */ 0x00001000 };
-            foreach (var attr in attributes)
+            try
             {
-                if (!placeholderAttributes.All(x => ((int)attr & x) == 0))
+                // the scan goes on adding files: taken by index, not enumerated
+                var files = _directorySource.FetchedFiles;
+                var attributes = Enumerable.Range(0, Math.Min(files.Count, 1000)).Select(i => files[i]).ToArray()
+                                           .Where(File.Exists).Select(File.GetAttributes);
+                var placeholderAttributes = new[] { FileAttributeRecallOnOpen, /* FILE_ATTRIBUTE_OFFLINE */ 0x00001000 };
+                foreach (var attr in attributes)
                 {
-                    IsCloudStorage = true;
-                    return;
+                    if (!placeholderAttributes.All(x => ((int)attr & x) == 0))
+                    {
+                        IsCloudStorage = true;
+                        return;
+                    }
                 }
-            }
 
-            IsCloudStorage = false;
+                IsCloudStorage = false;
+            }
+            catch (Exception e)
+            {
+                Logger.LogWarning(e, "Failed to detect cloud storage");
+            }
         }
 
         private async Task PerformDirectoryScanningAsync()
@@ -501,7 +511,7 @@ namespace UiPath.TaskMining.Uploader.App.Models
 
             if (tmProject == null)
             {
-                validationState.Error(nameof(ActiveAifProject), "Please select Task Mining project");
+                validationState.Error(nameof(ActiveTmProject), "Please select Task Mining project");
             }
 
             if (aifProject == null)
@@ -522,7 +532,7 @@ namespace UiPath.TaskMining.Uploader.App.Models
                 var errorMessage = "Please select valid dataset name" +
                                    " - should be at least five characters long," +
                                    " should start with a letter, can contain letters, digits, space, dash and underscore";
-                validationState.Error(nameof(ActiveAifProject), errorMessage);
+                validationState.Error(nameof(NewDatasetName), errorMessage);
             }
 
             var isDirectoryUnselected = DirectorySource == null || DirectorySource.FetchedFiles.Count == 0;
