@@ -274,10 +274,12 @@ namespace UiPath.TaskMining.Uploader.App.ViewModels
 
         private bool IsIPV4AddressValid(string ip)
         {
-            // an address of this machine or of the network by IPv4 may be plain http
-            return Uri.TryCreate(ip, UriKind.Absolute, out Uri uriResult)
-                && (uriResult.Scheme == Uri.UriSchemeHttp || uriResult.Scheme == Uri.UriSchemeHttps)
-                && (uriResult.IsLoopback || uriResult.HostNameType == UriHostNameType.IPv4);
+            if (ip.Contains("localhost"))
+            {
+                return true;
+            }
+            var matchingGroup = ip.Split('.');
+            return matchingGroup.Length == 4;
         }
     }
 }
