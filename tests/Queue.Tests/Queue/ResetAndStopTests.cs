@@ -1,4 +1,8 @@
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Program.Tests.Queue
@@ -57,6 +61,30 @@ namespace Program.Tests.Queue
             Assert.Contains("Application Exit", log);
             Assert.True(pipe.ClosedWithin(10)); // the app ended (under a shell, Process is the shell)
             if (by == "pipe") Assert.Equal(0, app.Process.ExitCode);
+        }
+
+        [Fact]
+        public void A_reset_during_a_stage_waits_until_the_processing_loop_ends()
+        {
+            var example = JObject.Parse(File.ReadAllText(Path.Combine(QueueApp.RepositoryFolder, "example", "config-stages.json")));
+            using var app = new QueueApp(stagesJson: example["Stages"].ToString(Formatting.None), extraSettings: "\"TimeBeforeStartProcessing\":0,");
+            var folder = Directory.CreateDirectory(Path.Combine(app.Folder, "Captured", "000000001")).FullName;
+            using (var screenshot = new Bitmap(1600, 1000)) // text enough that the OCR stage takes seconds
+            using (var graphics = Graphics.FromImage(screenshot))
+            using (var font = new Font(FontFamily.GenericSansSerif, 20, GraphicsUnit.Pixel))
+            {
+                graphics.Clear(Color.White);
+                for (var i = 0; i < 30; i++) graphics.DrawString($"Order {i} for Ana Lima, ana.lima{i}@acme.test", font, Brushes.Black, 20, 30 * i);
+                screenshot.Save(Path.Combine(folder, "000000001.jpg"), ImageFormat.Jpeg);
+            }
+            File.WriteAllText(Path.Combine(folder, "000000001.csv"), "ClipboardContent\n\"x\"\n");
+            app.Start();
+            app.WaitFor(Log, "Started processing screenshot", 120);
+
+            File.WriteAllText(Path.Combine(app.Folder, "reset.queue"), "");
+
+            var log = app.WaitFor(Log, "Application Exit");
+            Assert.InRange(log.IndexOf("Items processing stopped"), 0, log.IndexOf("Done stopping processing queue"));
         }
     }
 }

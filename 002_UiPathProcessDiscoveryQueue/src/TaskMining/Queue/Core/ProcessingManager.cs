@@ -138,7 +138,7 @@ namespace TaskMining.Queue.Core
             _processingSuspend.Set();
         }
 
-        internal async void DoProcessing(CancellationToken processingCancellation)
+        internal async Task DoProcessing(CancellationToken processingCancellation)
         {
             Logger.LogInformation("Queue started processing items...");
 
@@ -366,7 +366,7 @@ namespace TaskMining.Queue.Core
                 var cts = new CancellationTokenSource();
 
                 _processingTask = Task.Factory.StartNew(() => DoProcessing(cts.Token),
-                    cts.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+                    cts.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap();
                 _processingCancellation = cts;
 
                 return Result.Success();
