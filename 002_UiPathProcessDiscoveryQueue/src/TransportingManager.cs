@@ -156,7 +156,7 @@ namespace UiPath.ProcessDiscovery.Queue
                     _transportingTask = Task.Factory.StartNew(() => DoTransporting(cts.Token),
                         cts.Token,
                         TaskCreationOptions.LongRunning,
-                        TaskScheduler.Default);
+                        TaskScheduler.Default).Unwrap();
                     _transportingCancellation = cts;
                 }
                 else
@@ -239,7 +239,7 @@ namespace UiPath.ProcessDiscovery.Queue
         }
 
         // Long running operation in dedicated thread/task.
-        private async void DoTransporting(CancellationToken transportingCancellation)
+        private async Task DoTransporting(CancellationToken transportingCancellation)
         {
             Logger.LogInformation("Starting transporting queue...");
             try
