@@ -406,7 +406,8 @@ namespace UiPath.ProcessDiscovery.Queue
                                })
                                .Then(() =>
                                {
-                                   if (!Settings.DataUpload.DeleteLocalAfterUpload)
+                                   // not uploaded: its results stay unless skipped data is to be deleted
+                                   if (!Settings.DeleteSkippedData)
                                        return Result.Success();
 
                                    return DataStorageProvider.RemoveProcessingResults(queueItem)

@@ -43,6 +43,19 @@ namespace Program.Tests.Queue
         }
 
         [Fact]
+        public void A_zip_that_fails_its_upload_stays_in_Ready()
+        {
+            // folders where the copy must go (Mono copies a file into a folder of the target's name, hence two)
+            Directory.CreateDirectory(Path.Combine(_share, "p1", "user1", "000000001.zip", "000000001.zip"));
+            using var app = NewApp();
+            app.Capture("000000001", DateTime.UtcNow.AddHours(-1));
+            app.Start();
+
+            app.WaitFor(Path.Combine("Logs", "Logs.log"), "marked as skipped transporting");
+            Assert.True(File.Exists(Path.Combine(app.Folder, "Ready", "000000001.zip")));
+        }
+
+        [Fact]
         public void An_intermittent_share_raises_an_alert_and_is_retried()
         {
             using var app = NewApp(true);
