@@ -130,7 +130,8 @@ namespace TaskMining.Queue.Core
 
         private bool CheckIsSuspended()
         {
-            return _currentState == ProcessingState.Suspended;
+            // a loop that ended (too many failures, a stop) never suspends
+            return _currentState == ProcessingState.Suspended || _currentState == ProcessingState.Stopped;
         }
 
         public void Resume()
