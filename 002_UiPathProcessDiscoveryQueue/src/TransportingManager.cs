@@ -230,7 +230,8 @@ namespace UiPath.ProcessDiscovery.Queue
 
         private bool CheckIsSuspended()
         {
-            return _currentState == TransportingState.Suspended;
+            // a loop that ended (too many failures, a stop, a service that stopped) never suspends
+            return _currentState == TransportingState.Suspended || _currentState == TransportingState.Stopped;
         }
 
         public void Resume()
