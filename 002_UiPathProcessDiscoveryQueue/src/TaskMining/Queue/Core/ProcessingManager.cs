@@ -56,6 +56,7 @@ namespace TaskMining.Queue.Core
         private CancellationTokenSource? _processingCancellation;
 
         private CancellationTokenSource? _itemProcessingCancellation;
+        private readonly object _itemProcessingCancellationLock = new object();
 
         private readonly AsyncManualResetEvent _processingSuspend = new AsyncManualResetEvent(true);
 
@@ -119,7 +120,8 @@ namespace TaskMining.Queue.Core
                     // reset first: the cancelled loop must find the suspend set, or it waits for an item again
                     _processingSuspend.Reset();
 
-                    _itemProcessingCancellation?.Cancel();
+                    lock (_itemProcessingCancellationLock)
+                        _itemProcessingCancellation?.Cancel();
                     break;
                 default:
                     return;
@@ -265,7 +267,8 @@ namespace TaskMining.Queue.Core
                     }
                     finally
                     {
-                        DisposeHelper.DisposeAndCleanupField(ref _itemProcessingCancellation);
+                        lock (_itemProcessingCancellationLock)
+                            DisposeHelper.DisposeAndCleanupField(ref _itemProcessingCancellation);
                     }
                 }
             }
