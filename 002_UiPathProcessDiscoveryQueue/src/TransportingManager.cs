@@ -46,6 +46,7 @@ namespace UiPath.ProcessDiscovery.Queue
 
         private CancellationTokenSource _transportingCancellation;
         private CancellationTokenSource _itemTransportingCancellation;
+        private readonly object _itemTransportingCancellationLock = new object();
 
         private readonly AsyncManualResetEvent _transportingSuspend = new AsyncManualResetEvent(set: true);
         private volatile TransportingState _currentState;
@@ -224,7 +225,8 @@ namespace UiPath.ProcessDiscovery.Queue
                 return;
 
             _transportingSuspend.Reset();
-            _itemTransportingCancellation?.Cancel();
+            lock (_itemTransportingCancellationLock)
+                _itemTransportingCancellation?.Cancel();
             SpinWait.SpinUntil(CheckIsSuspended);
         }
 
@@ -342,7 +344,8 @@ namespace UiPath.ProcessDiscovery.Queue
                     }
                     finally
                     {
-                        DisposeHelper.DisposeAndCleanupField(ref _itemTransportingCancellation);
+                        lock (_itemTransportingCancellationLock)
+                            DisposeHelper.DisposeAndCleanupField(ref _itemTransportingCancellation);
                     }
                 }
             }
