@@ -192,6 +192,9 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
                     return !exist;
                 });
 
+            if (executeResult.IsFailure)
+                return Result.Failure<AddScreenshotResult>(executeResult.Error, executeResult.Exception);
+
             if (executeResult.IsSuccess && executeResult.Value) _numberOfScreenshots++;
 
             result.Screenshot = screenshot;
