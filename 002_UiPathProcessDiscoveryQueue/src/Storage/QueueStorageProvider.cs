@@ -99,8 +99,10 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
                 var stageCollection = GetStages();
                 foreach (var queueStage in _settings.Stages)
                 {
+                    var stageKey = queueStage.Name;
+                    NormalizeStageKey(ref stageKey);
                     var stage = stageCollection
-                        .FirstOrDefault(x => x.Key == queueStage.Name);
+                        .FirstOrDefault(x => x.Key == stageKey);
 
                     if (stage == null)
                         AddStage(queueStage.Name);
