@@ -59,6 +59,7 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
         public Task<Result> Start()
         {
             _logger.LogInformation("Loading data from data storage...");
+            DatabaseContext ctx = null;
             try
             {
                 var wDirectory = _settings.GetWorkingDirectory();
@@ -84,7 +85,7 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
                 if (!dbFileInfo.Exists && logFileInfo.Exists) logFileInfo.Delete();
 
                 var dbCxString = new ConnectionString {Filename = dbFileInfo.FullName};
-                var ctx = new DatabaseContext(dbCxString);
+                ctx = new DatabaseContext(dbCxString);
 
                 _logger.LogInformation("Storage shrinking...");
                 // Rebuild throws under Mono and leaves the engine disposed
@@ -127,6 +128,7 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
             }
             catch (Exception ex)
             {
+                ctx?.Dispose();
                 var error = "Failed to load data from data storage.";
                 return Task.FromResult(Result.Failure(ref error, ref ex));
             }
