@@ -308,11 +308,13 @@ namespace UiPath.ProcessDiscovery.Queue
                         if (result.IsSuccess)
                         {
                             Logger.LogInformation($"Screenshot '{transportingItem.Screenshot.ScreenshotId}' was scheduled to transport");
+                            transportingItem = null; // handled: a suspend or stop during the wait must not queue it again
                             await Task.Delay(WaitWhenItemTransported, _itemTransportingCancellation.Token);
                         }
                         else
                         {
                             Logger.LogResultError($"Failed to schedule screenshot '{transportingItem.Screenshot.ScreenshotId}' transporting", result);
+                            transportingItem = null;
                             await Task.Delay(WaitWhenItemTransportFailed, _itemTransportingCancellation.Token);
                         }
 
