@@ -219,6 +219,7 @@ namespace TaskMining.Queue.Core
                             numberOfFailedScreenshots = 0;
 
                             EventsListener.OnQueueProcessedScreenshot(currentItem);
+                            currentItem = null; // handled: a suspend or stop during the wait must not queue it again
 
                             await Task.Delay(WaitWhenItemProcessed, _itemProcessingCancellation.Token);
                         }
@@ -232,6 +233,7 @@ namespace TaskMining.Queue.Core
                             numberOfFailedScreenshots++;
 
                             EventsListener.OnQueueSkippedScreenshotProcessing(currentItem);
+                            currentItem = null;
 
                             await Task.Delay(WaitWhenItemProcessingFailed, _itemProcessingCancellation.Token);
                         }
