@@ -261,6 +261,10 @@ namespace TaskMining.Queue.Core
                         {
                             Logger.LogError(ex, $"Item processing failed, screenshot " +
                                                 $"'{currentItem.Screenshot.ScreenshotId}'");
+
+                            // a failed item: skipped as one whose processing result failed
+                            MarkItemSkipped(currentItem);
+                            EventsListener.OnQueueSkippedScreenshotProcessing(currentItem);
                         }
                         else
                         {
