@@ -33,10 +33,12 @@ namespace UiPath.ProcessDiscovery.Queue.Communication.MessageProcessor.Handlers
             _logger.LogInformation($"Resetting upload...");
 
             _queueItemProvider.Stop();
-            _queueItemsProvider.Reset();
 
             _processingController.Suspend();
             _transportingController.Suspend();
+
+            // after the suspends: an item they cancel goes back to the queues, and Start restores it once more
+            _queueItemsProvider.Reset();
 
             var removedScreenshotsCount = _storageProvider.ClearTransportedScreenshots();
 
