@@ -46,6 +46,7 @@ namespace UiPath.ProcessDiscovery.Queue
 
         private CancellationTokenSource _transportingCancellation;
         private CancellationTokenSource _itemTransportingCancellation;
+        private readonly object _itemTransportingCancellationLock = new object();
 
         private readonly AsyncManualResetEvent _transportingSuspend = new AsyncManualResetEvent(set: true);
         private volatile TransportingState _currentState;
@@ -156,7 +157,7 @@ namespace UiPath.ProcessDiscovery.Queue
                     _transportingTask = Task.Factory.StartNew(() => DoTransporting(cts.Token),
                         cts.Token,
                         TaskCreationOptions.LongRunning,
-                        TaskScheduler.Default);
+                        TaskScheduler.Default).Unwrap();
                     _transportingCancellation = cts;
                 }
                 else
@@ -224,13 +225,15 @@ namespace UiPath.ProcessDiscovery.Queue
                 return;
 
             _transportingSuspend.Reset();
-            _itemTransportingCancellation?.Cancel();
+            lock (_itemTransportingCancellationLock)
+                _itemTransportingCancellation?.Cancel();
             SpinWait.SpinUntil(CheckIsSuspended);
         }
 
         private bool CheckIsSuspended()
         {
-            return _currentState == TransportingState.Suspended;
+            // a loop that ended (too many failures, a stop, a service that stopped) never suspends
+            return _currentState == TransportingState.Suspended || _currentState == TransportingState.Stopped;
         }
 
         public void Resume()
@@ -239,7 +242,7 @@ namespace UiPath.ProcessDiscovery.Queue
         }
 
         // Long running operation in dedicated thread/task.
-        private async void DoTransporting(CancellationToken transportingCancellation)
+        private async Task DoTransporting(CancellationToken transportingCancellation)
         {
             Logger.LogInformation("Starting transporting queue...");
             try
@@ -305,11 +308,13 @@ namespace UiPath.ProcessDiscovery.Queue
                         if (result.IsSuccess)
                         {
                             Logger.LogInformation($"Screenshot '{transportingItem.Screenshot.ScreenshotId}' was scheduled to transport");
+                            transportingItem = null; // handled: a suspend or stop during the wait must not queue it again
                             await Task.Delay(WaitWhenItemTransported, _itemTransportingCancellation.Token);
                         }
                         else
                         {
                             Logger.LogResultError($"Failed to schedule screenshot '{transportingItem.Screenshot.ScreenshotId}' transporting", result);
+                            transportingItem = null;
                             await Task.Delay(WaitWhenItemTransportFailed, _itemTransportingCancellation.Token);
                         }
 
@@ -341,7 +346,8 @@ namespace UiPath.ProcessDiscovery.Queue
                     }
                     finally
                     {
-                        DisposeHelper.DisposeAndCleanupField(ref _itemTransportingCancellation);
+                        lock (_itemTransportingCancellationLock)
+                            DisposeHelper.DisposeAndCleanupField(ref _itemTransportingCancellation);
                     }
                 }
             }
@@ -406,7 +412,8 @@ namespace UiPath.ProcessDiscovery.Queue
                                })
                                .Then(() =>
                                {
-                                   if (!Settings.DataUpload.DeleteLocalAfterUpload)
+                                   // not uploaded: its results stay unless skipped data is to be deleted
+                                   if (!Settings.DeleteSkippedData)
                                        return Result.Success();
 
                                    return DataStorageProvider.RemoveProcessingResults(queueItem)

@@ -56,6 +56,7 @@ namespace TaskMining.Queue.Core
         private CancellationTokenSource? _processingCancellation;
 
         private CancellationTokenSource? _itemProcessingCancellation;
+        private readonly object _itemProcessingCancellationLock = new object();
 
         private readonly AsyncManualResetEvent _processingSuspend = new AsyncManualResetEvent(true);
 
@@ -119,7 +120,8 @@ namespace TaskMining.Queue.Core
                     // reset first: the cancelled loop must find the suspend set, or it waits for an item again
                     _processingSuspend.Reset();
 
-                    _itemProcessingCancellation?.Cancel();
+                    lock (_itemProcessingCancellationLock)
+                        _itemProcessingCancellation?.Cancel();
                     break;
                 default:
                     return;
@@ -130,7 +132,8 @@ namespace TaskMining.Queue.Core
 
         private bool CheckIsSuspended()
         {
-            return _currentState == ProcessingState.Suspended;
+            // a loop that ended (too many failures, a stop) never suspends
+            return _currentState == ProcessingState.Suspended || _currentState == ProcessingState.Stopped;
         }
 
         public void Resume()
@@ -138,7 +141,7 @@ namespace TaskMining.Queue.Core
             _processingSuspend.Set();
         }
 
-        internal async void DoProcessing(CancellationToken processingCancellation)
+        internal async Task DoProcessing(CancellationToken processingCancellation)
         {
             Logger.LogInformation("Queue started processing items...");
 
@@ -216,6 +219,7 @@ namespace TaskMining.Queue.Core
                             numberOfFailedScreenshots = 0;
 
                             EventsListener.OnQueueProcessedScreenshot(currentItem);
+                            currentItem = null; // handled: a suspend or stop during the wait must not queue it again
 
                             await Task.Delay(WaitWhenItemProcessed, _itemProcessingCancellation.Token);
                         }
@@ -229,6 +233,7 @@ namespace TaskMining.Queue.Core
                             numberOfFailedScreenshots++;
 
                             EventsListener.OnQueueSkippedScreenshotProcessing(currentItem);
+                            currentItem = null;
 
                             await Task.Delay(WaitWhenItemProcessingFailed, _itemProcessingCancellation.Token);
                         }
@@ -256,6 +261,10 @@ namespace TaskMining.Queue.Core
                         {
                             Logger.LogError(ex, $"Item processing failed, screenshot " +
                                                 $"'{currentItem.Screenshot.ScreenshotId}'");
+
+                            // a failed item: skipped as one whose processing result failed
+                            MarkItemSkipped(currentItem);
+                            EventsListener.OnQueueSkippedScreenshotProcessing(currentItem);
                         }
                         else
                         {
@@ -264,7 +273,8 @@ namespace TaskMining.Queue.Core
                     }
                     finally
                     {
-                        DisposeHelper.DisposeAndCleanupField(ref _itemProcessingCancellation);
+                        lock (_itemProcessingCancellationLock)
+                            DisposeHelper.DisposeAndCleanupField(ref _itemProcessingCancellation);
                     }
                 }
             }
@@ -366,7 +376,7 @@ namespace TaskMining.Queue.Core
                 var cts = new CancellationTokenSource();
 
                 _processingTask = Task.Factory.StartNew(() => DoProcessing(cts.Token),
-                    cts.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+                    cts.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap();
                 _processingCancellation = cts;
 
                 return Result.Success();
