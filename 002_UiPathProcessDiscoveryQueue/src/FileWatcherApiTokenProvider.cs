@@ -144,6 +144,8 @@ namespace UiPath.ProcessDiscovery.Queue
                     results.Proxy.Password = GetProxyPassword(results.AppName, results.Proxy.Username);
                 }
 
+                _accessData = results;
+
                 if (string.Equals(_actualToken, results.ApiToken))
                 {
                     _logger.LogInformation($"New token is the same as previous");
@@ -151,7 +153,6 @@ namespace UiPath.ProcessDiscovery.Queue
                 }
 
                 _actualToken = results.ApiToken;
-                _accessData = results;
                 _logger.LogInformation("The token has been changed");
 
                 return true;

@@ -112,6 +112,7 @@ namespace UiPath.ProcessDiscovery.Queue.Communication
                 }
 
                 await MessagesWaiter.WaitAsync(cancellation);
+                MessagesWaiter.Reset();
 
                 try
                 {
@@ -133,8 +134,6 @@ namespace UiPath.ProcessDiscovery.Queue.Communication
                             ClosePipe(ref _pipe);
                         }
                     }
-
-                    MessagesWaiter.Reset();
                 }
                 catch
                 {
@@ -166,7 +165,7 @@ namespace UiPath.ProcessDiscovery.Queue.Communication
         {
             var buffer = new byte[Math.Max(4, _pipe.InBufferSize)];
 
-            var bytesRead = await _pipe.ReadAsync(buffer, 0, ByteModeOnly ? 4 : buffer.Length);
+            var bytesRead = await _pipe.ReadAsync(buffer, 0, 4);
 
             if (bytesRead == 0)
             {
@@ -284,6 +283,8 @@ namespace UiPath.ProcessDiscovery.Queue.Communication
             {
                 if (!pipe.IsConnected)
                 {
+                    pipe.Dispose();
+                    pipe = null!;
                     return;
                 }
 

@@ -394,6 +394,7 @@ namespace UiPath.ProcessDiscovery.Queue.DataUpload
                 while (!cancellation.IsCancellationRequested && _transportingQueue.TryDequeue(out var itemToTransport))
                 {
                     _listener.OnItemTransportingFinished(itemToTransport, Result.Failure("Transporting cancelled"));
+                    _transportsLimiter.Release();
                 }
                 _logger.LogInformation("Transporting channel stopped");
             }
@@ -469,6 +470,7 @@ namespace UiPath.ProcessDiscovery.Queue.DataUpload
                             {
                                 break;
                             }
+                            transportItemsBatchResult = Result.Failure($"Items not transported, outcome: {results[batch.First()].Outcome}", results[batch.First()].Exception);
                         }
                     }
                     catch (TaskCanceledException e2)
@@ -733,7 +735,16 @@ namespace UiPath.ProcessDiscovery.Queue.DataUpload
 
         private async Task<DateTime> FetchUploadsThresholdDate()
         {
-            IReadOnlyCollection<OnDemandRequest> onDemandRequests = await _taskMiningClient.OnDemandRequests.GetUploadRequests(_project.Id);
+            IReadOnlyCollection<OnDemandRequest> onDemandRequests;
+            try
+            {
+                onDemandRequests = await _taskMiningClient.OnDemandRequests.GetUploadRequests(_project.Id);
+            }
+            catch (ApiRequestException e)
+            {
+                HandleApiRequestException(e, "Checking for upload requests failed", TaskMiningServiceName, false);
+                return DateTime.MinValue;
+            }
             DateTime uploadRequestsThreshold = DateTime.MinValue;
             if (onDemandRequests.Count > 0)
             {

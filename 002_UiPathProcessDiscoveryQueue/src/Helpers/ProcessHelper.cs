@@ -18,7 +18,7 @@ namespace UiPath.ProcessDiscovery.Queue.Helpers
                 var instanceName = FindIndexedProcessName(child);
                 if (instanceName == null)
                     return Maybe<Process>.Nothing;
-                var counter = new PerformanceCounter("Process", "Creating Process ID", instanceName, true);
+                using var counter = new PerformanceCounter("Process", "Creating Process ID", instanceName, true);
                 return Process.GetProcessById((int)counter.NextValue());
             }
             catch

@@ -201,7 +201,7 @@ namespace UiPath.ProcessDiscovery.Queue.Processors
 
         private static Result ValidateDllPath(string path)
         {
-            if (path.StartsWith("\\\\") || path.StartsWith("file://") || path.StartsWith("smb://"))
+            if (path.Replace('/', '\\').StartsWith("\\\\") || path.StartsWith("file://") || path.StartsWith("smb://"))
             {
                 var error = "Couldn't load assembly as we do not allow to load it from a non-trusted location!";
                 return Result.Failure(error, (Exception) null);

@@ -236,7 +236,7 @@ public static class SettingParser
                     case DataUploadType.nsf:
                     {
                         var config = (NetworkSharedFolderDataUploadConfiguration)Configuration!;
-                        if (config.SharedFolderPath?.Trim() == "")
+                        if (string.IsNullOrWhiteSpace(config.SharedFolderPath))
                         {
                             return null;
                         }

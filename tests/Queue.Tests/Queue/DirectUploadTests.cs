@@ -86,6 +86,23 @@ namespace Program.Tests.Queue
         }
 
         [Fact]
+        public async Task An_item_whose_upload_keeps_failing_is_skipped_while_the_rest_of_its_batch_is_uploaded()
+        {
+            var target = await StudyTarget.CreateAsync(_standIn);
+            using var app = NewApp(target, "continuous");
+            app.Capture("000000001");
+            app.Capture("000000002");
+            File.WriteAllText(Path.Combine(app.Folder, "Captured", "000000002", "000000002.csv"), "sep=,\nuser-8,notepad,Untitled,Click,2024 05 06 10:11:12.345\n");
+            // the storage cannot take the second user's blobs: a file stands where their folder would go
+            Directory.CreateDirectory(Path.GetDirectoryName(target.BlobFile("user-8")));
+            File.WriteAllText(target.BlobFile("user-8"), "");
+            app.Start();
+
+            Assert.Contains(UploadedOne + ",\"SkippedScreenshotsCount\":1", app.WaitFor("info.json", UploadedOne + ",\"SkippedScreenshotsCount\":1", 120));
+            Assert.Equal(2, target.BlobsOf("000000001").Length);
+        }
+
+        [Fact]
         public async Task A_new_token_in_the_recorder_settings_is_used_by_the_later_calls()
         {
             var target = await StudyTarget.CreateAsync(_standIn);
@@ -150,6 +167,34 @@ namespace Program.Tests.Queue
 
             Assert.Contains("AQU0001 dismissed", app.WaitFor(DirectUploadTests.Log, "AQU0001 dismissed", 10));
             Assert.Contains(DirectUploadTests.UploadedOne, app.WaitFor("info.json", DirectUploadTests.UploadedOne, 20));
+        }
+
+        [Fact]
+        public async Task An_on_demand_item_waits_through_a_failed_check_for_requests_and_is_uploaded_after_a_later_check()
+        {
+            var target = await StudyTarget.CreateAsync(_standIn);
+            using var app = new QueueApp(target.UploadJson("ondemand"), extraSettings: "\"TimeBeforeStartProcessing\":30,");
+            app.Capture("000000001");
+            app.Start();
+            Assert.Contains("Public key with version", app.WaitFor(DirectUploadTests.Log, "Public key with version", 40));
+
+            var listener = (HttpListener)typeof(StandInServer).GetField("_listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_standIn.Server);
+            listener.Stop();
+            try
+            {
+                Assert.Contains("Checking for upload requests...", app.WaitFor(DirectUploadTests.Log, "Checking for upload requests...", 60));
+                Thread.Sleep(3000);
+            }
+            finally
+            {
+                _standIn.Server.Start();
+            }
+            await _standIn.AdminSendAsync(HttpMethod.Post,
+                $"acme/DefaultTenant/taskmining_/console/v2/api/admin/p/{target.ProjectId}/uploading/requests", "{\"userId\":\"user-7\"}");
+
+            // the next check comes DelayBetweenUploadRequestsChecks (2 min) after the failed one
+            Assert.Contains(DirectUploadTests.UploadedOne, app.WaitFor("info.json", DirectUploadTests.UploadedOne, 200));
+            Assert.Equal(2, target.BlobsOf("000000001").Length);
         }
 
         [Fact]

@@ -58,6 +58,19 @@ namespace Program.Tests.Queue
             Assert.Equal($"\"{Hash("secret")}\",\"{Hash("abc")}\",\"Submit\"", csv);
         }
 
+        [Fact]
+        public void A_stage_assembly_named_by_a_share_path_with_forward_slashes_is_refused()
+        {
+            // "//host/share/..." names a share on Windows; here "/" before an absolute path names the hashing assembly itself
+            var dll = "/" + Path.Combine(QueueApp.AppFolder, "Processors", "Hashing", "TaskMining.Queue.Hashing.dll");
+            using var app = new QueueApp(stagesJson: "[{\"Name\":\"hashing\",\"Executor\":{\"DllPath\":" + JsonConvert.ToString(dll) +
+                ",\"Properties\":{\"salt\":\"s\",\"hashAlgorithm\":\"SHA512\"}}}]").Start();
+
+            var log = app.WaitFor(Path.Combine("Logs", "Logs.log"), "non-trusted location", 30);
+            Assert.Contains("non-trusted location", log);
+            Assert.DoesNotContain("assigned to stage 'hashing'", log);
+        }
+
         // the hashing stage's salt and algorithm in the example config
         static string Hash(string word)
             => string.Concat(SHA512.Create().ComputeHash(Encoding.UTF8.GetBytes(word + "example-salt")).Select(x => x.ToString("X2")));
