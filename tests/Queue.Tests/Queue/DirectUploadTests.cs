@@ -143,6 +143,10 @@ namespace Program.Tests.Queue
             _standIn = standIn;
         }
 
+        /// <summary>The service goes down: the stand-in's listener stops until Server.Start is called again.</summary>
+        private void StopServing() =>
+            ((HttpListener)typeof(StandInServer).GetField("_listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_standIn.Server)).Stop();
+
         [Fact]
         public async Task While_the_service_is_down_the_alert_stands_and_retry_in_the_tray_resumes_uploading_once_it_is_back()
         {
@@ -154,8 +158,7 @@ namespace Program.Tests.Queue
             app.Start();
             Assert.Contains("added to transporting batch", app.WaitFor(DirectUploadTests.Log, "added to transporting batch"));
 
-            var listener = (HttpListener)typeof(StandInServer).GetField("_listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_standIn.Server);
-            listener.Stop();
+            StopServing();
             Assert.Contains("(AiCenterStorageNotAccessible)", app.WaitFor(DirectUploadTests.Log, "(AiCenterStorageNotAccessible)", 60));
             var alerted = DateTime.UtcNow;
             _standIn.Server.Start();
@@ -178,8 +181,7 @@ namespace Program.Tests.Queue
             app.Start();
             Assert.Contains("Public key with version", app.WaitFor(DirectUploadTests.Log, "Public key with version", 40));
 
-            var listener = (HttpListener)typeof(StandInServer).GetField("_listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_standIn.Server);
-            listener.Stop();
+            StopServing();
             try
             {
                 Assert.Contains("Checking for upload requests...", app.WaitFor(DirectUploadTests.Log, "Checking for upload requests...", 60));
@@ -207,8 +209,7 @@ namespace Program.Tests.Queue
             using var pipe = new StatusPipe(app);
             Assert.Contains("added to transporting batch", app.WaitFor(DirectUploadTests.Log, "added to transporting batch"));
 
-            var listener = (HttpListener)typeof(StandInServer).GetField("_listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_standIn.Server);
-            listener.Stop();
+            StopServing();
             try
             {
                 Assert.Contains("(AiCenterStorageNotAccessible)", app.WaitFor(DirectUploadTests.Log, "(AiCenterStorageNotAccessible)", 60));
