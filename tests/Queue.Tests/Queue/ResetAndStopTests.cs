@@ -60,7 +60,7 @@ namespace Program.Tests.Queue
             Assert.Contains("Queue stopped.", log);
             Assert.Contains("Application Exit", log);
             Assert.True(pipe.ClosedWithin(10)); // the app ended (under a shell, Process is the shell)
-            if (by == "pipe") Assert.Equal(0, app.Process.ExitCode);
+            if (by == "pipe") Assert.True(app.Process.WaitForExit(10000) && app.Process.ExitCode == 0); // the pipe may close before the process ends
         }
 
         [Fact]
