@@ -13,7 +13,7 @@ namespace Program.Tests.Queue
         public static string RepositoryFolder { get; } = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
 
         /// <summary>The Queue App's own folder (part 009's build output), where its processors and sandbox are laid out.</summary>
-        internal static readonly string AppFolder = Path.Combine(RepositoryFolder, "009_TaskMining", "bin",
+        internal static readonly string AppFolder = Path.Combine(RepositoryFolder, "TaskMining.Queue.App", "bin",
             Path.GetFileName(Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".."))), "net48");
 
         public string Folder { get; } = Path.Combine(Path.GetTempPath(), "queue-" + Guid.NewGuid().ToString("N"));
