@@ -13,7 +13,7 @@ namespace UiPath.Portal.Client.Extensions
     {
         public ConcurrentDictionary<string, Policy> Policies { get; set; }
 
-        public AsyncCircuitBreakerPolicy СircuitBreakerPolicy { get; set; }
+        public AsyncCircuitBreakerPolicy CircuitBreakerPolicy { get; set; }
 
         public ApiHttpClient()
             : base()

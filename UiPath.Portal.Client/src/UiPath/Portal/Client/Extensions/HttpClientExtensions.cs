@@ -39,7 +39,7 @@ namespace UiPath.Portal.Client.Extensions
             {
                 using (var response =
                     await client
-                        .СircuitBreakerPolicy
+                        .CircuitBreakerPolicy
                         .ExecuteAsync(async () =>
                         {
                             return await client.SendAsync(message, cancellation);
@@ -73,7 +73,7 @@ namespace UiPath.Portal.Client.Extensions
 
             try
             {
-                response = await client.СircuitBreakerPolicy.ExecuteAsync(async () =>
+                response = await client.CircuitBreakerPolicy.ExecuteAsync(async () =>
                 {
                     return await client.SendAsync(message, cancellation);
                 });
@@ -131,7 +131,7 @@ namespace UiPath.Portal.Client.Extensions
 
             try
             {
-                response = await client.СircuitBreakerPolicy.ExecuteAsync(async () =>
+                response = await client.CircuitBreakerPolicy.ExecuteAsync(async () =>
                 {
                     return await client.SendAsync(message, cancellation);
                 });
