@@ -204,7 +204,7 @@ namespace UiPath.Portal.Client.Core
 
         private AsyncCircuitBreakerPolicy GetCircuitBreakerPolicy(CircuitBreakerPartitionLevel partitionLevel, string partitionValue)
         {
-            AsyncCircuitBreakerPolicy val = null;
+            AsyncCircuitBreakerPolicy storedPolicy = null;
             var element = CircuitBreakerPolicies.SingleOrDefault(p => p.Key.Level == partitionLevel && p.Key.Value == partitionValue);
             if (element.Value == null)
             {
@@ -213,11 +213,11 @@ namespace UiPath.Portal.Client.Core
                     .CircuitBreakerAsync(5, TimeSpan.FromMinutes(1), (ex, t) => { },
                         () => { });
 
-                var cbp = new CircuitBreakerPartition { Level = partitionLevel, Value = partitionValue };
-                val = CircuitBreakerPolicies.GetOrAdd(cbp, policy);
+                var partition = new CircuitBreakerPartition { Level = partitionLevel, Value = partitionValue };
+                storedPolicy = CircuitBreakerPolicies.GetOrAdd(partition, policy);
             }
 
-            return element.Value ?? val;
+            return element.Value ?? storedPolicy;
         }
 
     }
