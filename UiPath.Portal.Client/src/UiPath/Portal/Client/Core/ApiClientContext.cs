@@ -210,7 +210,7 @@ namespace UiPath.Portal.Client.Core
             {
                 var policy = Policy
                     .Handle<Exception>()
-                    .CircuitBreakerAsync(5, TimeSpan.FromMinutes(1), (ex, t) => { },
+                    .CircuitBreakerAsync(PortalClientConstants.ApiHttpClient.ExceptionsAllowedBeforeBreaking, TimeSpan.FromMinutes(1), (ex, t) => { },
                         () => { });
 
                 var partition = new CircuitBreakerPartition { Level = partitionLevel, Value = partitionValue };
