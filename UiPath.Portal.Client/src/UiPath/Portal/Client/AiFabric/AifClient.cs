@@ -36,8 +36,7 @@ namespace UiPath.Portal.Client.AiFabric
         
         public void UpdateApiToken(string apiToken)
         {
-            AuthenticationHeaderValue authenticationHeaderValue = new AuthenticationHeaderValue("Bearer", apiToken);
-            Context.HttpClient.DefaultRequestHeaders.Authorization = authenticationHeaderValue;
+            Context.HttpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", apiToken);
         }
 
         public IProjectApiResource Projects { get; }

@@ -34,7 +34,7 @@ namespace UiPath.Portal.Client.Core
         {
             if (proxy == null) return null;
 
-            var httpClientHandler = new HttpClientHandler
+            return new HttpClientHandler
             {
                 Proxy = proxy,
                 PreAuthenticate = true,
@@ -42,8 +42,6 @@ namespace UiPath.Portal.Client.Core
                 UseProxy = true,
                 AllowAutoRedirect = true
             };
-
-            return httpClientHandler;
         }
 
         protected string ResolveBaseUri(string baseUri, PortalAuthority authority)

@@ -16,8 +16,7 @@ namespace TaskMining.Portal.Client.Core.Http
 
         public NullContent(string mediaType)
         {
-            var headerValue = new MediaTypeHeaderValue(mediaType ?? defaultMediaType);
-            this.Headers.ContentType = headerValue;
+            this.Headers.ContentType = new MediaTypeHeaderValue(mediaType ?? defaultMediaType);
         }
 
         protected override Task SerializeToStreamAsync(Stream stream, TransportContext context)
