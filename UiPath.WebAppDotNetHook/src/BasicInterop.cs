@@ -245,7 +245,7 @@ namespace UiPath.WebAppDotNetHook
             if (!dataToJsonSuccess || !rawResultToJsonSuccess)
             {
                 Logger.DTError("RawResultToJson failed - script result could not be converted to json.");
-                return $"{{ \"resultCode\" : {21}, \"resultJson\" : \"\" }}";
+                return $"{{ \"resultCode\" : {(int)RequestResultCode.InvalidScriptResultJson}, \"resultJson\" : \"\" }}";
             }
 
             return result;

@@ -196,7 +196,7 @@ namespace UiPath.WebAppDotNetHook
 
         private static async Task<bool> AreUtilityScriptsLoaded(this IBrowser browser)
         {
-            string script = _scriptsManager.GetString("codeGen_testUtilityScriptsLoaded");
+            string script = _scriptsManager.GetString(ScriptResources.TestUtilityScriptsLoadedScriptName);
 
             script = AppendWrapSetupAndCleanup(script);
 
@@ -220,7 +220,7 @@ namespace UiPath.WebAppDotNetHook
 
         private static string AppendWrapSetupAndCleanup(string script)
         {
-            var wrapInputs = _scriptsManager.GetString("codeGen_wrapInputs");
+            var wrapInputs = _scriptsManager.GetString(ScriptResources.WrapInputsScriptName);
             var final = 
                 "(function() {\n" +
                     wrapInputs + "\n" +
