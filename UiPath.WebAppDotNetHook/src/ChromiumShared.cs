@@ -74,8 +74,7 @@ namespace UiPath.WebAppDotNetHook
                     return RequestResultCode.BrowserPropertyIncorrectValueType;
                 }
 
-                T returned = (T)returnedValue;
-                outValue = returned;
+                outValue = (T)returnedValue;
                 return RequestResultCode.Success;
             }
             catch (Exception ex)

@@ -25,8 +25,7 @@ namespace UiPath.WebAppDotNetHook
 
                 if (value is int)
                 {
-                    int v = (int)value;
-                    return v > 0;
+                    return (int)value > 0;
                 }
             }
             catch

@@ -72,15 +72,13 @@ namespace UiPath.WebAppDotNetHook
         private static Dictionary<string, object> BrowserAsWebAppSerializableSearchResult(IBrowser browser, JObject matchScore, BrowserPositionData posData)
         {
             var posRect = posData.GetRenderRect();
-            var result = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 { "m_customId", browser.Id },
                 { "m_matchingScore", matchScore },
                 { "m_hWnd", browser.BrowserWindow.ToInt32() },
                 { "m_position", new List<int> { posRect.Left, posRect.Top, posRect.Right, posRect.Bottom } }
             };
-
-            return result;
         }
 
         private static RequestResultRaw Error(RequestResultCode code, string errorMsg)

@@ -38,7 +38,7 @@ namespace UiPath.WebAppDotNetHook
                             if (noInjectionValue.Status == RequestResultCode.Success)
                             {
                                 Logger.DTInfo("GetHtmlAttributeHandler.Handle - got attribute without injection.");
-                                return await Task.FromResult(noInjectionValue);
+                                return noInjectionValue;
                             }
                         }
 

@@ -203,8 +203,7 @@ namespace UiPath.WebAppDotNetHook
             var result = await browser.ExecuteScript(script);
             if (result.Status == RequestResultCode.Success && result.Data is bool)
             {
-                bool areLoaded = (bool)result.Data;
-                return areLoaded;
+                return (bool)result.Data;
             }
 
 
@@ -221,14 +220,13 @@ namespace UiPath.WebAppDotNetHook
         private static string AppendWrapSetupAndCleanup(string script)
         {
             var wrapInputs = _scriptsManager.GetString(ScriptResources.WrapInputsScriptName);
-            var final = 
+            return
                 "(function() {\n" +
                     wrapInputs + "\n" +
                     WrapScript + "\n" +
                     "result = " + script + ";\n" +
                     WrapCleanupScript + "\n" +
                     "return result; })()";
-            return final;
         }
 
         private static readonly System.Collections.Generic.List<string> _utilityScripts = new System.Collections.Generic.List<string>

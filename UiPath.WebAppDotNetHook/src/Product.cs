@@ -36,8 +36,7 @@ namespace UiPath.WebAppDotNetHook
                 return null;
             }
 
-            var string_value = m.Groups[1].Value;
-            return string_value.Replace(", ", "_").Replace(".", "_");
+            return m.Groups[1].Value.Replace(", ", "_").Replace(".", "_");
         }
     }
 }

@@ -97,7 +97,7 @@ namespace UiPath.WebAppDotNetHook
                 if (outputJson != null)
                 {
                     var resDict = JsonTools.JsonToDict(outputJson);
-                    if (resDict != null && resDict != null && JsonTools.ExtractInteger(resDict, "isMatch", out var isMatch) == RequestResultCode.Success && JsonTools.ExtractObject(resDict, "matchingScore", out var matchingScore) == RequestResultCode.Success)
+                    if (resDict != null && JsonTools.ExtractInteger(resDict, "isMatch", out var isMatch) == RequestResultCode.Success && JsonTools.ExtractObject(resDict, "matchingScore", out var matchingScore) == RequestResultCode.Success)
                     {
                         return new MatchInfo(RequestResultCode.Success, isMatch > 0, matchingScore);
                     }
