@@ -10,16 +10,16 @@ namespace UiPath.WebAppDotNetHook
         public readonly RequestResultCode Status;
         public readonly object Data;
 
-        public RequestResultRaw(RequestResultCode s)
+        public RequestResultRaw(RequestResultCode status)
         {
-            Status = s;
+            Status = status;
             Data = null;
         }
 
-        public RequestResultRaw(RequestResultCode s, object d)
+        public RequestResultRaw(RequestResultCode status, object data)
         {
-            Status = s;
-            Data = d;
+            Status = status;
+            Data = data;
         }
     }
 }

@@ -167,8 +167,8 @@ namespace UiPath.WebAppDotNetHook
 
             // The tracker holds weak references, so a known id can still yield null once its
             // element is gone.
-            var mayBeele = _browserIdTracker.GetObjectFromId(id);
-            if (mayBeele == null)
+            var rawElement = _browserIdTracker.GetObjectFromId(id);
+            if (rawElement == null)
             {
                 if (_browserIdTracker.ContainsId(id))
                     Logger.DTError(
@@ -191,8 +191,8 @@ namespace UiPath.WebAppDotNetHook
 
             // The stored object is rewrapped by the tools for hWnd. A null result means that
             // framework cannot handle it.
-            var ele = tools.CreateVisualFromRaw(mayBeele);
-            if (ele == null)
+            var element = tools.CreateVisualFromRaw(rawElement);
+            if (element == null)
             {
                 Logger.DTError(
                     "FindBrowserFromId failed - raw object browser stored in _browserIdTracker is not compatible with framework tools."
@@ -200,7 +200,7 @@ namespace UiPath.WebAppDotNetHook
                 return FindBrowserResultCode.BrowserNotFound;
             }
 
-            browser = processDef.CreateBrowser(ele);
+            browser = processDef.CreateBrowser(element);
             if (browser == null)
             {
                 Logger.DTError(
@@ -238,7 +238,7 @@ namespace UiPath.WebAppDotNetHook
 
             // The handle lets the native callback get back to the managed result through lParam.
             // It is freed in the finally block even if enumeration throws.
-            var res_gch = System.Runtime.InteropServices.GCHandle.Alloc(res);
+            var resHandle = System.Runtime.InteropServices.GCHandle.Alloc(res);
             try
             {
                 foreach (var wnd in processWindows)
@@ -246,13 +246,13 @@ namespace UiPath.WebAppDotNetHook
                     FindBrowsersInWindow(wnd, res);
                     // EnumChildWindows runs the callback synchronously, so this local keeps the
                     // delegate alive for the whole enumeration.
-                    Win32Native.EnumWindowsProc resb = FindBrowsersInWindowProc;
-                    Win32Native.EnumChildWindows(wnd, resb, System.Runtime.InteropServices.GCHandle.ToIntPtr(res_gch));
+                    Win32Native.EnumWindowsProc enumChildWindowsProc = FindBrowsersInWindowProc;
+                    Win32Native.EnumChildWindows(wnd, enumChildWindowsProc, System.Runtime.InteropServices.GCHandle.ToIntPtr(resHandle));
                 }
             }
             finally
             {
-                res_gch.Free();
+                resHandle.Free();
             }
 
             return res.Browsers;
@@ -264,8 +264,8 @@ namespace UiPath.WebAppDotNetHook
         /// </summary>
         static bool FindBrowsersInWindowProc(IntPtr hWnd, IntPtr lParam)
         {
-            var resGC = System.Runtime.InteropServices.GCHandle.FromIntPtr(lParam);
-            var res = resGC.Target as FindAllBrowsersResult;
+            var resHandle = System.Runtime.InteropServices.GCHandle.FromIntPtr(lParam);
+            var res = resHandle.Target as FindAllBrowsersResult;
 
             return FindBrowsersInWindow(hWnd, res);
         }
