@@ -371,7 +371,7 @@ namespace UiPath.ManagedDotNetHook
                 {
                     if (_refAssemblies.ContainsKey(assemblyPath))
                     {
-                        refAssembly = _refAssemblies[assemblyPath] as Assembly;
+                        refAssembly = _refAssemblies[assemblyPath];
                     }
                     else
                     {
