@@ -196,15 +196,14 @@ namespace UiPath.WebAppDotNetHook
 
         private static async Task<bool> AreUtilityScriptsLoaded(this IBrowser browser)
         {
-            string script = _scriptsManager.GetString("codeGen_testUtilityScriptsLoaded");
+            string script = _scriptsManager.GetString(ScriptResources.TestUtilityScriptsLoadedScriptName);
 
             script = AppendWrapSetupAndCleanup(script);
 
             var result = await browser.ExecuteScript(script);
             if (result.Status == RequestResultCode.Success && result.Data is bool)
             {
-                bool areLoaded = (bool)result.Data;
-                return areLoaded;
+                return (bool)result.Data;
             }
 
 
@@ -220,15 +219,14 @@ namespace UiPath.WebAppDotNetHook
 
         private static string AppendWrapSetupAndCleanup(string script)
         {
-            var wrapInputs = _scriptsManager.GetString("codeGen_wrapInputs");
-            var final = 
+            var wrapInputs = _scriptsManager.GetString(ScriptResources.WrapInputsScriptName);
+            return
                 "(function() {\n" +
                     wrapInputs + "\n" +
                     WrapScript + "\n" +
                     "result = " + script + ";\n" +
                     WrapCleanupScript + "\n" +
                     "return result; })()";
-            return final;
         }
 
         private static readonly System.Collections.Generic.List<string> _utilityScripts = new System.Collections.Generic.List<string>
