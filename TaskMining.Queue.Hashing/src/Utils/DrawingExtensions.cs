@@ -17,14 +17,14 @@ namespace TaskMining.Queue.Hashing.Utils
             return $"{rectangle.X};{rectangle.Y};{rectangle.Width};{rectangle.Height}";
         }
 
-        public static bool TryParsePoint(string source, out Point rectangle)
+        public static bool TryParsePoint(string source, out Point point)
         {
-            return TryParsePoint(source, DefaultCharSeparator, out rectangle);
+            return TryParsePoint(source, DefaultCharSeparator, out point);
         }
 
-        public static bool TryParsePoint(string source, char separator, out Point rectangle)
+        public static bool TryParsePoint(string source, char separator, out Point point)
         {
-            rectangle = Point.Empty;
+            point = Point.Empty;
             if (source == null) return false;
 
             var coords = source.Split(new[] { separator }, StringSplitOptions.None);
@@ -35,7 +35,7 @@ namespace TaskMining.Queue.Hashing.Utils
 
             if (success)
             {
-                rectangle = new Point(x, y);
+                point = new Point(x, y);
             }
 
             return success;
@@ -56,12 +56,12 @@ namespace TaskMining.Queue.Hashing.Utils
 
             var success = int.TryParse(coords[0], out var left)
                 & int.TryParse(coords[1], out var top)
-                & int.TryParse(coords[2], out var arg3)
-                & int.TryParse(coords[3], out var arg4);
+                & int.TryParse(coords[2], out var width)
+                & int.TryParse(coords[3], out var height);
 
             if (success)
             {
-                rectangle = new Rectangle(left, top, arg3, arg4);
+                rectangle = new Rectangle(left, top, width, height);
             }
 
             return success;
@@ -77,12 +77,12 @@ namespace TaskMining.Queue.Hashing.Utils
 
             var success = int.TryParse(coords[0], out var left)
                 & int.TryParse(coords[1], out var top)
-                & int.TryParse(coords[2], out var arg3)
-                & int.TryParse(coords[3], out var arg4);
+                & int.TryParse(coords[2], out var width)
+                & int.TryParse(coords[3], out var height);
 
             if (success)
             {
-                rectangle = new Rectangle(left, top, arg3, arg4);
+                rectangle = new Rectangle(left, top, width, height);
             }
 
             return success;
