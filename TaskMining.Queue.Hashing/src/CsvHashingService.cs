@@ -53,8 +53,8 @@ namespace TaskMining.Queue.Hashing
                         continue;
                     }
 
-                    var unscapedContent = System.Uri.UnescapeDataString(attribute.Value);
-                    var hash = _hashingEngine.GetHash(unscapedContent);
+                    var unescapedContent = System.Uri.UnescapeDataString(attribute.Value);
+                    var hash = _hashingEngine.GetHash(unescapedContent);
                     attribute.Value = System.Uri.EscapeUriString(hash);
                 }
             }

@@ -61,7 +61,7 @@ namespace TaskMining.Queue.Hashing
 
         protected override Result DoInit()
         {
-            var hashingEngine = new WordHashingEngine(CreateOcrConfig());
+            var hashingEngine = new WordHashingEngine(CreateHashingConfig());
             _csvHashingService = new CsvHashingService(hashingEngine);
 
             if (Configs.HashOcr)
@@ -106,7 +106,7 @@ namespace TaskMining.Queue.Hashing
             });
         }
 
-        private HashingConfig CreateOcrConfig()
+        private HashingConfig CreateHashingConfig()
         {
             return new HashingConfig
             {

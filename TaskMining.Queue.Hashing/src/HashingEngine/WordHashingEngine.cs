@@ -115,9 +115,9 @@ namespace TaskMining.Queue.Hashing.HashingEngine
 
         private Tokenizer CreateJapaneseSentenseTokenizer()
         {
-            string execFolderPath = new Uri(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\lang\\unidic.zip").LocalPath;
+            string dictionaryPath = new Uri(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\lang\\unidic.zip").LocalPath;
 
-            return new Tokenizer(execFolderPath);
+            return new Tokenizer(dictionaryPath);
         }
 
         private string TokenizeJapaneseSentense(string word)
