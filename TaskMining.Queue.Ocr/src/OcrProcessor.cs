@@ -38,7 +38,7 @@ namespace TaskMining.Queue.Ocr
             try
             {
                 Logger.LogInformation($"Try to use the main OCR engine - {Configs.EngineMode}");
-                _ocrEngine = GetOcrEngine(Configs.EngineMode).Build();
+                _ocrEngine = GetOcrEngineBuilder(Configs.EngineMode).Build();
                 Logger.LogInformation($"Using {Configs.EngineMode} OCR engine");
             }
             catch (Exception e)
@@ -79,7 +79,7 @@ namespace TaskMining.Queue.Ocr
             return Result.Success(outputBuilder.Build());
         }
 
-        private IOcrEngineBuilder GetOcrEngine(string engineMode)
+        private IOcrEngineBuilder GetOcrEngineBuilder(string engineMode)
         {
             switch (engineMode)
             {
