@@ -194,14 +194,14 @@ namespace TaskMining.Queue.CyvoNix
         public static string HashByFormatSafe(string word)
         {
             var builder = new StringBuilder();
-            foreach (char q in word.ToCharArray())
+            foreach (char symbol in word.ToCharArray())
             {
-                if (Char.IsLetter(q))
-                    builder.Append(Char.IsUpper(q) ? 'A' : 'a');
-                else if (Char.IsDigit(q))
+                if (Char.IsLetter(symbol))
+                    builder.Append(Char.IsUpper(symbol) ? 'A' : 'a');
+                else if (Char.IsDigit(symbol))
                     builder.Append('0');
                 else
-                    builder.Append(q);
+                    builder.Append(symbol);
             }
 
             return builder.ToString();
@@ -224,13 +224,13 @@ namespace TaskMining.Queue.CyvoNix
             var salt = "";
             var saltedText = text + salt;
             var hash = _algorithm.ComputeHash(Encoding.UTF8.GetBytes(saltedText));
-            var hashedPassword = new StringBuilder(hash.Length * 2);
-            foreach (var c in hash)
+            var hashedText = new StringBuilder(hash.Length * 2);
+            foreach (var hashByte in hash)
             {
-                hashedPassword.Append(c.ToString("X2"));
+                hashedText.Append(hashByte.ToString("X2"));
             }
 
-            return hashedPassword.ToString();
+            return hashedText.ToString();
         }
     }
 }
