@@ -20,7 +20,7 @@ namespace TaskMining.Queue.Ocr.Engine.UiPath
 
         public byte[] Recognize(IProcessingContext context)
         {
-            var ocrDetections = _predictor.predict(context.InputImage, 0);
+            var ocrDetections = _predictor.predict(context.InputImage, (int)TaskType.All);
 
             var ocrData = ocrDetections
                 .ToList()
