@@ -24,7 +24,7 @@ namespace TaskMining.Queue.Ocr.Engine.UiPath
 
             var ocrData = ocrDetections
                 .ToList()
-                .Select(obj => ConvertToUiPathOcrElement(obj));
+                .Select(detectedObj => ConvertToUiPathOcrElement(detectedObj));
 
             return SerializeOcrData(ocrData);
         }
