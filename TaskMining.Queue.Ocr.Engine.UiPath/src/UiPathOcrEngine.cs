@@ -20,11 +20,11 @@ namespace TaskMining.Queue.Ocr.Engine.UiPath
 
         public byte[] Recognize(IProcessingContext context)
         {
-            var ocrDetections = _predictor.predict(context.InputImage, 0);
+            var ocrDetections = _predictor.predict(context.InputImage, (int)TaskType.All);
 
             var ocrData = ocrDetections
                 .ToList()
-                .Select(obj => ConvertToUiPathOcrElement(obj));
+                .Select(detectedObj => ConvertToUiPathOcrElement(detectedObj));
 
             return SerializeOcrData(ocrData);
         }
