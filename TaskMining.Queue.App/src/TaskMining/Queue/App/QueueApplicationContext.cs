@@ -13,7 +13,6 @@ using NLog.Extensions.Logging;
 using TaskMining.Common;
 using TaskMining.Common.Extensions;
 using TaskMining.Common.Helpers;
-using TaskMining.Common.Helpers.Control;
 using TaskMining.Queue.Core;
 using TaskMining.Queue.App.ResourcesManagement;
 using TaskMining.Queue.App.Properties;
