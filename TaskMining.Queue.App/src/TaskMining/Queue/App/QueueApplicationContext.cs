@@ -589,7 +589,7 @@ namespace TaskMining.Queue.App
                             OnRetryTransportItemClicked) {Enabled = false};
                     contextMenu.Items.Add(_retryTransportingMenuItem);
 
-                    var disabledThrottlingMenuItem =
+                    var throttlingControlDefaultMenuItem =
                         new ToolStripMenuItem(Resources.TooltipThrottlingModeDefault, null,
                             OnThrottleControlItemClicked)
                         {
@@ -623,7 +623,7 @@ namespace TaskMining.Queue.App
 
 
                     _throttlingControlMenuItems.Add(throttlingControlDisabledMenuItem);
-                    _throttlingControlMenuItems.Add(disabledThrottlingMenuItem);
+                    _throttlingControlMenuItems.Add(throttlingControlDefaultMenuItem);
                     _throttlingControlMenuItems.Add(throttlingControlAuto1MenuItem);
                     _throttlingControlMenuItems.Add(throttlingControlAuto2MenuItem);
 
@@ -635,7 +635,7 @@ namespace TaskMining.Queue.App
                     _throttlingControlMenuItems.First(x => x.Tag == _currentThrottlingModeTag).Checked = true;
                     ToolStripItem[] throttlingControlSubitems =
                     {
-                        disabledThrottlingMenuItem,
+                        throttlingControlDefaultMenuItem,
                         throttlingControlAuto1MenuItem,
                         throttlingControlAuto2MenuItem,
                         new ToolStripSeparator(),

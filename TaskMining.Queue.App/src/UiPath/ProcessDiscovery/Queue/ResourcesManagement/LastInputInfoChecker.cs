@@ -32,10 +32,10 @@ namespace UiPath.ProcessDiscovery.Queue.ResourcesManagement
             if (Environment.OSVersion.Platform == PlatformID.Unix)
                 return GetX11LastInputDate();
 
-            LASTINPUTINFO lastInPut = new LASTINPUTINFO { cbSize = (uint)Marshal.SizeOf(typeof(LASTINPUTINFO)) };
-            if (GetLastInputInfo(ref lastInPut))
+            LASTINPUTINFO lastInput = new LASTINPUTINFO { cbSize = (uint)Marshal.SizeOf(typeof(LASTINPUTINFO)) };
+            if (GetLastInputInfo(ref lastInput))
             {
-                uint lastInputTick = lastInPut.dwTime;
+                uint lastInputTick = lastInput.dwTime;
                 uint idleTime = GetTickCount() - lastInputTick;
                 DateTime timestamp = DateTime.UtcNow;
                 timestamp = timestamp.Subtract(TimeSpan.FromMilliseconds(idleTime));
