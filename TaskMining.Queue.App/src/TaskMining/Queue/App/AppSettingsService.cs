@@ -35,8 +35,7 @@ namespace TaskMining.Queue.App
         {
             _logger = logger;
 
-            var file = settings.GetWorkingDirectory().GetFile("appSettings.json");
-            _settingsFile = file;
+            _settingsFile = settings.GetWorkingDirectory().GetFile("appSettings.json");
 
             _jsonSettings = new JsonSerializerSettings();
         }
@@ -51,14 +50,12 @@ namespace TaskMining.Queue.App
 
         private Result LoadSections()
         {
-            var result = Result
+            return Result
                 .Success()
                 .Then(ReadSettingsFile)
                 .Then(ParseSectionsRaw)
                 .Then(ReverseSectionsRaw)
                 .IfSuccess(sections => _sections = sections);
-
-            return result;
         }
 
         private Result StoreSections(Dictionary<Type, Dictionary<PropertyInfo, object>> sections)
@@ -357,15 +354,13 @@ namespace TaskMining.Queue.App
                 var section = new Dictionary<PropertyInfo, object>();
                 Owner.InitSection(section, SectionType);
 
-                var sectionProperties = section.ToDictionary(x => x.Key.Name, x => x.Value);
-                _sectionProperties = sectionProperties;
+                _sectionProperties = section.ToDictionary(x => x.Key.Name, x => x.Value);
             }
 
             public void Restore()
             {
                 var section = Owner.GetSection(SectionType);
-                var sectionProperties = section.ToDictionary(x => x.Key.Name, x => x.Value);
-                _sectionProperties = sectionProperties;
+                _sectionProperties = section.ToDictionary(x => x.Key.Name, x => x.Value);
             }
 
             private static readonly MethodInfo SettingsSectionResetMethod = typeof(ISettingsSection).GetMethod(nameof(ISettingsSection.Reset));
