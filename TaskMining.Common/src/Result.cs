@@ -216,7 +216,7 @@ namespace TaskMining.Common
         /// <summary>
         /// Convert el Result to an AsyncResult.
         /// </summary>
-        public Task<Result> AsAsyncResult => Task.FromResult((Result)this);
+        public Task<Result> AsAsyncResult => Task.FromResult(this);
 
         /// <summary>
         /// Convert a result into an Async Result. However please <see cref="P:TaskMining.Common.Result.AsAsyncResult"/>
