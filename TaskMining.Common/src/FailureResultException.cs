@@ -10,18 +10,12 @@ namespace TaskMining.Common
 
         public Result AsFailureResult()
         {
-            var error = Message;
-            var exception = InnerException;
-
-            return Result.Failure(error, exception);
+            return Result.Failure(Message, InnerException);
         }
 
         public Result<T> AsFailureResult<T>()
         {
-            var error = Message;
-            var exception = InnerException;
-
-            return Result.Failure<T>(error, exception);
+            return Result.Failure<T>(Message, InnerException);
         }
     }
 }
