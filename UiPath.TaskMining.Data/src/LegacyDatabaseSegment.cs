@@ -88,7 +88,7 @@ namespace UiPath.TaskMining.Data
         /// <returns>Loaded action file</returns>
         public IActionFile LoadActionFile(string path)
         {
-            return new Abstractions.ActionFile(path, LoadActionIdentifier(path));
+            return new ActionFile(path, LoadActionIdentifier(path));
         }
 
         /// <summary>
@@ -139,7 +139,7 @@ namespace UiPath.TaskMining.Data
             using (var archive = new ZipArchive(fs, ZipArchiveMode.Read))
             {
                 // select CSV file entry from zip archive
-                var entry = archive.Entries.FirstOrDefault(x => System.IO.Path.HasExtension(x.Name) && string.Equals(System.IO.Path.GetExtension(x.Name), ".csv", StringComparison.InvariantCultureIgnoreCase));
+                var entry = archive.Entries.FirstOrDefault(x => Path.HasExtension(x.Name) && string.Equals(Path.GetExtension(x.Name), ".csv", StringComparison.InvariantCultureIgnoreCase));
                 if (entry == null)
                     return null;
 
