@@ -13,7 +13,6 @@ using NLog.Extensions.Logging;
 using TaskMining.Common;
 using TaskMining.Common.Extensions;
 using TaskMining.Common.Helpers;
-using TaskMining.Common.Helpers.Control;
 using TaskMining.Queue.Core;
 using TaskMining.Queue.App.ResourcesManagement;
 using TaskMining.Queue.App.Properties;
@@ -590,7 +589,7 @@ namespace TaskMining.Queue.App
                             OnRetryTransportItemClicked) {Enabled = false};
                     contextMenu.Items.Add(_retryTransportingMenuItem);
 
-                    var disabledThrottlingMenuItem =
+                    var throttlingControlDefaultMenuItem =
                         new ToolStripMenuItem(Resources.TooltipThrottlingModeDefault, null,
                             OnThrottleControlItemClicked)
                         {
@@ -624,7 +623,7 @@ namespace TaskMining.Queue.App
 
 
                     _throttlingControlMenuItems.Add(throttlingControlDisabledMenuItem);
-                    _throttlingControlMenuItems.Add(disabledThrottlingMenuItem);
+                    _throttlingControlMenuItems.Add(throttlingControlDefaultMenuItem);
                     _throttlingControlMenuItems.Add(throttlingControlAuto1MenuItem);
                     _throttlingControlMenuItems.Add(throttlingControlAuto2MenuItem);
 
@@ -636,7 +635,7 @@ namespace TaskMining.Queue.App
                     _throttlingControlMenuItems.First(x => x.Tag == _currentThrottlingModeTag).Checked = true;
                     ToolStripItem[] throttlingControlSubitems =
                     {
-                        disabledThrottlingMenuItem,
+                        throttlingControlDefaultMenuItem,
                         throttlingControlAuto1MenuItem,
                         throttlingControlAuto2MenuItem,
                         new ToolStripSeparator(),
