@@ -387,18 +387,18 @@ namespace TaskMining.Queue.Processors.Sandboxing.Core
                     sandboxProcess?.WaitForExit();
                     sandboxProcessStarter?.Cleanup();
                 }
-                catch (Exception ex1)
+                catch (Exception ex)
                 {
-                    Logger.LogError(ex1, $"Failed to kill sandbox process ({sandboxProcess?.Id})");
+                    Logger.LogError(ex, $"Failed to kill sandbox process ({sandboxProcess?.Id})");
                 }
 
                 try
                 {
                     (ipcProxy as IDisposable)?.Dispose();
                 }
-                catch (Exception ex1)
+                catch (Exception ex)
                 {
-                    Logger.LogError(ex1, "Failed to drop ipc channel");
+                    Logger.LogError(ex, "Failed to drop ipc channel");
                 }
 
                 cancelled?.Throw();
