@@ -187,8 +187,7 @@ namespace TaskMining.Queue.Processors.Sandboxing.Core
             }
             catch (Exception ex)
             {
-                string message = "ProcessorSandbox failed to set configs";
-                return Result.Failure(message, ex);
+                return Result.Failure("ProcessorSandbox failed to set configs", ex);
             }
         }
 
@@ -218,8 +217,7 @@ namespace TaskMining.Queue.Processors.Sandboxing.Core
             }
             catch (Exception ex)
             {
-                string message = "Processor Sandbox failed to init.";
-                return Result.Failure(message, ex);
+                return Result.Failure("Processor Sandbox failed to init.", ex);
             }
         }
 
@@ -252,14 +250,12 @@ namespace TaskMining.Queue.Processors.Sandboxing.Core
                 _consecutiveTimeoutProcessingAttempts++;
                 if (_consecutiveTimeoutProcessingAttempts >= 1)
                     IsExternalThrottlingControlEnabled = false;
-                var message = "ProcessorSandbox received cancellation request.";
-                return Result.Failure<ProcessingOutput>(message, e);
+                return Result.Failure<ProcessingOutput>("ProcessorSandbox received cancellation request.", e);
             }
             catch (Exception e)
             {
                 _consecutiveFailedProcessingAttempts++;
-                var message = "ProcessorSandbox failed to process.";
-                return Result.Failure<ProcessingOutput>(message, e);
+                return Result.Failure<ProcessingOutput>("ProcessorSandbox failed to process.", e);
             }
             finally
             {
@@ -337,7 +333,7 @@ namespace TaskMining.Queue.Processors.Sandboxing.Core
                     CopyAll(new DirectoryInfo(Path.Combine(Environment.CurrentDirectory, "Sandboxing", ctx.Is32BitProcess ? "x86" : "x64")), new DirectoryInfo(_tempDir));
                 });
 
-                var processStartInfo = new ProcessStartInfo
+                return new ProcessStartInfo
                 {
                     FileName = Path.Combine(_tempDir, "TaskMining.Queue.Processors.Sandbox.exe"),
                     WindowStyle = ProcessWindowStyle.Hidden,
@@ -346,7 +342,6 @@ namespace TaskMining.Queue.Processors.Sandboxing.Core
                     CreateNoWindow = true,
                     Arguments = $@"--processor=""{_processorType}"" --pipe=""{_pipeName}"" --handshakeEvent=""{_handshakeEventName}"" --logFile=""{_logFile}""",
                 };
-                return processStartInfo;
             }
 
             public static void CopyAll(DirectoryInfo source, DirectoryInfo target)
@@ -360,8 +355,7 @@ namespace TaskMining.Queue.Processors.Sandboxing.Core
 
                 foreach (var subdirInfo in source.GetDirectories())
                 {
-                    var temp = target.CreateSubdirectory(subdirInfo.Name);
-                    CopyAll(subdirInfo, temp);
+                    CopyAll(subdirInfo, target.CreateSubdirectory(subdirInfo.Name));
                 }
             }
             
