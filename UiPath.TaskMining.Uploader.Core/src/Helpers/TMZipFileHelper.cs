@@ -38,13 +38,13 @@ namespace UiPath.TaskMining.Uploader.Core.Helpers
         }
 
         /// <summary>
-        /// The blob names the file splits into; the flag is set for the screenshot (the caller takes it as "is image").
+        /// The blob names the file splits into; the flag is set for the screenshot.
         /// </summary>
-        public static IEnumerable<(string Blob, bool SkipEncryption)> LookupSplittableContent(string file, Stream stream)
+        public static IEnumerable<(string Blob, bool IsImage)> LookupSplittableContent(string file, Stream stream)
         {
             using (var zip = Open(stream))
             {
-                var blobs = new List<(string Blob, bool SkipEncryption)> { (file.NameWithNewExtension(DataBlobExt), false) };
+                var blobs = new List<(string Blob, bool IsImage)> { (file.NameWithNewExtension(DataBlobExt), false) };
                 if (zip.Entries.FirstWithExtension(ScreenshotExt) != null)
                 {
                     blobs.Add((file.NameWithNewExtension(ScreenshotBlobExt), true));

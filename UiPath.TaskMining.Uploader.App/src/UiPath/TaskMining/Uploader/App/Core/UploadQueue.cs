@@ -504,7 +504,7 @@ namespace UiPath.TaskMining.Uploader.App.Core
 
             fileStream.Seek(0, SeekOrigin.Begin);
             var blobPaths = TMZipFileHelper.LookupSplittableContent(file, fileStream)
-                .Select(x => (Blob: x.Blob, BlobPath: ResolveBlobPath(file, x.Blob, x.SkipEncryption, context)))
+                .Select(x => (Blob: x.Blob, BlobPath: ResolveBlobPath(file, x.Blob, x.IsImage, context)))
                 .Where(x => {
                     var isNull = x.BlobPath == null;
                     if (isNull)
