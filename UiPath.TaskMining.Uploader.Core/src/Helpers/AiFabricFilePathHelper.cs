@@ -60,9 +60,9 @@ namespace UiPath.TaskMining.Uploader.Core.Helpers
             var fileInfo = new UploadingFileInfo();
             string dateString = fileName.Substring(0, DateSegmentLength);
 
-            string nameWiExt = Path.GetFileNameWithoutExtension(fileName).Substring(DateSegmentLength+1);
+            string nameWithoutDate = Path.GetFileNameWithoutExtension(fileName).Substring(DateSegmentLength+1);
 
-            var metadata = nameWiExt.Split('_');
+            var metadata = nameWithoutDate.Split('_');
             if (metadata.Length != 2)
             {
                 throw new UploadQueueException("Not enough data in file name for batching architecture: " + fileName);

@@ -12,7 +12,7 @@ namespace UiPath.TaskMining.Uploader.Core.Helpers
     public class EncryptionHelper
     {
         private static readonly RSAEncryptionPadding RsaEncryptionPadding = RSAEncryptionPadding.Pkcs1;
-        private const string InvalidStreamPositionException = "Stream position is currently not at the beginning and stream does not support Seek";
+        private const string InvalidStreamPositionMessage = "Stream position is currently not at the beginning and stream does not support Seek";
 
         public static DatasetEncryptionSettings InitSettings(byte[] saltBytes, OrganizationPublicKey keyBundle)
         {
@@ -60,7 +60,7 @@ namespace UiPath.TaskMining.Uploader.Core.Helpers
                 }
                 else
                 {
-                    throw new InvalidOperationException(InvalidStreamPositionException);
+                    throw new InvalidOperationException(InvalidStreamPositionMessage);
                 }
             }
 
@@ -102,7 +102,7 @@ namespace UiPath.TaskMining.Uploader.Core.Helpers
                 }
                 else
                 {
-                    throw new InvalidOperationException(InvalidStreamPositionException);
+                    throw new InvalidOperationException(InvalidStreamPositionMessage);
                 }
             }
 
