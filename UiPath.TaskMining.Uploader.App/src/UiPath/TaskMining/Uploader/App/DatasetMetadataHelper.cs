@@ -171,9 +171,7 @@ namespace UiPath.TaskMining.Uploader.App
             if (!await DownloadDsVersionAsync(context, aifClient, logger))
             {
                 logger?.LogInformation("dsversion file not located");
-                var content = Version;
-
-                byte[] data = Encoding.UTF8.GetBytes(content);
+                byte[] data = Encoding.UTF8.GetBytes(Version);
                 var uploadSignedUrl =
                     await context.AifClient.SignedUrl.GetSignedUrlForUploadAsync(GetDsVersionFilePath(), context.Dataset);
                 await context.AifClient.DatasetFiles.UploadAsync(uploadSignedUrl.Data[0], data);

@@ -299,8 +299,7 @@ namespace UiPath.TaskMining.Uploader.App.Core
 
                         if (context.FailedFiles > _failedFilesThreshold)
                         {
-                            var result = AskForRetryUploadOnUiThread(context);
-                            if (result)
+                            if (AskForRetryUploadOnUiThread(context))
                             {
                                 context.ResetFailedFilesCounter();
                             }
@@ -436,9 +435,7 @@ namespace UiPath.TaskMining.Uploader.App.Core
             };
             dialog.Controls.Add(button_cancel);
 
-            var result = dialog.Show();
-
-            return result == TaskDialogResult.Yes;
+            return dialog.Show() == TaskDialogResult.Yes;
         }
 
         private async Task<bool> UploadFile(string file, UploadQueueContext context, ISignedUrlProvider signedUrlProvider, CancellationToken cancellation)

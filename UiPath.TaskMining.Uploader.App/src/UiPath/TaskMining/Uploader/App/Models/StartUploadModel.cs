@@ -218,7 +218,7 @@ namespace UiPath.TaskMining.Uploader.App.Models
             var authority = Store.Authority;
 
             var authorityProvider = new PortalAuthority(
-                (DelegatingHandler)store.HttpHandler,
+                store.HttpHandler,
                 authority.Organization.LogicalName,
                 authority.Tenant.LogicalName);
 

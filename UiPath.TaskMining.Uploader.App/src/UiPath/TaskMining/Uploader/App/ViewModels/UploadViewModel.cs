@@ -185,8 +185,7 @@ namespace UiPath.TaskMining.Uploader.App.ViewModels
 		{
 			StatusMessage = StartStatusMessage;
 			StudyName = Store.Dataset.Name;
-			var uploadContext = Store.UploadQueueContext;
-			_uploadQueue.Upload(uploadContext);
+			_uploadQueue.Upload(Store.UploadQueueContext);
 
 			return _uploadHistory.TryAddFromStore(Store);
 		}

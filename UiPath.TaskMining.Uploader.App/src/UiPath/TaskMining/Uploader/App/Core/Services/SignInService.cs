@@ -31,12 +31,11 @@ namespace UiPath.TaskMining.Uploader.App.Core.Services
         }
 
         public async Task<SignInResult> SignInAsync(
-            Action<string> startUrlCallback, AuthConfig authConf, IProgress<SignInState> signInProgress = null)
+            Action<string> startUrlCallback, AuthConfig auth, IProgress<SignInState> signInProgress = null)
         {
             try
             {
                 signInProgress?.Report(SignInState.Entry);
-                AuthConfig auth = authConf;
 
                 OidcClientOptions options = new OidcClientOptions
                 {
