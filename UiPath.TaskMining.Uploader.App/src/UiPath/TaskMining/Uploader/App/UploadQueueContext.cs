@@ -28,7 +28,7 @@ namespace UiPath.TaskMining.Uploader.App
         private readonly Dictionary<string, ActionFile> _actionsSource;
         private bool _isInQueueReadyFolder;
 
-        public UploadQueueContext(AppStore store, EnvironmentConfig environment, IDirectorySource dataDirectoryPath)
+        public UploadQueueContext(AppStore store, EnvironmentConfig environment, IDirectorySource dataDirectory)
         {
             if (store == null)
             {
@@ -65,12 +65,12 @@ namespace UiPath.TaskMining.Uploader.App
             string firstFile = files?.FirstOrDefault();
             string firstFileFolder = firstFile != null && File.Exists(firstFile)
                 ? Path.GetDirectoryName(firstFile)
-                : dataDirectoryPath.Path;
+                : dataDirectory.Path;
 
             _isInQueueReadyFolder = IsUploadDataFromQueueReadyFolder(firstFileFolder);
             if (_isInQueueReadyFolder)
             {
-                _actionsSource = new LegacyDatabaseSegment().EnumerateFiles(dataDirectoryPath.Path);
+                _actionsSource = new LegacyDatabaseSegment().EnumerateFiles(dataDirectory.Path);
             }                 
 
             List<string> existing = store.UploadContext?.ExistingFiles?.Count > 0

@@ -428,12 +428,12 @@ namespace UiPath.TaskMining.Uploader.App.Core
             };
             dialog.Controls.Add(button);
 
-            var button_cancel = new TaskDialogButton("Dismiss", "Cancel") { Default = true };
-            button_cancel.Click += (object sender, EventArgs args) =>
+            var cancelButton = new TaskDialogButton("Dismiss", "Cancel") { Default = true };
+            cancelButton.Click += (object sender, EventArgs args) =>
             {
                 dialog.Close(TaskDialogResult.Cancel);
             };
-            dialog.Controls.Add(button_cancel);
+            dialog.Controls.Add(cancelButton);
 
             return dialog.Show() == TaskDialogResult.Yes;
         }

@@ -350,7 +350,7 @@ namespace UiPath.TaskMining.Uploader.App.ViewModels
 
 		#endregion
 
-		public override async Task InitializeAsync(object d = null)
+		public override async Task InitializeAsync(object context = null)
 		{
 			try
 			{
@@ -376,13 +376,13 @@ namespace UiPath.TaskMining.Uploader.App.ViewModels
 
 		#region Command-bound handlers
 
-		private bool CanStartUpload(object d)
+		private bool CanStartUpload(object parameter)
 		{
 			ValidationState = Model.CheckCanStartUpload();
 			return !ValidationState.HasErrors;
 		}
 
-		private async void RefreshAsync(object d = null)
+		private async void RefreshAsync(object parameter = null)
 		{
 			Ready = false;
 
@@ -441,31 +441,31 @@ namespace UiPath.TaskMining.Uploader.App.ViewModels
 			}
 		}
 
-		private bool CanLoadDirectory(object d)
+		private bool CanLoadDirectory(object parameter)
 		{
 			return !IsDirectoryScanning;
 		}
 
-		private void LoadDirectory(object d)
+		private void LoadDirectory(object parameter)
 		{
 			Model
 				.LoadDirectoryAsync()
 				.RunAndForget(_logger);
 		}
 
-		private void CancelLoadDirectory(object d)
+		private void CancelLoadDirectory(object parameter)
 		{
 			Model
 				.CancelDirectoryScanningAsync()
 				.RunAndForget(_logger);
 		}
 
-		private bool CanReloadDatasets(object d)
+		private bool CanReloadDatasets(object parameter)
 		{
 			return Model.CanReloadDatasets();
 		}
 
-		private void ReloadDatasets(object d)
+		private void ReloadDatasets(object parameter)
 		{
 			Model
 				.ReloadDatasetsAsync()

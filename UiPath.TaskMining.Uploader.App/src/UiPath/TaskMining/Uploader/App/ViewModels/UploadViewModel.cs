@@ -32,7 +32,7 @@ namespace UiPath.TaskMining.Uploader.App.ViewModels
 		private string _errorMessage;
 		private string _statusMessage = StartStatusMessage;
 		private const string StartStatusMessage = "Getting ready to upload study ...";
-		private string _studyNane;
+		private string _studyName;
 		private readonly UploadQueue _uploadQueue;
 		private readonly ILogger _logger;
 		private readonly UploadHistoryService _uploadHistory;
@@ -72,10 +72,10 @@ namespace UiPath.TaskMining.Uploader.App.ViewModels
 		public IDelegateCommand CancelUploadCommand { get; set; }
 		public string StudyName
 		{
-			get => _studyNane;
+			get => _studyName;
 			set
 			{
-				_studyNane = value;
+				_studyName = value;
 				RaisePropertyChanged();
 			}
 		}
