@@ -459,7 +459,7 @@ namespace UiPath.TaskMining.Uploader.App.Models
                 var files = _directorySource.FetchedFiles;
                 var attributes = Enumerable.Range(0, Math.Min(files.Count, 1000)).Select(i => files[i]).ToArray()
                                            .Where(File.Exists).Select(File.GetAttributes);
-                var placeholderAttributes = new[] { FileAttributeRecallOnOpen, /* FILE_ATTRIBUTE_OFFLINE */ 0x00001000 };
+                var placeholderAttributes = new[] { FileAttributeRecallOnOpen, (int)FileAttributes.Offline };
                 foreach (var attr in attributes)
                 {
                     if (!placeholderAttributes.All(x => ((int)attr & x) == 0))
