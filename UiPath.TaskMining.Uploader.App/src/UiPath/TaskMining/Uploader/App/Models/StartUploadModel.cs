@@ -189,7 +189,6 @@ namespace UiPath.TaskMining.Uploader.App.Models
             {
                 _directorySource = value;
                 _isPristineMap[nameof(DirectorySource)] = false;
-                _directorySource = value;
             }
         }
 
