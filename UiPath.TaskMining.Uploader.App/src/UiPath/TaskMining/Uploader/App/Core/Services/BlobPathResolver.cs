@@ -39,7 +39,7 @@ namespace UiPath.TaskMining.Uploader.App.Core.Services
 
         private static string GetAiFabricMetadataPath(string metadataName)
         {
-            return $"{".telemetry"}/{metadataName}";
+            return $".telemetry/{metadataName}";
         }
 
         private static UploadingFileInfo GetDataFromImageOrArchiveName(string fileName)
