@@ -299,8 +299,7 @@ namespace UiPath.TaskMining.Uploader.App.Core
 
                         if (context.FailedFiles > _failedFilesThreshold)
                         {
-                            var result = AskForRetryUploadOnUiThread(context);
-                            if (result)
+                            if (AskForRetryUploadOnUiThread(context))
                             {
                                 context.ResetFailedFilesCounter();
                             }
@@ -429,16 +428,14 @@ namespace UiPath.TaskMining.Uploader.App.Core
             };
             dialog.Controls.Add(button);
 
-            var button_cancel = new TaskDialogButton("Dismiss", "Cancel") { Default = true };
-            button_cancel.Click += (object sender, EventArgs args) =>
+            var cancelButton = new TaskDialogButton("Dismiss", "Cancel") { Default = true };
+            cancelButton.Click += (object sender, EventArgs args) =>
             {
                 dialog.Close(TaskDialogResult.Cancel);
             };
-            dialog.Controls.Add(button_cancel);
+            dialog.Controls.Add(cancelButton);
 
-            var result = dialog.Show();
-
-            return result == TaskDialogResult.Yes;
+            return dialog.Show() == TaskDialogResult.Yes;
         }
 
         private async Task<bool> UploadFile(string file, UploadQueueContext context, ISignedUrlProvider signedUrlProvider, CancellationToken cancellation)
