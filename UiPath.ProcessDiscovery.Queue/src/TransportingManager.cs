@@ -132,8 +132,8 @@ namespace UiPath.ProcessDiscovery.Queue
 
             switch (Settings.DataUpload)
             {
-                case NetworkSharedFolderDataUpload NSFSettings:
-                    transportingService = new NsfTransportingService(NSFSettings, Settings, LoggerFactory);
+                case NetworkSharedFolderDataUpload nsfSettings:
+                    transportingService = new NsfTransportingService(nsfSettings, Settings, LoggerFactory);
                     break;
 
                 case DirectDataUpload directSettings:
@@ -190,10 +190,10 @@ namespace UiPath.ProcessDiscovery.Queue
                                     _transportingCancellation.Cancel();
 
                                     var delay   = TimeSpan.FromSeconds(30 );
-                                    var delayAw = Task.Delay(delay);
+                                    var delayTask = Task.Delay(delay);
 
-                                    Task task = await Task.WhenAny(delayAw, _transportingTask);
-                                    if (task == delayAw)
+                                    Task task = await Task.WhenAny(delayTask, _transportingTask);
+                                    if (task == delayTask)
                                     {
                                         return Result.Failure($"Transporting task non stopped for {delay.TotalSeconds}s after stop request");
                                     }
@@ -260,13 +260,13 @@ namespace UiPath.ProcessDiscovery.Queue
                 CurrentState = TransportingState.Working;
                 while (true)
                 {
-                    var stoppingState = CurrentState;
+                    var oldState = CurrentState;
 
                     if (_transportingSuspend.IsSet == false)
                         CurrentState = TransportingState.Suspended;
 
                     await _transportingSuspend.WaitAsync(transportingCancellation);
-                    CurrentState = stoppingState;
+                    CurrentState = oldState;
 
                     if (transportingCancellation.IsCancellationRequested)
                         throw new StopTransportingException();

@@ -473,9 +473,9 @@ namespace UiPath.ProcessDiscovery.Queue.DataUpload
                             transportItemsBatchResult = Result.Failure($"Items not transported, outcome: {results[batch.First()].Outcome}", results[batch.First()].Exception);
                         }
                     }
-                    catch (TaskCanceledException e2)
+                    catch (TaskCanceledException e)
                     {
-                        transportItemsBatchResult = Result.Failure("Transporting cancelled", e2);
+                        transportItemsBatchResult = Result.Failure("Transporting cancelled", e);
                         if (cancellation.IsCancellationRequested)
                         {
                             throw;
@@ -721,13 +721,13 @@ namespace UiPath.ProcessDiscovery.Queue.DataUpload
                     _logger.LogError($"Failed to construct projected file for blob '{uploadEntry}', likely the zip is corrupted, will be skipped.");
                     continue;
                 }
-                byte[] numArray = await EncryptionHelper.EncryptAsync(uploadEntry.Stream, _aes, cancellation);
+                byte[] encryptedData = await EncryptionHelper.EncryptAsync(uploadEntry.Stream, _aes, cancellation);
                 results.Add(new EntryForUpload
                 {
                     Item = item,
                     Filename = uploadEntry.Filename,
                     BlobPath = blobPath,
-                    EncryptedStream = numArray
+                    EncryptedStream = encryptedData
                 });
             }
             return results;

@@ -106,7 +106,7 @@ namespace UiPath.ProcessDiscovery.Queue.Processors
                 string path)
             => Result.Try<IReadOnlyCollection<(string name, TypeDefinition typeDef, Func<IProcessor> resolveSandbox)>>(() =>
             {
-                var tasks = new List<(string name, TypeDefinition typeDef, Func<IProcessor> resolveSandbox)>();
+                var processors = new List<(string name, TypeDefinition typeDef, Func<IProcessor> resolveSandbox)>();
                 var asmPath = Path.GetFullPath(path);
                 using var asmDef = AssemblyDefinition.ReadAssembly(asmPath);
                 if (asmDef.HasCustomAttributes)
@@ -152,11 +152,11 @@ namespace UiPath.ProcessDiscovery.Queue.Processors
                                 processorSandboxInitializerRef)
                             : () => ResolveProcessor(asmPath, processorTypeRef);
 
-                        tasks.Add((processorName, processorTypeDef, processorResolver));
+                        processors.Add((processorName, processorTypeDef, processorResolver));
                     }
                 }
 
-                return tasks;
+                return processors;
             });
 
         private IProcessor ResolveProcessor(string asmPath, TypeReference processorTypeRef)

@@ -44,11 +44,11 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
 
         public Result Initialize()
         {
-            var wDirectory = _settings.GetWorkingDirectory();
+            var workingDirectory = _settings.GetWorkingDirectory();
 
-            if (wDirectory == null || !wDirectory.Exists)
+            if (workingDirectory == null || !workingDirectory.Exists)
             {
-                var error = $"Couldn't get DBContext. Metadata Folder does not exist. {wDirectory}";
+                var error = $"Couldn't get DBContext. Metadata Folder does not exist. {workingDirectory}";
                 Exception exception = null;
                 return Result.Failure(ref error, ref exception);
             }
@@ -62,9 +62,9 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
             DatabaseContext ctx = null;
             try
             {
-                var wDirectory = _settings.GetWorkingDirectory();
+                var workingDirectory = _settings.GetWorkingDirectory();
 
-                var oldDbFile = wDirectory.GetFile("DataToRestoreQueue.sqlite");
+                var oldDbFile = workingDirectory.GetFile("DataToRestoreQueue.sqlite");
                 if (oldDbFile.Exists)
                 {
                     _logger.LogInformation("Detected legacy database...Started data migration into new storage...");
@@ -74,18 +74,18 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
                     return Task.FromResult(Result.Failure(ref error, ref exception));
                 }
 
-                var dbFile = wDirectory.GetFile("DataToRestoreQueue.db");
+                var dbFile = workingDirectory.GetFile("DataToRestoreQueue.db");
                 if (!dbFile.Exists)
                     _logger.LogInformation("DataToRestoreQueue.db file doesn't exist at start of the Queue");
 
-                var dbFileInfo = wDirectory.GetFile("DataToRestoreQueue.db");
-                var logFileInfo = wDirectory.GetFile("DataToRestoreQueue-log.db");
+                var dbFileInfo = workingDirectory.GetFile("DataToRestoreQueue.db");
+                var logFileInfo = workingDirectory.GetFile("DataToRestoreQueue-log.db");
 
                 //Force remove the log files in case if db file doesn't exist
                 if (!dbFileInfo.Exists && logFileInfo.Exists) logFileInfo.Delete();
 
-                var dbCxString = new ConnectionString {Filename = dbFileInfo.FullName};
-                ctx = new DatabaseContext(dbCxString);
+                var connectionString = new ConnectionString {Filename = dbFileInfo.FullName};
+                ctx = new DatabaseContext(connectionString);
 
                 _logger.LogInformation("Storage shrinking...");
                 // Rebuild throws under Mono and leaves the engine disposed
@@ -257,10 +257,10 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
 
                     if (dbProcessedScreenshot != null)
                     {
-                        var result =
+                        var error =
                             $"Screenshot '{dbNonProcessedScreenshot.Screenshot.ScreenshotId}' already processed (Skipped = {!dbProcessedScreenshot.IsSuccess})";
                         Exception exception = null;
-                        return Result.Failure(ref result, ref exception);
+                        return Result.Failure(ref error, ref exception);
                     }
 
                     dbProcessedScreenshot = new DbProcessedScreenshot
@@ -299,10 +299,10 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
 
                     if (transportedScreenshot != null)
                     {
-                        var result =
+                        var error =
                             $"Screenshot '{dbScreenshot.ScreenshotId}' already transported (Skipped = {!transportedScreenshot.IsSuccess})";
                         Exception exception = null;
-                        return Result.Failure(ref result, ref exception);
+                        return Result.Failure(ref error, ref exception);
                     }
 
 
@@ -339,10 +339,10 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
 
                     if (dbProcessedScreenshot != null)
                     {
-                        var result =
+                        var error =
                             $"Screenshot '{nonProcessedDbScreenshot.Screenshot.ScreenshotId}' already processed (Skipped = {!dbProcessedScreenshot.IsSuccess})";
                         Exception exception = null;
-                        return Result.Failure(ref result, ref exception);
+                        return Result.Failure(ref error, ref exception);
                     }
 
                     dbProcessedScreenshot = new DbProcessedScreenshot
@@ -377,10 +377,10 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
 
                     if (transportedScreenshot != null)
                     {
-                        var result =
+                        var error =
                             $"Screenshot '{dbScreenshot.ScreenshotId}' already transported (Skipped = {!transportedScreenshot.IsSuccess})";
                         Exception exception = null;
-                        return Result.Failure(ref result, ref exception);
+                        return Result.Failure(ref error, ref exception);
                     }
 
                     transportedScreenshot = new DbTransportedScreenshot {Screenshot = dbScreenshot, IsSuccess = false};

@@ -59,14 +59,14 @@ namespace UiPath.ProcessDiscovery.Queue.Communication.Status
         public void ReportQueueSettingsStatus(QueueSettingsStatus status)
         {
             var safeName = DateTime.UtcNow.ToString("o").GetSafeFileName('_') + ".queue";
-            var tdi = status.Settings.GetTelemetryDirectory();
-            if (!tdi.Exists)
+            var telemetryDirectory = status.Settings.GetTelemetryDirectory();
+            if (!telemetryDirectory.Exists)
             {
-                tdi.Create();
+                telemetryDirectory.Create();
             }
 
-            var fi = tdi.GetFile(safeName);
-            this.WriteFileWithStatus(fi.FullName, status);
+            var file = telemetryDirectory.GetFile(safeName);
+            this.WriteFileWithStatus(file.FullName, status);
         }
 
         private void WriteFileWithStatus<T>(string filepath, T status)

@@ -25,16 +25,16 @@ namespace UiPath.ProcessDiscovery.Queue.Storage.LiteDB.Migrations
             screenshots.Delete(screenshotId);
             
             var nonProcessedScreenshots = DbNonProcessedScreenshot.GetCollection(database);
-            var nonTaskmpdId = nonProcessedScreenshots.Insert(new DbNonProcessedScreenshot());
-            nonProcessedScreenshots.Delete(nonTaskmpdId);
+            var nonProcessedScreenshotId = nonProcessedScreenshots.Insert(new DbNonProcessedScreenshot());
+            nonProcessedScreenshots.Delete(nonProcessedScreenshotId);
 
             var processedScreenshots = DbProcessedScreenshot.GetCollection(database);
-            var procStateId = processedScreenshots.Insert(new DbProcessedScreenshot());
-            processedScreenshots.Delete(procStateId);
+            var processedScreenshotId = processedScreenshots.Insert(new DbProcessedScreenshot());
+            processedScreenshots.Delete(processedScreenshotId);
 
             var skippedScreenshots = DbSkippedScreenshot.GetCollection(database);
-            var skippedampId = skippedScreenshots.Insert(new DbSkippedScreenshot());
-            skippedScreenshots.Delete(skippedampId);
+            var skippedScreenshotId = skippedScreenshots.Insert(new DbSkippedScreenshot());
+            skippedScreenshots.Delete(skippedScreenshotId);
 
             var stages = DbStage.GetCollection(database);
             stages.EnsureIndex(x => x.Name);

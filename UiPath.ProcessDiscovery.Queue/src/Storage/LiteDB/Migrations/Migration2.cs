@@ -15,8 +15,8 @@ namespace UiPath.ProcessDiscovery.Queue.Storage.LiteDB.Migrations
         public void Execute(ILiteDatabase database)
         {
             var transported = DbTransportedScreenshot.GetCollection(database);
-            var tsampId = transported.Insert(new DbTransportedScreenshot());
-            transported.Delete(tsampId);
+            var transportedScreenshotId = transported.Insert(new DbTransportedScreenshot());
+            transported.Delete(transportedScreenshotId);
 
             var processed = DbProcessedScreenshot.GetCollection(database).Include(screenshot => screenshot.Screenshot);
             var toUpdate = processed.FindAll();

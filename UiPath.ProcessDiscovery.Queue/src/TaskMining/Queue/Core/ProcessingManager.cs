@@ -149,7 +149,7 @@ namespace TaskMining.Queue.Core
             {
                 CurrentState = ProcessingState.AwaitingData;
 
-                var numberOfFailedScreenshotsLeft = Settings.MaxNumberOfConsecutiveFailedSteps;
+                var maxNumberOfFailedScreenshots = Settings.MaxNumberOfConsecutiveFailedSteps;
                 var numberOfFailedScreenshots = 0;
 
                 QueueItem? currentItem = null;
@@ -171,7 +171,7 @@ namespace TaskMining.Queue.Core
                         throw new StopProcessingException();
                     }
 
-                    if (numberOfFailedScreenshots >= numberOfFailedScreenshotsLeft)
+                    if (numberOfFailedScreenshots >= maxNumberOfFailedScreenshots)
                     {
                         Logger.LogError("Too much consecutive failed screenshots, queue stopping...");
                         EventsListener.OnQueueError(QueueError.FromMessage(QueueErrorCode.TooManyFilesSkipped,
@@ -191,10 +191,10 @@ namespace TaskMining.Queue.Core
                         currentItem = await QueueItemsProvider.GetItemToProcessing(_itemProcessingCancellation.Token);
 
                         if (numberOfFailedScreenshots > 0 &&
-                            numberOfFailedScreenshots < numberOfFailedScreenshotsLeft)
+                            numberOfFailedScreenshots < maxNumberOfFailedScreenshots)
                         {
                             Logger.LogError($"Total consecutive failed screenshots {numberOfFailedScreenshots} of " +
-                                            $"{numberOfFailedScreenshotsLeft} max allowed");
+                                            $"{maxNumberOfFailedScreenshots} max allowed");
                         }
 
                         var queueItemAge = QueueDateHelper.GetCurrentDateTime() - currentItem.Screenshot.CapturedAt;
