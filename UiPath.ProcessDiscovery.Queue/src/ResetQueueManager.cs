@@ -76,8 +76,7 @@ namespace UiPath.ProcessDiscovery.Queue
         public Task<Result> Start()
         {
             _fileWatcher.EnableRaisingEvents = true;
-            Result result = Result.Success();
-            return result;
+            return Result.Success();
         }
     }
 }

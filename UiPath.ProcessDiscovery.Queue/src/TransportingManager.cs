@@ -174,7 +174,7 @@ namespace UiPath.ProcessDiscovery.Queue
         public Task<Result> StopAsync()
         {
             Logger.LogInformation("Stopping transporting queue...");
-            var result = Result.Try(async () =>
+            return Result.Try(async () =>
                         {
                             switch (CurrentState)
                             {
@@ -215,8 +215,6 @@ namespace UiPath.ProcessDiscovery.Queue
                        {
                            Logger.LogResultError("Failed to normally stop transporting queue", error, exception);
                        });
-
-            return result;
         }
 
         public void Suspend()
@@ -375,7 +373,7 @@ namespace UiPath.ProcessDiscovery.Queue
 
         private Result MarkItemTransported(QueueItem queueItem)
         {
-            var result = Result.Success()
+            return Result.Success()
                                .Then(() =>
                                {
                                    return QueueStorageProvider.SetScreenshotTransported(queueItem.Screenshot)
@@ -395,13 +393,11 @@ namespace UiPath.ProcessDiscovery.Queue
                                                                   Logger.LogInformation($"Processing results for screenshot '{queueItem.Screenshot.ScreenshotId}' removed from local storage");
                                                               });
                                });
-
-            return result;
         }
 
         private Result MarkItemSkipped(QueueItem queueItem)
         {
-            var result = Result.Success()
+            return Result.Success()
                                .Then(() =>
                                {
                                    return QueueStorageProvider.SetScreenshotSkippedTransport(queueItem.Screenshot)
@@ -422,8 +418,6 @@ namespace UiPath.ProcessDiscovery.Queue
                                                                   Logger.LogInformation($"Processing results for screenshot '{queueItem.Screenshot.ScreenshotId}' removed from local storage");
                                                               });
                                });
-
-            return result;
         }
 
         #region ITransportingService.IEventsListener

@@ -298,10 +298,8 @@ namespace UiPath.ProcessDiscovery.Queue.DataUpload
             PortalAuthority authority = new PortalAuthority(authToken, _configuration.Organization, _configuration.Tenant.Name, proxy);
             AifEndpoints aifEndpoints = new AifEndpoints(BuildAiCenterServiceEndpoint(_configuration.ApiBaseUrl), _configuration.ApiVersion);
             TaskMiningEndpoints taskMiningEndpoints = new TaskMiningEndpoints(BuildTaskMiningServiceEndpoint(_configuration.ApiBaseUrl));
-            AifClient aifClient = new AifClient(authority, aifEndpoints);
-            TaskMiningClient taskMiningClient = new TaskMiningClient(authority, taskMiningEndpoints);
-            _aifClient = aifClient;
-            _taskMiningClient = taskMiningClient;
+            _aifClient = new AifClient(authority, aifEndpoints);
+            _taskMiningClient = new TaskMiningClient(authority, taskMiningEndpoints);
             return Result.Success();
         }
 
@@ -501,8 +499,7 @@ namespace UiPath.ProcessDiscovery.Queue.DataUpload
                     _listener.OnTransportingError(QueueError.FromMessage(QueueErrorCode.ArchivingFolderPathNotFound, "Failed to restore connection with AI Center"));
                     throw new Exception("Failed to restore connection with AI Center");
                 }
-                int num = ++retriesNumber;
-                if (num >= _maxFileUploadAttempts)
+                if (++retriesNumber >= _maxFileUploadAttempts)
                 {
                     break;
                 }
@@ -550,7 +547,7 @@ namespace UiPath.ProcessDiscovery.Queue.DataUpload
                 CurrentState = ITransportingService.State.Working;
                 _listener.OnTransportingAlertDismiss(QueueAlertCode.AiCenterStorageNotAccessible);
                 return Result.Success();
-            }, (string)null, null);
+            });
         }
 
         private async Task<bool> CheckIsApiAvailable(CancellationToken cancellation)
@@ -659,9 +656,8 @@ namespace UiPath.ProcessDiscovery.Queue.DataUpload
             catch
             {
             }
-            foreach (var (tuple, task) in uploadTasks)
+            foreach (var (itemToTransport, task) in uploadTasks)
             {
-                TransportingData itemToTransport = tuple;
                 if (task.Status != TaskStatus.RanToCompletion)
                 {
                     continue;
@@ -701,8 +697,7 @@ namespace UiPath.ProcessDiscovery.Queue.DataUpload
                     _logger.LogError(ex, $"Signed URL failed. Status code: {ex.Response.StatusCode}.\nSent: {ex.Response.RequestMessage?.RequestUri}.\nResponse: {ex.Response.ContentString}");
                 }
                 await Task.Delay(GetSignedUrlBatchRetryIntervalStep);
-                int num = ++retriesNumber;
-                if (num >= 3)
+                if (++retriesNumber >= 3)
                 {
                     break;
                 }
@@ -765,8 +760,7 @@ namespace UiPath.ProcessDiscovery.Queue.DataUpload
                 }
                 try
                 {
-                    byte[] data = entry.EncryptedStream;
-                    await _aifClient.DatasetFiles.UploadAsync(uploadPath, data);
+                    await _aifClient.DatasetFiles.UploadAsync(uploadPath, entry.EncryptedStream);
                     opResult = Result.Success();
                     break;
                 }
@@ -782,8 +776,7 @@ namespace UiPath.ProcessDiscovery.Queue.DataUpload
                     }
                 }
                 await Task.Delay(TimeSpan.FromMilliseconds(500), cancellation);
-                int num = ++retriesNumber;
-                if (num >= _maxFileUploadAttempts)
+                if (++retriesNumber >= _maxFileUploadAttempts)
                 {
                     break;
                 }

@@ -204,13 +204,13 @@ namespace UiPath.ProcessDiscovery.Queue.Processors
             if (path.Replace('/', '\\').StartsWith("\\\\") || path.StartsWith("file://") || path.StartsWith("smb://"))
             {
                 var error = "Couldn't load assembly as we do not allow to load it from a non-trusted location!";
-                return Result.Failure(error, (Exception) null);
+                return Result.Failure(error);
             }
 
             if (!File.Exists(path))
             {
                 var error = $"No assembly file '{path}' found";
-                return Result.Failure(error, (Exception) null);
+                return Result.Failure(error);
             }
 
             return Result.Success();

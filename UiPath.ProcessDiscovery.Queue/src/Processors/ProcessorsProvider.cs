@@ -97,8 +97,7 @@ namespace UiPath.ProcessDiscovery.Queue.Processors
 
         private IProcessor GetProcessorFromDll(QueueStage stage)
         {
-            var processor = _processorResolver.Resolve(stage.Executor.DllPath, stage.Executor.Name);
-            return processor;
+            return _processorResolver.Resolve(stage.Executor.DllPath, stage.Executor.Name);
         }
 
         /// <summary>

@@ -49,8 +49,7 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
             if (workingDirectory == null || !workingDirectory.Exists)
             {
                 var error = $"Couldn't get DBContext. Metadata Folder does not exist. {workingDirectory}";
-                Exception exception = null;
-                return Result.Failure(ref error, ref exception);
+                return Result.Failure(error);
             }
 
             return Result.Success();
@@ -70,8 +69,7 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
                     _logger.LogInformation("Detected legacy database...Started data migration into new storage...");
                     var error =
                         "This Queue version is not supporting data storage migration due it's legacy feature";
-                    Exception exception = null;
-                    return Task.FromResult(Result.Failure(ref error, ref exception));
+                    return Task.FromResult(Result.Failure(error));
                 }
 
                 var dbFile = workingDirectory.GetFile("DataToRestoreQueue.db");
@@ -130,7 +128,7 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
             {
                 ctx?.Dispose();
                 var error = "Failed to load data from data storage.";
-                return Task.FromResult(Result.Failure(ref error, ref ex));
+                return Task.FromResult(Result.Failure(error, ex));
             }
         }
 
@@ -157,7 +155,7 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
             {
                 var error = "Empty screenshot";
                 var exception = new Exception("Try to add empty screenshot");
-                return Result.Failure<AddScreenshotResult>(ref error, ref exception);
+                return Result.Failure<AddScreenshotResult>(error, exception);
             }
 
             NormalizeScreenshotId(ref screenshotId);
@@ -204,7 +202,7 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
             result.Screenshot = screenshot;
             result.IsAdded = executeResult.Value;
 
-            return Result.Success(ref result);
+            return Result.Success(result);
         }
 
         public Result SetStageToDone(Screenshot screenshot, string stageKey)
@@ -259,8 +257,7 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
                     {
                         var error =
                             $"Screenshot '{dbNonProcessedScreenshot.Screenshot.ScreenshotId}' already processed (Skipped = {!dbProcessedScreenshot.IsSuccess})";
-                        Exception exception = null;
-                        return Result.Failure(ref error, ref exception);
+                        return Result.Failure(error);
                     }
 
                     dbProcessedScreenshot = new DbProcessedScreenshot
@@ -301,8 +298,7 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
                     {
                         var error =
                             $"Screenshot '{dbScreenshot.ScreenshotId}' already transported (Skipped = {!transportedScreenshot.IsSuccess})";
-                        Exception exception = null;
-                        return Result.Failure(ref error, ref exception);
+                        return Result.Failure(error);
                     }
 
 
@@ -341,8 +337,7 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
                     {
                         var error =
                             $"Screenshot '{nonProcessedDbScreenshot.Screenshot.ScreenshotId}' already processed (Skipped = {!dbProcessedScreenshot.IsSuccess})";
-                        Exception exception = null;
-                        return Result.Failure(ref error, ref exception);
+                        return Result.Failure(error);
                     }
 
                     dbProcessedScreenshot = new DbProcessedScreenshot
@@ -379,8 +374,7 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
                     {
                         var error =
                             $"Screenshot '{dbScreenshot.ScreenshotId}' already transported (Skipped = {!transportedScreenshot.IsSuccess})";
-                        Exception exception = null;
-                        return Result.Failure(ref error, ref exception);
+                        return Result.Failure(error);
                     }
 
                     transportedScreenshot = new DbTransportedScreenshot {Screenshot = dbScreenshot, IsSuccess = false};
@@ -511,12 +505,11 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
                         .Select("{ count: COUNT(*) }")
                         .SingleOrDefault()?["count"].AsInt32 ?? 0);
 
-                    var n = (processedCollection.Query()
+                    var numberOfSkippedProcessingScreenshots = (uint) (processedCollection.Query()
                         .Where(screenshot => !screenshot.IsSuccess)
                         .GroupBy(BsonExpression.Create("$.Screenshot.Id"))
                         .Select("{ count: COUNT(*) }")
                         .SingleOrDefault()?["count"].AsInt32 ?? 0);
-                    var numberOfSkippedProcessingScreenshots = (uint) n;
 
                     var numberOfSkippedUploadScreenshots = (uint) (transportedCollection.Query()
                         .Where(screenshot => !screenshot.IsSuccess)

@@ -371,7 +371,7 @@ namespace TaskMining.Queue.Core
         {
             Logger.LogInformation("Starting processing queue...");
 
-            var result = Result.Try(() =>
+            return Result.Try(() =>
             {
                 var cts = new CancellationTokenSource();
 
@@ -385,15 +385,13 @@ namespace TaskMining.Queue.Core
                 {
                     Logger.LogInformation("Done starting processing queue...");
                 });
-
-            return result;
         }
 
         public async Task<Result> StopAsync()
         {
             Logger.LogInformation("Stopping processing queue...");
 
-            var result = await Result.Try(async () =>
+            return await Result.Try(async () =>
                 {
                     if (CurrentState == ProcessingState.Stopped)
                     {
@@ -429,8 +427,6 @@ namespace TaskMining.Queue.Core
                         error,
                         exception);
                 });
-
-            return result;
         }
     }
 }
