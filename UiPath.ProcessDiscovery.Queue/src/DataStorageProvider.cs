@@ -177,11 +177,11 @@ namespace UiPath.ProcessDiscovery.Queue
                     var telemetryFiles = currentTelemetryFolder.GetFiles().Where(f =>
                         string.Equals(
                             f.Extension,
-                            ".queue",
+                            QueueConstants.QueueMetadataLogExtension,
                             StringComparison.InvariantCultureIgnoreCase)
                         || (string.Equals(
                                 f.Extension,
-                                ".recorder",
+                                QueueConstants.RecorderMetadataLogExtension,
                                 StringComparison.InvariantCultureIgnoreCase) &&
                             f.Name.StartsWith(_settings.GetProjectId())
                         ));

@@ -97,7 +97,7 @@ namespace UiPath.ProcessDiscovery.Queue
 
         private void OnScreenshotFileCreated(object sender, FileSystemEventArgs e)
         {
-            if (e.Name.StartsWith(".skipped"))
+            if (e.Name.StartsWith(QueueConstants.SkippedDirectoryName))
             {
                 return; //we don't care about files that were skipped by previous extractors 
             }

@@ -57,7 +57,7 @@ namespace UiPath.ProcessDiscovery.Queue
 
         public Result Initialize()
         {
-            var resetQueuePath = _settings.GetWorkingDirectory().GetFile("reset.queue");
+            var resetQueuePath = _settings.GetWorkingDirectory().GetFile(QueueConstants.ResetFileName);
             var fileSystem = _settings.FileSystem;
             if (resetQueuePath.Exists)
             {

@@ -92,10 +92,10 @@ namespace UiPath.ProcessDiscovery.Queue
         }
 
         internal static readonly TimeSpan
-            WaitWhenNoTransportingItem = TimeSpan.FromMilliseconds(3000);
+            WaitWhenNoTransportingItem = TimeSpan.FromMilliseconds(QueueConstants.WaitWhenNoTransportingItemMs);
 
         internal static readonly TimeSpan
-            WaitWhenItemTransported = TimeSpan.FromMilliseconds(1000);
+            WaitWhenItemTransported = TimeSpan.FromMilliseconds(QueueConstants.DelayBetweenTransportsMs);
 
         internal static readonly TimeSpan
             WaitWhenItemTransportFailed = TimeSpan.FromMilliseconds(5000);

@@ -19,6 +19,7 @@ using Newtonsoft.Json;
 using TaskMining.Common;
 
 using UiPath.ProcessDiscovery.Queue.Communication.MessageProcessor;
+using UiPath.ProcessDiscovery.Queue.Settings;
 
 namespace UiPath.ProcessDiscovery.Queue.Communication
 {
@@ -250,7 +251,7 @@ namespace UiPath.ProcessDiscovery.Queue.Communication
                 {
                     try
                     {
-                        _pipe = new NamedPipeServerStream("uipath-task-mining-status-pipe",
+                        _pipe = new NamedPipeServerStream(QueueConstants.QueueStatusNamedPipeName,
                             PipeDirection.InOut,
                             NamedPipeServerStream.MaxAllowedServerInstances,
                             ByteModeOnly ? PipeTransmissionMode.Byte : PipeTransmissionMode.Message,

@@ -50,9 +50,9 @@ namespace UiPath.ProcessDiscovery.Queue.DataUpload
             public byte[] EncryptedStream;
         }
 
-        internal static readonly TimeSpan DelayBetweenTransports = TimeSpan.FromMilliseconds(1000);
+        internal static readonly TimeSpan DelayBetweenTransports = TimeSpan.FromMilliseconds(Settings.QueueConstants.DelayBetweenTransportsMs);
 
-        internal static readonly TimeSpan DelayBetweenUploadRequestsChecks = TimeSpan.FromMilliseconds(120000);
+        internal static readonly TimeSpan DelayBetweenUploadRequestsChecks = TimeSpan.FromMilliseconds(Settings.QueueConstants.DelayBetweenUploadRequestsChecksMs);
 
         internal static readonly TimeSpan GetSignedUrlBatchRetryIntervalStep = TimeSpan.FromMilliseconds(50);
 
@@ -245,7 +245,7 @@ namespace UiPath.ProcessDiscovery.Queue.DataUpload
             }
             catch (Exception e)
             {
-                HandleApiRequestException(e, "Fetching public key from Task Mining failed. ", "Task Mining");
+                HandleApiRequestException(e, RequestingPublicKeyFailed, TaskMiningServiceName);
                 return null;
             }
         }

@@ -73,7 +73,7 @@ public class QueueSettings : IQueueSettings
         }
 
         var executor = Stages.FirstOrDefault(x => x.Name == stage)?.Executor;
-        var stepMaxRetriesString = executor?.GetProperty("MaxRetryAttemptsOnStep");
+        var stepMaxRetriesString = executor?.GetProperty(QueueConstants.MaxRetryAttemptsOnStepProperty);
 
         if (string.IsNullOrWhiteSpace(stepMaxRetriesString))
         {
@@ -100,23 +100,23 @@ public class QueueSettings : IQueueSettings
 
     public IDirectoryInfo GetSkippedDirectory(QueueItem queueItem) => GetSkippedDirectory().GetSubDirectory(queueItem.Screenshot.ScreenshotId);
 
-    public IDirectoryInfo GetWorkingDirectory() => WorkingDirectory ?? BaseDirectory!.GetSubDirectory(("Queue"));
+    public IDirectoryInfo GetWorkingDirectory() => WorkingDirectory ?? BaseDirectory!.GetSubDirectory(QueueConstants.QueueWorkingDirectoryName);
 
-    public IDirectoryInfo GetCapturedDirectory() => BaseDirectory!.GetSubDirectory(("Captured"));
+    public IDirectoryInfo GetCapturedDirectory() => BaseDirectory!.GetSubDirectory(QueueConstants.CapturedDirectoryName);
 
-    public IDirectoryInfo GetProcessingDirectory() => BaseDirectory!.GetSubDirectory(("Processed"));
+    public IDirectoryInfo GetProcessingDirectory() => BaseDirectory!.GetSubDirectory(QueueConstants.ProcessedDirectoryName);
 
-    public IDirectoryInfo GetReadyDirectory() => BaseDirectory!.GetSubDirectory("Ready");
+    public IDirectoryInfo GetReadyDirectory() => BaseDirectory!.GetSubDirectory(QueueConstants.ReadyDirectoryName);
 
     public IDirectoryInfo GetSkippedDirectory() => BaseDirectory is null
-        ? GetCapturedDirectory().Parent!.GetSubDirectory(".skipped")
-        : BaseDirectory.GetSubDirectory(".skipped");
+        ? GetCapturedDirectory().Parent!.GetSubDirectory(QueueConstants.SkippedDirectoryName)
+        : BaseDirectory.GetSubDirectory(QueueConstants.SkippedDirectoryName);
 
     public IDirectoryInfo GetTempDirectory() => BaseDirectory is null
-        ? GetCapturedDirectory().Parent!.GetSubDirectory(("Temp"))
-        : BaseDirectory.GetSubDirectory(("Temp"));
+        ? GetCapturedDirectory().Parent!.GetSubDirectory(QueueConstants.TempDirectoryName)
+        : BaseDirectory.GetSubDirectory(QueueConstants.TempDirectoryName);
 
     public IDirectoryInfo GetTelemetryDirectory() => BaseDirectory is null
-        ? GetCapturedDirectory().Parent!.GetSubDirectory(".telemetry")
-        : BaseDirectory.GetSubDirectory(".telemetry");
+        ? GetCapturedDirectory().Parent!.GetSubDirectory(QueueConstants.TelemetryDirectoryName)
+        : BaseDirectory.GetSubDirectory(QueueConstants.TelemetryDirectoryName);
 }

@@ -117,7 +117,7 @@ public static class SettingParser
         {
             if (string.IsNullOrWhiteSpace(ArchivingFolder) ||
                 string.Equals(fileSystem.DirectoryInfo.FromDirectoryName(ArchivingFolder!).FullName, 
-                              fileSystem.DirectoryInfo.FromDirectoryName(BaseFolder!).GetSubDirectory(("Ready")).FullName, 
+                              fileSystem.DirectoryInfo.FromDirectoryName(BaseFolder!).GetSubDirectory(QueueConstants.ReadyDirectoryName).FullName, 
                               StringComparison.CurrentCultureIgnoreCase))
             {
                 return null;

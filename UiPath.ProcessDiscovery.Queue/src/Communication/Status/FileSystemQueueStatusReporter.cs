@@ -28,9 +28,9 @@ namespace UiPath.ProcessDiscovery.Queue.Communication.Status
         {
             _logger = logger;
 
-            this.InitFileName = workingDirectory.MakeAbsolutePath("Initialization_result.queue");
-            this.InfoFileName = workingDirectory.MakeAbsolutePath("info.json");
-            this.ErrorFileName = workingDirectory.MakeAbsolutePath("errors.json");
+            this.InitFileName = workingDirectory.MakeAbsolutePath(QueueConstants.InitFileName);
+            this.InfoFileName = workingDirectory.MakeAbsolutePath(QueueConstants.InfoFileName);
+            this.ErrorFileName = workingDirectory.MakeAbsolutePath(QueueConstants.ErrorFileName);
         }
 
         public void ReportInitialization(QueueInitStatus status)
@@ -58,7 +58,7 @@ namespace UiPath.ProcessDiscovery.Queue.Communication.Status
 
         public void ReportQueueSettingsStatus(QueueSettingsStatus status)
         {
-            var safeName = DateTime.UtcNow.ToString("o").GetSafeFileName('_') + ".queue";
+            var safeName = DateTime.UtcNow.ToString("o").GetSafeFileName('_') + QueueConstants.QueueMetadataLogExtension;
             var telemetryDirectory = status.Settings.GetTelemetryDirectory();
             if (!telemetryDirectory.Exists)
             {

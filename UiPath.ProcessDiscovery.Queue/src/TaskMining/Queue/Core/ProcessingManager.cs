@@ -297,9 +297,9 @@ namespace TaskMining.Queue.Core
             CurrentState = ProcessingState.Stopped;
         }
 
-        internal static readonly TimeSpan WaitWhenNoItemToProcess = TimeSpan.FromMilliseconds(3000);
-        internal static readonly TimeSpan WaitWhenItemProcessed = TimeSpan.FromMilliseconds(1000);
-        internal static readonly TimeSpan WaitWhenItemProcessingFailed = TimeSpan.FromMilliseconds(5000);
+        internal static readonly TimeSpan WaitWhenNoItemToProcess = TimeSpan.FromMilliseconds(QueueConstants.WaitWhenNoItemToProcessMs);
+        internal static readonly TimeSpan WaitWhenItemProcessed = TimeSpan.FromMilliseconds(QueueConstants.WaitAfterItemProcessedMs);
+        internal static readonly TimeSpan WaitWhenItemProcessingFailed = TimeSpan.FromMilliseconds(QueueConstants.WaitAfterItemProcessingFailedMs);
 
         private class StopProcessingException : Exception
         {
