@@ -135,24 +135,24 @@ namespace UiPath.ProcessDiscovery.Queue
                     tokenFileContent = reader.ReadToEnd();
                 }
 
-                var results = JsonConvert.DeserializeObject<AccessData>(tokenFileContent);
+                var accessData = JsonConvert.DeserializeObject<AccessData>(tokenFileContent);
 
-                if (results.Proxy != null &&
-                    results.Proxy.IsEnabled &&
-                    results.Proxy.AuthIsEnabled)
+                if (accessData.Proxy != null &&
+                    accessData.Proxy.IsEnabled &&
+                    accessData.Proxy.AuthIsEnabled)
                 {
-                    results.Proxy.Password = GetProxyPassword(results.AppName, results.Proxy.Username);
+                    accessData.Proxy.Password = GetProxyPassword(accessData.AppName, accessData.Proxy.Username);
                 }
 
-                _accessData = results;
+                _accessData = accessData;
 
-                if (string.Equals(_actualToken, results.ApiToken))
+                if (string.Equals(_actualToken, accessData.ApiToken))
                 {
                     _logger.LogInformation($"New token is the same as previous");
                     return false;
                 }
 
-                _actualToken = results.ApiToken;
+                _actualToken = accessData.ApiToken;
                 _logger.LogInformation("The token has been changed");
 
                 return true;

@@ -116,10 +116,10 @@ namespace UiPath.ProcessDiscovery.Queue.Processors
                     var processorNameTypeName = asmDef.MainModule.ImportReference(typeof(ProcessorNameAttribute))
                         .GetAssemblyQualifiedName();
 
-                    foreach (var customAttributes in asmDef.CustomAttributes.Where(x =>
+                    foreach (var customAttribute in asmDef.CustomAttributes.Where(x =>
                         x.AttributeType.GetAssemblyQualifiedName() == processorDefinitionTypeName))
                     {
-                        var argValues = customAttributes.ConstructorArguments;
+                        var argValues = customAttribute.ConstructorArguments;
                         var processorTypeRef = (TypeReference) argValues[1].Value;
                         if (processorTypeRef.Scope is ModuleDefinition scope && scope != asmDef.MainModule)
                         {

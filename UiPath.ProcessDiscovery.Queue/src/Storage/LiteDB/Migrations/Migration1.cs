@@ -15,11 +15,11 @@ namespace UiPath.ProcessDiscovery.Queue.Storage.LiteDB.Migrations
         public void Execute(ILiteDatabase database)
         {
             var stages = DbStage.GetCollection(database);
-            var prePrStage = new DbStage
+            var preProcessingStage = new DbStage
             {
                 Name = ".before"
             };
-            stages.Insert(prePrStage);
+            stages.Insert(preProcessingStage);
             var zipStage = stages.FindOne(stage => stage.Name == "zip");
             if (zipStage != null)
             {
@@ -40,7 +40,7 @@ namespace UiPath.ProcessDiscovery.Queue.Storage.LiteDB.Migrations
             {
                 if (screenshot.StagesDone.Count > 0)
                 {
-                    screenshot.StagesDone.Insert(0, prePrStage);
+                    screenshot.StagesDone.Insert(0, preProcessingStage);
                     nonProcessed.Update(screenshot);
                 }
             }

@@ -15,11 +15,11 @@ namespace UiPath.ProcessDiscovery.Queue.Storage.LiteDB.Migrations
 
         public void Execute(ILiteDatabase database)
         {
-            var getSkipped = DbSkippedScreenshot.GetCollection(database);
-            var getProcessed = DbProcessedScreenshot.GetCollection(database);
-            var getTransported = DbTransportedScreenshot.GetCollection(database);
+            var skipped = DbSkippedScreenshot.GetCollection(database);
+            var processed = DbProcessedScreenshot.GetCollection(database);
+            var transported = DbTransportedScreenshot.GetCollection(database);
             
-            getProcessed.UpdateMany(screenshot => new DbProcessedScreenshot
+            processed.UpdateMany(screenshot => new DbProcessedScreenshot
             {
                 Id = screenshot.Id,
                 Screenshot = screenshot.Screenshot,
@@ -27,16 +27,16 @@ namespace UiPath.ProcessDiscovery.Queue.Storage.LiteDB.Migrations
                 ProcessedSize = screenshot.ProcessedSize,
             }, screenshot => true);
 
-            getProcessed.InsertBulk(getSkipped.FindAll().Select(screenshot => new DbProcessedScreenshot
+            processed.InsertBulk(skipped.FindAll().Select(screenshot => new DbProcessedScreenshot
             {
                 Screenshot = screenshot.Screenshot,
                 IsSuccess = false,
                 ProcessedSize = 0
             }));
             
-            getSkipped.DeleteAll();
+            skipped.DeleteAll();
             
-            getTransported.UpdateMany(screenshot => new DbTransportedScreenshot
+            transported.UpdateMany(screenshot => new DbTransportedScreenshot
             {
                 Id = screenshot.Id,
                 Screenshot = screenshot.Screenshot,
