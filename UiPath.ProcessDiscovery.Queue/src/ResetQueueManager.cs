@@ -57,7 +57,7 @@ namespace UiPath.ProcessDiscovery.Queue
 
         public Result Initialize()
         {
-            var resetQueuePath = _settings.GetWorkingDirectory().GetFile("reset.queue");
+            var resetQueuePath = _settings.GetWorkingDirectory().GetFile(QueueConstants.ResetFileName);
             var fileSystem = _settings.FileSystem;
             if (resetQueuePath.Exists)
             {
@@ -76,8 +76,7 @@ namespace UiPath.ProcessDiscovery.Queue
         public Task<Result> Start()
         {
             _fileWatcher.EnableRaisingEvents = true;
-            Result result = Result.Success();
-            return result;
+            return Result.Success();
         }
     }
 }

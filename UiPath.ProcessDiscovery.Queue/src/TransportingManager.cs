@@ -92,10 +92,10 @@ namespace UiPath.ProcessDiscovery.Queue
         }
 
         internal static readonly TimeSpan
-            WaitWhenNoTransportingItem = TimeSpan.FromMilliseconds(3000);
+            WaitWhenNoTransportingItem = TimeSpan.FromMilliseconds(QueueConstants.WaitWhenNoTransportingItemMs);
 
         internal static readonly TimeSpan
-            WaitWhenItemTransported = TimeSpan.FromMilliseconds(1000);
+            WaitWhenItemTransported = TimeSpan.FromMilliseconds(QueueConstants.DelayBetweenTransportsMs);
 
         internal static readonly TimeSpan
             WaitWhenItemTransportFailed = TimeSpan.FromMilliseconds(5000);
@@ -132,8 +132,8 @@ namespace UiPath.ProcessDiscovery.Queue
 
             switch (Settings.DataUpload)
             {
-                case NetworkSharedFolderDataUpload NSFSettings:
-                    transportingService = new NsfTransportingService(NSFSettings, Settings, LoggerFactory);
+                case NetworkSharedFolderDataUpload nsfSettings:
+                    transportingService = new NsfTransportingService(nsfSettings, Settings, LoggerFactory);
                     break;
 
                 case DirectDataUpload directSettings:
@@ -174,7 +174,7 @@ namespace UiPath.ProcessDiscovery.Queue
         public Task<Result> StopAsync()
         {
             Logger.LogInformation("Stopping transporting queue...");
-            var result = Result.Try(async () =>
+            return Result.Try(async () =>
                         {
                             switch (CurrentState)
                             {
@@ -190,10 +190,10 @@ namespace UiPath.ProcessDiscovery.Queue
                                     _transportingCancellation.Cancel();
 
                                     var delay   = TimeSpan.FromSeconds(30 );
-                                    var delayAw = Task.Delay(delay);
+                                    var delayTask = Task.Delay(delay);
 
-                                    Task task = await Task.WhenAny(delayAw, _transportingTask);
-                                    if (task == delayAw)
+                                    Task task = await Task.WhenAny(delayTask, _transportingTask);
+                                    if (task == delayTask)
                                     {
                                         return Result.Failure($"Transporting task non stopped for {delay.TotalSeconds}s after stop request");
                                     }
@@ -215,8 +215,6 @@ namespace UiPath.ProcessDiscovery.Queue
                        {
                            Logger.LogResultError("Failed to normally stop transporting queue", error, exception);
                        });
-
-            return result;
         }
 
         public void Suspend()
@@ -260,13 +258,13 @@ namespace UiPath.ProcessDiscovery.Queue
                 CurrentState = TransportingState.Working;
                 while (true)
                 {
-                    var stoppingState = CurrentState;
+                    var oldState = CurrentState;
 
                     if (_transportingSuspend.IsSet == false)
                         CurrentState = TransportingState.Suspended;
 
                     await _transportingSuspend.WaitAsync(transportingCancellation);
-                    CurrentState = stoppingState;
+                    CurrentState = oldState;
 
                     if (transportingCancellation.IsCancellationRequested)
                         throw new StopTransportingException();
@@ -375,7 +373,7 @@ namespace UiPath.ProcessDiscovery.Queue
 
         private Result MarkItemTransported(QueueItem queueItem)
         {
-            var result = Result.Success()
+            return Result.Success()
                                .Then(() =>
                                {
                                    return QueueStorageProvider.SetScreenshotTransported(queueItem.Screenshot)
@@ -395,13 +393,11 @@ namespace UiPath.ProcessDiscovery.Queue
                                                                   Logger.LogInformation($"Processing results for screenshot '{queueItem.Screenshot.ScreenshotId}' removed from local storage");
                                                               });
                                });
-
-            return result;
         }
 
         private Result MarkItemSkipped(QueueItem queueItem)
         {
-            var result = Result.Success()
+            return Result.Success()
                                .Then(() =>
                                {
                                    return QueueStorageProvider.SetScreenshotSkippedTransport(queueItem.Screenshot)
@@ -422,8 +418,6 @@ namespace UiPath.ProcessDiscovery.Queue
                                                                   Logger.LogInformation($"Processing results for screenshot '{queueItem.Screenshot.ScreenshotId}' removed from local storage");
                                                               });
                                });
-
-            return result;
         }
 
         #region ITransportingService.IEventsListener

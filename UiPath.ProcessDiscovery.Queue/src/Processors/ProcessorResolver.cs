@@ -106,7 +106,7 @@ namespace UiPath.ProcessDiscovery.Queue.Processors
                 string path)
             => Result.Try<IReadOnlyCollection<(string name, TypeDefinition typeDef, Func<IProcessor> resolveSandbox)>>(() =>
             {
-                var tasks = new List<(string name, TypeDefinition typeDef, Func<IProcessor> resolveSandbox)>();
+                var processors = new List<(string name, TypeDefinition typeDef, Func<IProcessor> resolveSandbox)>();
                 var asmPath = Path.GetFullPath(path);
                 using var asmDef = AssemblyDefinition.ReadAssembly(asmPath);
                 if (asmDef.HasCustomAttributes)
@@ -116,10 +116,10 @@ namespace UiPath.ProcessDiscovery.Queue.Processors
                     var processorNameTypeName = asmDef.MainModule.ImportReference(typeof(ProcessorNameAttribute))
                         .GetAssemblyQualifiedName();
 
-                    foreach (var customAttributes in asmDef.CustomAttributes.Where(x =>
+                    foreach (var customAttribute in asmDef.CustomAttributes.Where(x =>
                         x.AttributeType.GetAssemblyQualifiedName() == processorDefinitionTypeName))
                     {
-                        var argValues = customAttributes.ConstructorArguments;
+                        var argValues = customAttribute.ConstructorArguments;
                         var processorTypeRef = (TypeReference) argValues[1].Value;
                         if (processorTypeRef.Scope is ModuleDefinition scope && scope != asmDef.MainModule)
                         {
@@ -152,11 +152,11 @@ namespace UiPath.ProcessDiscovery.Queue.Processors
                                 processorSandboxInitializerRef)
                             : () => ResolveProcessor(asmPath, processorTypeRef);
 
-                        tasks.Add((processorName, processorTypeDef, processorResolver));
+                        processors.Add((processorName, processorTypeDef, processorResolver));
                     }
                 }
 
-                return tasks;
+                return processors;
             });
 
         private IProcessor ResolveProcessor(string asmPath, TypeReference processorTypeRef)
@@ -204,13 +204,13 @@ namespace UiPath.ProcessDiscovery.Queue.Processors
             if (path.Replace('/', '\\').StartsWith("\\\\") || path.StartsWith("file://") || path.StartsWith("smb://"))
             {
                 var error = "Couldn't load assembly as we do not allow to load it from a non-trusted location!";
-                return Result.Failure(error, (Exception) null);
+                return Result.Failure(error);
             }
 
             if (!File.Exists(path))
             {
                 var error = $"No assembly file '{path}' found";
-                return Result.Failure(error, (Exception) null);
+                return Result.Failure(error);
             }
 
             return Result.Success();

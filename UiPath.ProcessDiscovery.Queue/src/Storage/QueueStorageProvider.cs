@@ -44,13 +44,12 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
 
         public Result Initialize()
         {
-            var wDirectory = _settings.GetWorkingDirectory();
+            var workingDirectory = _settings.GetWorkingDirectory();
 
-            if (wDirectory == null || !wDirectory.Exists)
+            if (workingDirectory == null || !workingDirectory.Exists)
             {
-                var error = $"Couldn't get DBContext. Metadata Folder does not exist. {wDirectory}";
-                Exception exception = null;
-                return Result.Failure(ref error, ref exception);
+                var error = $"Couldn't get DBContext. Metadata Folder does not exist. {workingDirectory}";
+                return Result.Failure(error);
             }
 
             return Result.Success();
@@ -62,30 +61,29 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
             DatabaseContext ctx = null;
             try
             {
-                var wDirectory = _settings.GetWorkingDirectory();
+                var workingDirectory = _settings.GetWorkingDirectory();
 
-                var oldDbFile = wDirectory.GetFile("DataToRestoreQueue.sqlite");
+                var oldDbFile = workingDirectory.GetFile("DataToRestoreQueue.sqlite");
                 if (oldDbFile.Exists)
                 {
                     _logger.LogInformation("Detected legacy database...Started data migration into new storage...");
                     var error =
                         "This Queue version is not supporting data storage migration due it's legacy feature";
-                    Exception exception = null;
-                    return Task.FromResult(Result.Failure(ref error, ref exception));
+                    return Task.FromResult(Result.Failure(error));
                 }
 
-                var dbFile = wDirectory.GetFile("DataToRestoreQueue.db");
+                var dbFile = workingDirectory.GetFile("DataToRestoreQueue.db");
                 if (!dbFile.Exists)
                     _logger.LogInformation("DataToRestoreQueue.db file doesn't exist at start of the Queue");
 
-                var dbFileInfo = wDirectory.GetFile("DataToRestoreQueue.db");
-                var logFileInfo = wDirectory.GetFile("DataToRestoreQueue-log.db");
+                var dbFileInfo = workingDirectory.GetFile("DataToRestoreQueue.db");
+                var logFileInfo = workingDirectory.GetFile("DataToRestoreQueue-log.db");
 
                 //Force remove the log files in case if db file doesn't exist
                 if (!dbFileInfo.Exists && logFileInfo.Exists) logFileInfo.Delete();
 
-                var dbCxString = new ConnectionString {Filename = dbFileInfo.FullName};
-                ctx = new DatabaseContext(dbCxString);
+                var connectionString = new ConnectionString {Filename = dbFileInfo.FullName};
+                ctx = new DatabaseContext(connectionString);
 
                 _logger.LogInformation("Storage shrinking...");
                 // Rebuild throws under Mono and leaves the engine disposed
@@ -130,7 +128,7 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
             {
                 ctx?.Dispose();
                 var error = "Failed to load data from data storage.";
-                return Task.FromResult(Result.Failure(ref error, ref ex));
+                return Task.FromResult(Result.Failure(error, ex));
             }
         }
 
@@ -157,7 +155,7 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
             {
                 var error = "Empty screenshot";
                 var exception = new Exception("Try to add empty screenshot");
-                return Result.Failure<AddScreenshotResult>(ref error, ref exception);
+                return Result.Failure<AddScreenshotResult>(error, exception);
             }
 
             NormalizeScreenshotId(ref screenshotId);
@@ -204,7 +202,7 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
             result.Screenshot = screenshot;
             result.IsAdded = executeResult.Value;
 
-            return Result.Success(ref result);
+            return Result.Success(result);
         }
 
         public Result SetStageToDone(Screenshot screenshot, string stageKey)
@@ -257,10 +255,9 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
 
                     if (dbProcessedScreenshot != null)
                     {
-                        var result =
+                        var error =
                             $"Screenshot '{dbNonProcessedScreenshot.Screenshot.ScreenshotId}' already processed (Skipped = {!dbProcessedScreenshot.IsSuccess})";
-                        Exception exception = null;
-                        return Result.Failure(ref result, ref exception);
+                        return Result.Failure(error);
                     }
 
                     dbProcessedScreenshot = new DbProcessedScreenshot
@@ -299,10 +296,9 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
 
                     if (transportedScreenshot != null)
                     {
-                        var result =
+                        var error =
                             $"Screenshot '{dbScreenshot.ScreenshotId}' already transported (Skipped = {!transportedScreenshot.IsSuccess})";
-                        Exception exception = null;
-                        return Result.Failure(ref result, ref exception);
+                        return Result.Failure(error);
                     }
 
 
@@ -339,10 +335,9 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
 
                     if (dbProcessedScreenshot != null)
                     {
-                        var result =
+                        var error =
                             $"Screenshot '{nonProcessedDbScreenshot.Screenshot.ScreenshotId}' already processed (Skipped = {!dbProcessedScreenshot.IsSuccess})";
-                        Exception exception = null;
-                        return Result.Failure(ref result, ref exception);
+                        return Result.Failure(error);
                     }
 
                     dbProcessedScreenshot = new DbProcessedScreenshot
@@ -377,10 +372,9 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
 
                     if (transportedScreenshot != null)
                     {
-                        var result =
+                        var error =
                             $"Screenshot '{dbScreenshot.ScreenshotId}' already transported (Skipped = {!transportedScreenshot.IsSuccess})";
-                        Exception exception = null;
-                        return Result.Failure(ref result, ref exception);
+                        return Result.Failure(error);
                     }
 
                     transportedScreenshot = new DbTransportedScreenshot {Screenshot = dbScreenshot, IsSuccess = false};
@@ -511,12 +505,11 @@ namespace UiPath.ProcessDiscovery.Queue.Storage
                         .Select("{ count: COUNT(*) }")
                         .SingleOrDefault()?["count"].AsInt32 ?? 0);
 
-                    var n = (processedCollection.Query()
+                    var numberOfSkippedProcessingScreenshots = (uint) (processedCollection.Query()
                         .Where(screenshot => !screenshot.IsSuccess)
                         .GroupBy(BsonExpression.Create("$.Screenshot.Id"))
                         .Select("{ count: COUNT(*) }")
                         .SingleOrDefault()?["count"].AsInt32 ?? 0);
-                    var numberOfSkippedProcessingScreenshots = (uint) n;
 
                     var numberOfSkippedUploadScreenshots = (uint) (transportedCollection.Query()
                         .Where(screenshot => !screenshot.IsSuccess)

@@ -28,9 +28,9 @@ namespace UiPath.ProcessDiscovery.Queue.Communication.Status
         {
             _logger = logger;
 
-            this.InitFileName = workingDirectory.MakeAbsolutePath("Initialization_result.queue");
-            this.InfoFileName = workingDirectory.MakeAbsolutePath("info.json");
-            this.ErrorFileName = workingDirectory.MakeAbsolutePath("errors.json");
+            this.InitFileName = workingDirectory.MakeAbsolutePath(QueueConstants.InitFileName);
+            this.InfoFileName = workingDirectory.MakeAbsolutePath(QueueConstants.InfoFileName);
+            this.ErrorFileName = workingDirectory.MakeAbsolutePath(QueueConstants.ErrorFileName);
         }
 
         public void ReportInitialization(QueueInitStatus status)
@@ -58,15 +58,15 @@ namespace UiPath.ProcessDiscovery.Queue.Communication.Status
 
         public void ReportQueueSettingsStatus(QueueSettingsStatus status)
         {
-            var safeName = DateTime.UtcNow.ToString("o").GetSafeFileName('_') + ".queue";
-            var tdi = status.Settings.GetTelemetryDirectory();
-            if (!tdi.Exists)
+            var safeName = DateTime.UtcNow.ToString("o").GetSafeFileName('_') + QueueConstants.QueueMetadataLogExtension;
+            var telemetryDirectory = status.Settings.GetTelemetryDirectory();
+            if (!telemetryDirectory.Exists)
             {
-                tdi.Create();
+                telemetryDirectory.Create();
             }
 
-            var fi = tdi.GetFile(safeName);
-            this.WriteFileWithStatus(fi.FullName, status);
+            var file = telemetryDirectory.GetFile(safeName);
+            this.WriteFileWithStatus(file.FullName, status);
         }
 
         private void WriteFileWithStatus<T>(string filepath, T status)

@@ -149,7 +149,7 @@ namespace TaskMining.Queue.Core
             {
                 CurrentState = ProcessingState.AwaitingData;
 
-                var numberOfFailedScreenshotsLeft = Settings.MaxNumberOfConsecutiveFailedSteps;
+                var maxNumberOfFailedScreenshots = Settings.MaxNumberOfConsecutiveFailedSteps;
                 var numberOfFailedScreenshots = 0;
 
                 QueueItem? currentItem = null;
@@ -171,7 +171,7 @@ namespace TaskMining.Queue.Core
                         throw new StopProcessingException();
                     }
 
-                    if (numberOfFailedScreenshots >= numberOfFailedScreenshotsLeft)
+                    if (numberOfFailedScreenshots >= maxNumberOfFailedScreenshots)
                     {
                         Logger.LogError("Too much consecutive failed screenshots, queue stopping...");
                         EventsListener.OnQueueError(QueueError.FromMessage(QueueErrorCode.TooManyFilesSkipped,
@@ -191,10 +191,10 @@ namespace TaskMining.Queue.Core
                         currentItem = await QueueItemsProvider.GetItemToProcessing(_itemProcessingCancellation.Token);
 
                         if (numberOfFailedScreenshots > 0 &&
-                            numberOfFailedScreenshots < numberOfFailedScreenshotsLeft)
+                            numberOfFailedScreenshots < maxNumberOfFailedScreenshots)
                         {
                             Logger.LogError($"Total consecutive failed screenshots {numberOfFailedScreenshots} of " +
-                                            $"{numberOfFailedScreenshotsLeft} max allowed");
+                                            $"{maxNumberOfFailedScreenshots} max allowed");
                         }
 
                         var queueItemAge = QueueDateHelper.GetCurrentDateTime() - currentItem.Screenshot.CapturedAt;
@@ -297,9 +297,9 @@ namespace TaskMining.Queue.Core
             CurrentState = ProcessingState.Stopped;
         }
 
-        internal static readonly TimeSpan WaitWhenNoItemToProcess = TimeSpan.FromMilliseconds(3000);
-        internal static readonly TimeSpan WaitWhenItemProcessed = TimeSpan.FromMilliseconds(1000);
-        internal static readonly TimeSpan WaitWhenItemProcessingFailed = TimeSpan.FromMilliseconds(5000);
+        internal static readonly TimeSpan WaitWhenNoItemToProcess = TimeSpan.FromMilliseconds(QueueConstants.WaitWhenNoItemToProcessMs);
+        internal static readonly TimeSpan WaitWhenItemProcessed = TimeSpan.FromMilliseconds(QueueConstants.WaitAfterItemProcessedMs);
+        internal static readonly TimeSpan WaitWhenItemProcessingFailed = TimeSpan.FromMilliseconds(QueueConstants.WaitAfterItemProcessingFailedMs);
 
         private class StopProcessingException : Exception
         {
@@ -371,7 +371,7 @@ namespace TaskMining.Queue.Core
         {
             Logger.LogInformation("Starting processing queue...");
 
-            var result = Result.Try(() =>
+            return Result.Try(() =>
             {
                 var cts = new CancellationTokenSource();
 
@@ -385,15 +385,13 @@ namespace TaskMining.Queue.Core
                 {
                     Logger.LogInformation("Done starting processing queue...");
                 });
-
-            return result;
         }
 
         public async Task<Result> StopAsync()
         {
             Logger.LogInformation("Stopping processing queue...");
 
-            var result = await Result.Try(async () =>
+            return await Result.Try(async () =>
                 {
                     if (CurrentState == ProcessingState.Stopped)
                     {
@@ -429,8 +427,6 @@ namespace TaskMining.Queue.Core
                         error,
                         exception);
                 });
-
-            return result;
         }
     }
 }
