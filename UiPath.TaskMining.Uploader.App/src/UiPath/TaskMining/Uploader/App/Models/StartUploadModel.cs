@@ -40,10 +40,10 @@ namespace UiPath.TaskMining.Uploader.App.Models
         private const string AiCenterServiceName = "AI Center";
 
         /// <summary>
-        /// Value of the attribute for a cloud hydrated file. Attribute is named REPARSE_BUFFER/FILE_ATTRIBUTE_RECALL_ON_OPEN
+        /// Value of the attribute for a cloud hydrated file. Attribute is named FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS
         /// https://docs.microsoft.com/en-us/windows/win32/fileio/file-attribute-constants
         /// </summary>
-        private const int FileAttributeRecallOnOpen = 0x00400000;
+        private const int FileAttributeRecallOnDataAccess = 0x00400000;
 
         private readonly LimitsConfig _limits;
 
@@ -458,7 +458,7 @@ namespace UiPath.TaskMining.Uploader.App.Models
                 var files = _directorySource.FetchedFiles;
                 var attributes = Enumerable.Range(0, Math.Min(files.Count, 1000)).Select(i => files[i]).ToArray()
                                            .Where(File.Exists).Select(File.GetAttributes);
-                var placeholderAttributes = new[] { FileAttributeRecallOnOpen, (int)FileAttributes.Offline };
+                var placeholderAttributes = new[] { FileAttributeRecallOnDataAccess, (int)FileAttributes.Offline };
                 foreach (var attr in attributes)
                 {
                     if (!placeholderAttributes.All(x => ((int)attr & x) == 0))
